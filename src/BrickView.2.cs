@@ -1,0 +1,329 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Printing;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using System.Windows.Threading;
+
+namespace ImageViewer
+{
+    public sealed partial class MainWindow : Window
+    {
+        static readonly object Dummy = new object();
+
+        public void RunManualShots(string folder, string outDir)
+        {
+            WindowStartupLocation = WindowStartupLocation.Manual; WindowState = WindowState.Normal;
+            Left = -30000; Top = -30000; Width = 1400; Height = 900;
+            ShowActivated = false; ShowInTaskbar = false;
+            var log = new System.Text.StringBuilder();
+            Action<FrameworkElement, string> save = (el, name) =>
+            {
+                el.UpdateLayout();
+                var bmp = new RenderTargetBitmap((int)el.ActualWidth, (int)el.ActualHeight, 96, 96, PixelFormats.Pbgra32);
+                bmp.Render(el);
+                var png = new PngBitmapEncoder(); png.Frames.Add(BitmapFrame.Create(bmp));
+                using (var fs = File.Create(Path.Combine(outDir, name))) png.Save(fs);
+            };
+            Action<string> shot = name =>
+            {
+                UpdateLayout();
+                save((FrameworkElement)Content, name);
+            };
+            Action<Window, string> shotWindow = (w, name) =>
+            {
+                w.WindowStartupLocation = WindowStartupLocation.Manual; w.Left = -30000; w.Top = -30000;
+                w.ShowActivated = false; w.ShowInTaskbar = false;
+                w.Show(); w.UpdateLayout();
+                var el = VisualTreeHelper.GetChildrenCount(w) > 0 ? VisualTreeHelper.GetChild(w, 0) as FrameworkElement : null;
+                save(el ?? (FrameworkElement)w.Content, name);
+                w.Close();
+            };
+            var years = new List<KeyValuePair<int, int>>();
+            var steps = new List<Action>
+            {
+                () => { timelineRow.Visibility = Visibility.Visible; if (!Settings.Current.ShowPreview) TogglePreview();
+                    var f = current.FirstOrDefault(i => !i.IsFolder);
+                    if (f != null) grid.SelectPath(f.FullPath); },
+                () => { shot("t1_overview.png"); years = timeline.TestYears(); log.AppendLine("years: " + string.Join(", ", years.Select(k => k.Key + "=" + k.Value)));
+                    log.AppendLine("zoom: " + timeline.TestZoomBiggest()); },
+                () => { shot("t2_zoom.png"); timeline.FitAll(); },
+                () => { if (years.Count > 0) timeline.TestPickYear(years[0].Key, false); },
+                () => { shot("t3_period.png"); if (years.Count > 1) timeline.TestPickYear(years[1].Key, true); },
+                () => { shot("t4_multi.png"); timeline.ClearPicked(); Navigate(folder, true, null, true); },
+                () => { SetTimelineMode(true); },
+                () => { shot("t5_folderview.png"); SetTimelineMode(false); },
+                () => { var items = current.Where(i => !i.IsFolder).Select(i => i.FullPath).ToList()
+                        .Select(f => new KeyValuePair<DateTime, string>(PhotoDate.Taken(f), f)).OrderBy(k => k.Key).ToList();
+                    shotWindow(new CalendarWindow(this, items, Path.GetFileName(folder)), "t6_calendar.png"); },
+                () => { var f = current.FirstOrDefault(i => !i.IsFolder);
+                    if (f != null) shotWindow(new DateAskDialog(this, f.FullPath, null, 0, true), "t7_dateask.png"); },
+                () => { shotWindow(new SettingsWindow(this), "t8_settings.png"); },
+            };
+            int step = 0;
+            var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(3000) };
+            timer.Tick += (o, e) =>
+            {
+                try { if (step < steps.Count) { steps[step++](); return; } }
+                catch (Exception ex) { log.AppendLine("ERROR step " + step + ": " + ex); if (step < steps.Count) return; }
+                timer.Stop();
+                File.WriteAllText(Path.Combine(outDir, "result.txt"), log.ToString());
+                Close();
+            };
+            Loaded += (o, e) => { Directory.CreateDirectory(outDir); timer.Start(); };
+        }
+
+        public void RunDateTest(string folder, string outDir, string ymd)
+        {
+            WindowStartupLocation = WindowStartupLocation.Manual; WindowState = WindowState.Normal;
+            Left = -30000; Top = -30000; Width = 1400; Height = 900;
+            ShowActivated = false; ShowInTaskbar = false;
+            var log = new System.Text.StringBuilder();
+            Action<string> shot = name =>
+            {
+                UpdateLayout();
+                var el = (FrameworkElement)Content;
+                var bmp = new RenderTargetBitmap((int)el.ActualWidth, (int)el.ActualHeight, 96, 96, PixelFormats.Pbgra32);
+                bmp.Render(el);
+                var png = new PngBitmapEncoder(); png.Frames.Add(BitmapFrame.Create(bmp));
+                using (var fs = File.Create(Path.Combine(outDir, name))) png.Save(fs);
+            };
+            Action<string> dates = title =>
+            {
+                log.AppendLine("-- " + title);
+                foreach (string f in Directory.GetFiles(folder).Where(ImageLoader.IsImage).OrderBy(f => f, StringComparer.OrdinalIgnoreCase))
+                {
+                    DateTime? ex = PhotoDate.ExifOnly(f);
+                    log.AppendLine(Path.GetFileName(f) + "\t" + (ex.HasValue ? ex.Value.ToString("yyyy-MM-dd HH:mm:ss") : L.T("(없음)")) + "\tfile=" + File.GetLastWriteTime(f).ToString("yyyy-MM-dd HH:mm"));
+                }
+            };
+            int y = int.Parse(ymd.Substring(0, 4)), m = int.Parse(ymd.Substring(4, 2)), d = int.Parse(ymd.Substring(6, 2));
+            var steps = new List<Action>
+            {
+                () => { grid.ShowDates = true; FillExtras(current); },
+                () => { dates("before"); shot("d1_before.png"); EnterEdit(); },
+                () => { editPane.AddToBin(current.Where(i => !i.IsFolder).Select(i => i.FullPath));
+                    editPane.TestExpand(4); },
+                () => { editPane.TestScrollMenuEnd(); },
+                () => { shot("d2_menu.png"); editPane.TestDateBatch(y, m, d, true); },
+                () => { },
+                () => { shot("d3_done.png"); log.AppendLine("status: " + editPane.StatusText);
+                    dates("after"); ExitEdit(); },
+                () => { grid.ShowDates = true; FillExtras(current); },
+                () => { shot("d4_thumbs_after.png"); },
+            };
+            int step = 0;
+            var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(3000) };
+            timer.Tick += (o, e) =>
+            {
+                try { if (step < steps.Count) { steps[step++](); return; } }
+                catch (Exception ex) { log.AppendLine("ERROR step " + step + ": " + ex); if (step < steps.Count) return; }
+                timer.Stop(); File.WriteAllText(Path.Combine(outDir, "result.txt"), log.ToString()); Close();
+            };
+            Loaded += (o, e) => { Directory.CreateDirectory(outDir); timer.Start(); };
+        }
+
+        public void RunThumbTest(string folder, string outDir, bool allBelow = false, bool sizeTest = false,
+            bool enterTest = false, bool bandTest = false)
+        {
+            WindowStartupLocation = WindowStartupLocation.Manual; WindowState = WindowState.Normal;
+            Left = -30000; Top = -30000; Width = 1400; Height = 900;
+            ShowActivated = false; ShowInTaskbar = false;
+            var log = new System.Text.StringBuilder();
+            var sw = new Stopwatch();
+            Action<string> shot = name =>
+            {
+                UpdateLayout();
+                var content = (FrameworkElement)Content;
+                var bmp = new RenderTargetBitmap((int)content.ActualWidth, (int)content.ActualHeight, 96, 96, PixelFormats.Pbgra32);
+                bmp.Render(content);
+                var enc = new PngBitmapEncoder(); enc.Frames.Add(BitmapFrame.Create(bmp));
+                using (var fs = File.Create(Path.Combine(outDir, name))) enc.Save(fs);
+            };
+            int ticks = 0;
+            var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
+            timer.Tick += (o, e) =>
+            {
+                ticks++;
+                if (sizeTest)
+                {
+                    if (ticks == 3) grid.TestScrollTo(0.5);
+                    if (ticks == 4) { log.AppendLine("before size=" + grid.ThumbSize + " middle=" + grid.TestMiddleIndex); shot("sz_a.png"); slider.Value = 100; }
+                    if (ticks == 5) { log.AppendLine("small  size=" + grid.ThumbSize + " middle=" + grid.TestMiddleIndex); shot("sz_b.png"); slider.Value = 220; }
+                    if (ticks == 6) { log.AppendLine("large  size=" + grid.ThumbSize + " middle=" + grid.TestMiddleIndex); shot("sz_c.png"); }
+                    if (ticks >= 7) { timer.Stop(); File.WriteAllText(Path.Combine(outDir, "result.txt"), log.ToString()); Close(); }
+                    return;
+                }
+                if (bandTest)
+                {
+                    if (ticks == 3) grid.TestBand(new System.Windows.Point(4, 4), new System.Windows.Point(560, 420));
+                    if (ticks == 4) { log.AppendLine("band selected=" + grid.SelectedItems.Count + " : " + string.Join(", ", grid.SelectedItems.Select(i => i.Name))); shot("band.png"); grid.EndBand(); }
+                    if (ticks >= 5) { timer.Stop(); File.WriteAllText(Path.Combine(outDir, "result.txt"), log.ToString()); Close(); }
+                    return;
+                }
+                if (enterTest)
+                {
+                    if (ticks == 3) grid.TestScrollTo(1.0);
+                    if (ticks == 4)
+                    {
+                        log.AppendLine("parent offset=" + grid.TestOffset);
+                        var fld = current.LastOrDefault(i => i.IsFolder);
+                        if (fld != null) { log.AppendLine("enter " + fld.Name); OnActivated(fld); }
+                    }
+                    if (ticks == 6) { log.AppendLine("child offset=" + grid.TestOffset + " items=" + current.Count); shot("enter.png"); }
+                    if (ticks >= 7) { timer.Stop(); File.WriteAllText(Path.Combine(outDir, "result.txt"), log.ToString()); Close(); }
+                    return;
+                }
+                if (allBelow && ticks == 1) { ShowAllBelow(); return; }
+                if (allBelow && ticks == 3) log.AppendLine("title=" + address.Text + "  status=" + statusInfo.Text);
+                var photos = current.Where(i => !i.IsFolder).ToList();
+                int full = photos.Count(i => i.Thumb != null && !i.ThumbIsPreview);
+                int prev = photos.Count(i => i.Thumb != null && i.ThumbIsPreview);
+                log.AppendLine(string.Format("{0,6} ms  full {1,5}  preview {2,5}  empty {3,5}",
+                    sw.ElapsedMilliseconds, full, prev, photos.Count - full - prev));
+                grid.Redraw();
+                if (ticks == 2) shot("th_1s.png");
+                if (ticks == 6) shot("th_3s.png");
+                if (ticks >= 40 || (full == photos.Count && ticks > 6))
+                {
+                    timer.Stop();
+                    File.WriteAllText(Path.Combine(outDir, "result.txt"), log.ToString());
+                    Close();
+                }
+            };
+            Loaded += (o, e) => { Directory.CreateDirectory(outDir); sw.Start(); timer.Start(); };
+        }
+        static readonly System.Windows.Media.Brush lineBrush = UI.Brush("#D5D5D5");
+        static readonly System.Windows.Media.Brush folderGlyph = UI.Brush("#E3A72F");
+        static readonly System.Windows.Media.Brush driveGlyph = UI.Brush("#5A6B7B");
+
+        void PrintSelected()
+        {
+            if (busy) return;
+            var paths = grid.SelectedItems.Where(i => !i.IsFolder && File.Exists(i.FullPath)).Select(i => i.FullPath).ToList();
+            if (paths.Count == 0) { statusInfo.Text = L.T("인쇄할 사진을 먼저 골라 주세요."); return; }
+            try
+            {
+                var win = new PrintWindow(this, paths);
+                bool? sent = win.ShowDialog();
+                if (sent == true) statusInfo.Text = L.N(paths.Count, "사진 {0}장을 프린터로 보냈습니다.");
+            }
+            catch (Exception ex) { ShowError(ex); }
+            if (viewMode) viewPane.FocusView(); else grid.FocusGrid();
+        }
+
+        static readonly System.Windows.Media.Brush albumHover = UI.Hover;
+        static readonly System.Windows.Media.Brush albumCurrent = UI.AccentSoft;
+        static readonly System.Windows.Media.Brush dropBrush = UI.Brush("#FFE9A8");
+        void ShowPhone()
+        {
+            if (busy) return;
+            try
+            {
+                var paths = grid.SelectedItems.Where(i => !i.IsFolder && File.Exists(i.FullPath)).Select(i => i.FullPath).ToList();
+                var win = new PhoneWindow(this, paths, false);
+                win.ShowDialog();
+                if (win.Photos + win.Videos > 0 && win.LastFolder != null)
+                {
+                    if (editMode) ExitEdit();
+                    RefreshTreeNode(Path.GetDirectoryName(win.LastFolder));
+                    Navigate(win.LastFolder, true, null, true);
+                    string done = L.F("휴대폰에서 {0}을 받았습니다.",
+                        (win.Photos > 0 ? L.N(win.Photos, "사진 {0}장") : "") +
+                        (win.Photos > 0 && win.Videos > 0 ? ", " : "") +
+                        (win.Videos > 0 ? L.N(win.Videos, "동영상 {0}개") : ""));
+                    if (win.Videos > 0) done += " " + L.T("(동영상은 폴더에 저장되었지만 브릭뷰에는 보이지 않습니다.)");
+                    statusInfo.Text = done;
+                }
+                else if (win.Taken > 0)
+                    statusInfo.Text = L.N(win.Taken, "휴대폰이 {0}개를 받아 갔습니다.");
+            }
+            catch (Exception ex) { ShowError(ex); }
+            if (viewMode) viewPane.FocusView(); else grid.FocusGrid();
+        }
+        static readonly Dictionary<string, BitmapSource[]> folderPreviewCache =
+            new Dictionary<string, BitmapSource[]>(StringComparer.OrdinalIgnoreCase);
+
+        void ShowSettings()
+        {
+            var old = Settings.Current;
+            var win = new SettingsWindow(this);
+            if (win.ShowDialog() != true)
+            {
+                if (win.CacheCleared) grid.Redraw();
+                return;
+            }
+            var s = Settings.Current;
+            if (!string.Equals(s.TimelineFolder, old.TimelineFolder, StringComparison.OrdinalIgnoreCase))
+            {
+                timeline.Select("");
+                UpdateTimelineTab();
+            }
+            if (!string.Equals(s.AlbumFolder ?? "", old.AlbumFolder ?? "", StringComparison.OrdinalIgnoreCase))
+            {
+                Albums.SyncWithRoot();
+                RebuildAlbums();
+            }
+            if (s.ShowHidden != old.ShowHidden) { BuildTree(); SyncTree(currentFolder); }
+            if (s.AutoRotate != old.AutoRotate) ThumbService.ClearMemory();
+            if (s.DiskCacheLimitMB < old.DiskCacheLimitMB)
+                if (ThumbService.DiskUsage > (long)s.DiskCacheLimitMB << 20) ThumbService.TrimDisk();
+            if (s.ThumbSize != old.ThumbSize)
+            {
+                slider.Value = s.ThumbSize; grid.ThumbSize = s.ThumbSize;
+                sizeTimer.Stop(); ApplyThumbSize(s.ThumbSize);
+            }
+            Reload();
+        }
+
+        static readonly int[] ThumbPresets = { 100, 140, 220 };
+
+        void ShowError(Exception ex)
+        {
+            UI.Log(ex);
+            Msg.Show(this, ex.Message, L.T("브릭뷰"), MessageBoxButton.OK, MessageBoxImage.Exclamation);
+        }
+
+        protected override void OnPreviewMouseDown(MouseButtonEventArgs e)
+        {
+            base.OnPreviewMouseDown(e);
+            if (e.Handled) return;
+            if (viewMode || editMode) return;
+            if (e.ChangedButton == MouseButton.XButton1) { GoHistory(-1); e.Handled = true; }
+            else if (e.ChangedButton == MouseButton.XButton2) { GoHistory(1); e.Handled = true; }
+        }
+
+        protected override void OnKeyDown(KeyEventArgs e)
+        {
+            base.OnKeyDown(e);
+            if (e.Handled) return;
+            if (e.OriginalSource is TextBox) return;
+            bool ctrl = (Keyboard.Modifiers & ModifierKeys.Control) != 0;
+            bool alt = (Keyboard.Modifiers & ModifierKeys.Alt) != 0;
+            Key k = e.Key == Key.System ? e.SystemKey : e.Key;
+            if (k == Key.F5) { Reload(); e.Handled = true; return; }
+            if (alt && k == Key.Left) { GoHistory(-1); e.Handled = true; return; }
+            if (alt && k == Key.Right) { GoHistory(1); e.Handled = true; return; }
+            if (alt && k == Key.Up) { GoUp(); e.Handled = true; return; }
+            if (ctrl && k == Key.L) { address.Focus(); address.SelectAll(); e.Handled = true; return; }
+            if (ctrl && k == Key.P) { PrintSelected(); e.Handled = true; return; }
+
+            if (!grid.IsKeyboardFocusWithin) return;
+            e.Handled = true;
+            if (k == Key.Delete) DeleteSelected();
+            else if (k == Key.F2) RenameSelected();
+            else if (k == Key.Back) GoUp();
+            else if (ctrl && k == Key.C) CopySelected(false);
+            else if (ctrl && k == Key.X) CopySelected(true);
+            else if (ctrl && k == Key.V) PasteHere();
+            else e.Handled = false;
+        }
+    }
+}

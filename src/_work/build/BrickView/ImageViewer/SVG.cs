@@ -1,0 +1,25 @@
+#pragma warning disable 168,219,414
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Media;
+
+namespace ImageViewer
+{
+    internal sealed class SvgShape
+    {
+        public Geometry Geo;
+        public double Scale = 1.0;
+        public double StrokeWidth = 1.0;
+        public SvgPaint Fill;
+        public SvgPaint Stroke;
+        public double FillOpacity = 1.0;
+        public double StrokeOpacity = 1.0;
+        public PenLineCap Cap;
+        public PenLineJoin Join = PenLineJoin.Miter;
+        public double Miter = 4.0;
+        public double[] Dash;
+        public bool Inner;
+        public Matrix M = Matrix.Identity;
+    }
+}
