@@ -10,6 +10,7 @@ namespace ImageViewer
         [STAThread]
         static void Main(string[] args)
         {
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
             AppPaths.Init(args.Length > 0 && args[0].StartsWith("--"));
             var app = new Application { ShutdownMode = ShutdownMode.OnMainWindowClose };
             app.DispatcherUnhandledException += (s, e) =>
