@@ -103,7 +103,7 @@ namespace ImageViewer
             try
             {
                 foreach (var g in BaseGroups) { try { Directory.CreateDirectory(Path.Combine(UserFolder, g)); } catch { } }
-                if (!Settings.Current.StickersExported) { Settings.Current.StickersExported = true; Settings.Current.Save(); }
+                if (!Settings.Current.StickersExported) { ExportBuiltIns(); Settings.Current.StickersExported = true; Settings.Current.Save(); }
                 foreach (var root in Roots().Where(Directory.Exists))
                 foreach (var dir in Directory.GetDirectories(root).OrderBy(x => x, StringComparer.OrdinalIgnoreCase))
                 {

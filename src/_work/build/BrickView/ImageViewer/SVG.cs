@@ -6,6 +6,13 @@ using System.Windows.Media;
 
 namespace ImageViewer
 {
+    internal struct SvgPaint
+    {
+        public const int None = 0, Current = 1, Literal = 2;
+        public int Kind;
+        public Color Color;
+    }
+
     internal sealed class SvgShape
     {
         public Geometry Geo;
