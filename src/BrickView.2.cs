@@ -291,6 +291,198 @@ namespace ImageViewer
             Msg.Show(this, ex.Message, L.T("브릭뷰"), MessageBoxButton.OK, MessageBoxImage.Exclamation);
         }
 
+        void ShowShare(bool add)
+        {
+            if (share == null)
+            {
+                // 공유 창은 주인 창을 따르지 않으므로 주 창 오른쪽 가장자리에 붙여 놓는다
+                share = new ShareWindow(this);
+                Rect wa = SystemParameters.WorkArea;
+                bool max = WindowState == WindowState.Maximized;
+                double right = max ? wa.Right : Left + ActualWidth;
+                double top = max ? wa.Top : Top;
+                share.Left = Math.Max(wa.Left, Math.Min(wa.Right, right) - share.Width - 12);
+                share.Top = Math.Max(wa.Top, Math.Min(wa.Bottom - share.Height, top + 90));
+            }
+            share.Show();
+            if (share.WindowState == WindowState.Minimized) share.WindowState = WindowState.Normal;
+            share.Activate();
+            if (!add) return;
+            int n = share.Add(grid.SelectedItems);
+            statusInfo.Text = L.N(n, "공유 창에 {0}장을 담았습니다.");
+        }
+
+        void AddToShare()
+        {
+            ShowShare(true);
+        }
+
+        // ---- 파일 명령 (복사, 붙여넣기, 삭제, 이름 변경, 회전, 형식 바꾸기)
+
+        void CopySelected(bool cut)
+        {
+            List<FileItem> items = grid.SelectedItems;
+            if (items.Count == 0) return;
+            try { FileOps.ToClipboard(items, cut); }
+            catch (Exception ex) { ShowError(ex); return; }
+            statusInfo.Text = cut ? L.N(items.Count, "{0}개를 잘라 두었습니다. 옮길 폴더에서 붙여넣으세요.")
+                : L.N(items.Count, "{0}개를 복사해 두었습니다.");
+        }
+
+        void PasteHere()
+        {
+            if (busy || virtualTitle != null || string.IsNullOrEmpty(currentFolder)) return;
+            bool folders = false;
+            try { folders = Clipboard.GetFileDropList().Cast<string>().Any(Directory.Exists); } catch { }
+            try
+            {
+                int n = FileOps.Paste(currentFolder);
+                if (n == 0) return;
+                Reload();
+                if (folders) RefreshTreeNode(currentFolder);
+                statusInfo.Text = L.N(n, "{0}개를 붙여넣었습니다.");
+            }
+            catch (Exception ex) { ShowError(ex); Reload(); }
+        }
+
+        void DeleteSelected()
+        {
+            if (busy) return;
+            DeleteItems(grid.SelectedItems, this);
+        }
+
+        // 늘 묻고, 늘 휴지통으로 보낸다. 하나라도 지웠으면 true.
+        internal bool DeleteItems(List<FileItem> items, Window owner)
+        {
+            if (items.Count == 0) return false;
+            string ask = items.Count == 1 ? L.F("'{0}'을(를) 휴지통으로 보낼까요?", items[0].Name)
+                : L.N(items.Count, "{0}개를 휴지통으로 보낼까요?");
+            if (Msg.Show(owner, ask, L.T("삭제"), MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No)
+                != MessageBoxResult.Yes) return false;
+            List<string> gone = new List<string>();
+            bool folders = false;
+            try
+            {
+                foreach (FileItem it in items)
+                {
+                    FileOps.Delete(it, true);
+                    gone.Add(it.FullPath);
+                    folders |= it.IsFolder;
+                }
+            }
+            catch (OperationCanceledException) { }
+            catch (Exception ex) { ShowError(ex); }
+            if (gone.Count == 0) return false;
+
+            HashSet<string> set = new HashSet<string>(gone, StringComparer.OrdinalIgnoreCase);
+            grid.RemoveItems(current.Where(i => set.Contains(i.FullPath)).ToList());
+            timeline.Forget(gone);
+            statusInfo.Text = L.N(gone.Count, "{0}개를 휴지통으로 보냈습니다.");
+            CountAlbums(gone.Select(p => Albums.Find(Path.GetDirectoryName(p))).Where(a => a != null).Distinct().ToList());
+            if (folders) RefreshTreeNode(currentFolder);
+            SyncView();
+            return true;
+        }
+
+        void RenameSelected()
+        {
+            if (busy) return;
+            List<FileItem> sel = grid.SelectedItems;
+            if (sel.Count != 1) return;
+            FileItem it = sel[0];
+            RenameDialog dlg = new RenameDialog(this, it.Name, it.IsFolder);
+            if (dlg.ShowDialog() != true || string.IsNullOrWhiteSpace(dlg.Result)) return;
+            string name = dlg.Result.Trim().TrimEnd('.');
+            if (name.Length == 0 || name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
+            {
+                Msg.Show(this, L.T("이름에 쓸 수 없는 글자가 있습니다.  \\ / : * ? \" < > |"),
+                    L.T("브릭뷰"), MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                return;
+            }
+            string from = it.FullPath, to = Path.Combine(Path.GetDirectoryName(from), name);
+            if (string.Equals(from, to, StringComparison.Ordinal)) return;
+            if (!string.Equals(from, to, StringComparison.OrdinalIgnoreCase) && (File.Exists(to) || Directory.Exists(to)))
+            {
+                Msg.Show(this, L.T("같은 이름이 이미 있습니다."), L.T("브릭뷰"), MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                return;
+            }
+            try
+            {
+                if (it.IsFolder) Directory.Move(from, to);
+                else File.Move(from, to);
+            }
+            catch (Exception ex) { ShowError(ex); return; }
+            it.FullPath = to;
+            it.Name = name;
+            grid.Redraw();
+            timeline.Renamed(from, to);
+            DecorateWindow.MoveSidecar(from, to);
+            if (it.IsFolder) RefreshTreeNode(Path.GetDirectoryName(to));
+        }
+
+        void RotateSelected(int degrees)
+        {
+            if (busy) return;
+            List<FileItem> files = grid.SelectedItems.Where(i => !i.IsFolder && FileOps.CanRotate(i.FullPath)).ToList();
+            if (files.Count == 0) { statusInfo.Text = L.T("돌려 저장할 수 있는 사진(JPG, PNG, BMP, TIFF)을 골라 주세요."); return; }
+            int done = 0;
+            Cursor = Cursors.Wait;
+            try
+            {
+                foreach (FileItem it in files)
+                {
+                    FileOps.RotateFile(it.FullPath, degrees, Settings.Current.RotateKeepOriginal);
+                    done++;
+                }
+            }
+            catch (Exception ex) { ShowError(ex); }
+            finally { Cursor = null; }
+            Reload();
+            if (done > 0) statusInfo.Text = L.N(done, "{0}장을 돌려 저장했습니다.");
+        }
+
+        void ConvertSelected(string targetExt)
+        {
+            if (busy) return;
+            List<FileItem> files = grid.SelectedItems.Where(i => !i.IsFolder).ToList();
+            if (files.Count == 0) return;
+            int changed = 0;
+            string last = null;
+            bool failed = false;
+            Cursor = Cursors.Wait;
+            try
+            {
+                foreach (FileItem it in files)
+                {
+                    string result;
+                    int r = FileOps.ConvertFormat(it.FullPath, targetExt, out result);
+                    if (r == 1)
+                    {
+                        timeline.Renamed(it.FullPath, result);
+                        DecorateWindow.MoveSidecar(it.FullPath, result);
+                    }
+                    if (r > 0) { changed++; last = result; }
+                }
+            }
+            catch (Exception ex) { failed = true; ShowError(ex); }
+            finally { Cursor = null; }
+            if (virtualTitle == null && last != null) LoadFolder(currentFolder, last);
+            else Reload();
+            if (changed > 0) statusInfo.Text = L.N(changed, "{0}장을 {1} 로 바꿨습니다.", targetExt.TrimStart('.').ToUpperInvariant());
+            else if (!failed) statusInfo.Text = L.T("이미 그 형식입니다.");
+        }
+
+        void OpenInExplorer()
+        {
+            List<FileItem> sel = grid.SelectedItems;
+            try
+            {
+                if (sel.Count == 1) Process.Start("explorer.exe", "/select,\"" + sel[0].FullPath + "\"");
+                else if (!string.IsNullOrEmpty(currentFolder)) Process.Start("explorer.exe", "\"" + currentFolder + "\"");
+            }
+            catch (Exception ex) { ShowError(ex); }
+        }
+
         protected override void OnPreviewMouseDown(MouseButtonEventArgs e)
         {
             base.OnPreviewMouseDown(e);

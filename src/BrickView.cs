@@ -363,6 +363,61 @@ namespace ImageViewer {
             grid.FocusGrid();
         }
 
+        private void OpenViewer(FileItem item, bool slideshow) {
+            if (slideshow) { OpenViewerWindow(true, false); return; }
+            if (viewMode && item == null) { ExitView(); return; }
+            item = item ?? SelectedPhoto() ?? current.FirstOrDefault(i => !i.IsFolder);
+            if (item != null) EnterView(item);
+        }
+
+        private void EnterView(FileItem item) {
+            if (editMode) ExitEdit();
+            if (editMode) return;
+            List<FileItem> photos = current.Where(i => !i.IsFolder).ToList();
+            int index = photos.IndexOf(item);
+            if (index < 0) return;
+            if (!viewMode) {
+                viewMode = true;
+                timelineWasShown = timelineRow.Visibility == Visibility.Visible;
+                timelineRow.Visibility = Visibility.Collapsed;
+                body.Visibility = Visibility.Collapsed;
+                viewPane.Visibility = Visibility.Visible;
+                viewTools.Visibility = Visibility.Visible;
+                viewBtn.Active = true;
+                viewBtn.SetIcon(ListGlyph);
+            }
+            viewPane.Show(photos, index);
+            UpdateButtons();
+            viewPane.FocusView();
+        }
+
+        // 보기 중에는 '한장씩' 단추가 목록으로 돌아가는 단추가 된다
+        private const string ListGlyph = "M3 3h7v7H3z M14 3h7v7h-7z M3 14h7v7H3z M14 14h7v7h-7z";
+
+        private void ExitView() {
+            if (!viewMode) return;
+            FileItem shown = viewPane.Current;
+            viewMode = false;
+            viewPane.Visibility = Visibility.Collapsed;
+            viewTools.Visibility = Visibility.Collapsed;
+            viewBtn.Active = false;
+            viewBtn.SetIcon(viewGlyph);
+            body.Visibility = Visibility.Visible;
+            timelineRow.Visibility = timelineWasShown ? Visibility.Visible : Visibility.Collapsed;
+            Title = listTitle;
+            if (shown != null) grid.SelectPath(shown.FullPath);
+            OnSelectionChanged();
+            grid.FocusGrid();
+        }
+
+        private void ShowDecorate() {
+            FileItem it = viewMode ? viewPane.Current : SelectedPhoto();
+            if (it == null) return;
+            if (viewMode) ExitView();
+            EnterEdit();
+            editPane.OpenDecorate(it.FullPath);
+        }
+
         public void RunEditTest(string photoFile, string outDir) {
             WindowStartupLocation = WindowStartupLocation.Manual;
             WindowState = WindowState.Normal;

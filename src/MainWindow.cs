@@ -107,6 +107,66 @@ namespace ImageViewer
             m.IsOpen = true;
         }
 
+        // 정렬 기준(FolderReader 의 번호 순서)과 방향. 고르면 지금 목록을 다시 늘어놓는다.
+        void FillSortItems(ItemCollection items)
+        {
+            Settings s = Settings.Current;
+            Action resort = () =>
+            {
+                FileItem focus = grid.FocusItem;
+                FolderReader.Sort(current, s.SortKey, s.SortDescending);
+                grid.SetItems(current);
+                if (focus != null) grid.SelectPath(focus.FullPath);
+                SyncView();
+            };
+            Action<string, bool, Action> C = (text, check, act) =>
+            {
+                MenuItem it = new MenuItem();
+                it.Header = text;
+                it.IsChecked = check;
+                it.Click += (o, e) => { act(); resort(); };
+                items.Add(it);
+            };
+
+            string[] keys = { L.T("이름"), L.T("수정한 날짜"), L.T("크기"), L.T("종류") };
+            for (int k = 0; k < keys.Length; k++)
+            {
+                int key = k;
+                C(keys[k], s.SortKey == key, () => s.SortKey = key);
+            }
+            items.Add(new Separator());
+            C(L.T("오름차순"), s.SortDescending == false, () => s.SortDescending = false);
+            C(L.T("내림차순"), s.SortDescending, () => s.SortDescending = true);
+        }
+
+        // 정리 단추의 메뉴
+        void ShowOrganizeMenu()
+        {
+            ContextMenu m = new ContextMenu();
+            m.PlacementTarget = organizeBtn;
+            m.Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom;
+
+            bool free = busy == false && editMode == false && viewMode == false;
+            bool here = free && virtualTitle == null && string.IsNullOrEmpty(currentFolder) == false;
+
+            Action<string, Action, bool> M = (text, act, enabled) =>
+            {
+                MenuItem it = new MenuItem();
+                it.Header = text;
+                it.IsEnabled = enabled;
+                it.Click += (o, e) => act();
+                m.Items.Add(it);
+            };
+
+            M(L.T("하위 폴더까지 모두 보기"), ShowAllBelow, here);
+            M(L.T("일자별 정리"), OrganizeByDate, here);
+            M(L.T("한 곳에 모으기"), GatherHere, here);
+            m.Items.Add(new Separator());
+            M(L.T("마지막 정리 되돌리기"), UndoOrganize, free && DateOrganizer.LastRun() != null);
+
+            m.IsOpen = true;
+        }
+
         void UpdateSizeButtons()
         {
             if (sizeBtns[0] == null) return;

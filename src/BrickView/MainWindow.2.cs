@@ -300,6 +300,13 @@ namespace ImageViewer
                 ShowVirtual(L.T("타임라인") + " · " + label, files);
                 grid.FocusGrid();
             };
+            // 타임라인 폴더를 보고 있으면 사진이 들어오거나 빠질 때 목록도 다시 읽습니다.
+            timeline.Changed += delegate
+            {
+                if (virtualTitle == null && currentFolder.Length > 0
+                    && string.Equals(currentFolder.TrimEnd('\\'), timeline.CurrentDir.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
+                    Reload();
+            };
             timelineRow = new Border
             {
                 Child = dock, Height = 144, Padding = new Thickness(0, 18, 0, 0),
@@ -497,6 +504,23 @@ namespace ImageViewer
             viewer.Owner = owner;
             PlaceViewer(viewer);
             viewer.ShowDialog();
+        }
+
+        // 목록의 사진을 보기 창(슬라이드, 전체 화면)으로 엽니다. 닫으면 마지막 사진을 고릅니다.
+        private void OpenViewerWindow(bool slideshow, bool fullscreen)
+        {
+            List<FileItem> items = current.Where(i => !i.IsFolder).ToList();
+            if (items.Count == 0) return;
+            FileItem start = viewMode ? viewPane.Current : SelectedPhoto();
+            ViewerWindow viewer = new ViewerWindow(this, items, Math.Max(0, items.IndexOf(start)), slideshow);
+            viewer.Owner = this;
+            viewer.StartFullscreen = fullscreen;
+            PlaceViewer(viewer);
+            viewer.ShowDialog();
+            FileItem last = viewer.Current;
+            if (last == null) return;
+            grid.SelectPath(last.FullPath);
+            if (viewMode) EnterView(last);
         }
 
         // 보기 창을 주 창 한가운데에 놓습니다.

@@ -434,6 +434,19 @@ namespace ImageViewer
             previewTimer.Start();
         }
 
+        // 보는 중에 목록을 새로 읽으면 같은 파일을 이어서 보여 준다 (항목은 새 객체).
+        void SyncView()
+        {
+            if (!viewMode) return;
+            List<FileItem> photos = current.Where(i => !i.IsFolder).ToList();
+            if (photos.Count == 0) { ExitView(); return; }
+            FileItem shown = viewPane.Current;
+            int index = shown == null ? -1
+                : photos.FindIndex(i => string.Equals(i.FullPath, shown.FullPath, StringComparison.OrdinalIgnoreCase));
+            if (index < 0) index = Math.Max(0, photos.IndexOf(grid.FocusItem));   // 지워졌으면 목록이 옮겨 간 사진
+            viewPane.Show(photos, index);
+        }
+
         void OnActivated(FileItem it)
         {
             if (it.IsFolder) { Navigate(it.FullPath, true, null, true); return; }
@@ -480,6 +493,13 @@ namespace ImageViewer
             FileItem focus = grid.FocusItem;
             if (focus != null && focus.Selected) return focus;
             return grid.SelectedItems.FirstOrDefault();
+        }
+
+        // 보기를 시작할 사진: 포커스나 선택한 사진
+        FileItem SelectedPhoto()
+        {
+            FileItem it = PreviewTarget();
+            return it != null && !it.IsFolder ? it : grid.SelectedItems.FirstOrDefault(i => !i.IsFolder);
         }
 
         // A preview decoded smaller than the picture is loaded again once the pane has outgrown it.
@@ -541,6 +561,32 @@ namespace ImageViewer
             }
             statusInfo.Text = "";
             ShowExif(exif, path, taken);
+        }
+
+        // 미리보기 아래 찍은 날짜와 사진 정보. 사진이 없으면 칸을 숨긴다.
+        void ShowExif(List<KeyValuePair<string, string>> pairs, string path, DateTime? taken)
+        {
+            exifRows.Children.Clear();
+            exifRows.RowDefinitions.Clear();
+            if (path == null) { exifBox.Visibility = Visibility.Collapsed; return; }
+            List<KeyValuePair<string, string>> rows = new List<KeyValuePair<string, string>>();
+            rows.Add(new KeyValuePair<string, string>(L.T("찍은 날짜"),
+                taken.HasValue ? L.Date(taken.Value, "yyyy년 M월 d일 (ddd) HH:mm") : L.T("(없음)")));
+            if (pairs != null) rows.AddRange(pairs);
+            foreach (KeyValuePair<string, string> kv in rows)
+            {
+                int r = exifRows.RowDefinitions.Count;
+                exifRows.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+                TextBlock key = new TextBlock { Text = kv.Key, Foreground = UI.Sub, Margin = new Thickness(0, 1, 12, 1) };
+                TextBlock value = new TextBlock { Text = kv.Value, Foreground = UI.Ink, Margin = new Thickness(0, 1, 0, 1),
+                                                  TextTrimming = TextTrimming.CharacterEllipsis };
+                Grid.SetRow(key, r);
+                Grid.SetRow(value, r);
+                Grid.SetColumn(value, 1);
+                exifRows.Children.Add(key);
+                exifRows.Children.Add(value);
+            }
+            exifBox.Visibility = Visibility.Visible;
         }
     }
 }
