@@ -105,24 +105,8 @@ namespace ImageViewer
             byte[] text = System.Text.Encoding.ASCII.GetBytes(
                 date.ToString("yyyy:MM:dd HH:mm:ss", CultureInfo.InvariantCulture) + "\0");
 
-            int headerEnd = 2;           // End of the JPEG's own header run, if there is one.
-            int seg = -1; int segLen = 0;
-            int pos = 2;
-            while (pos + 4 <= b.Length)
-            {
-                if (b[pos] != 0xFF) return null;
-                int m = b[pos + 1];
-                if (m == 0xFF) { pos++; continue; }   // Padding.
-                if (m == 0xDA || m == 0xD9) break;    // No metadata after this point.
-                if ((m >= 0xD0 && m <= 0xD7) || m == 0x01) { pos += 2; continue; }
-                int len = (b[pos + 2] << 8) | b[pos + 3];
-                if (len < 2 || pos + 2 + len > b.Length) return null;
-                if (m == 0xE0 && pos == headerEnd) headerEnd = pos + 2 + len;
-                if (m == 0xE1 && len >= 8 && b[pos + 4] == 'E' && b[pos + 5] == 'x' &&
-                    b[pos + 6] == 'i' && b[pos + 7] == 'f' && b[pos + 8] == 0 && b[pos + 9] == 0)
-                { seg = pos; segLen = len; break; }
-                pos += 2 + len;
-            }
+            int headerEnd, seg, segLen;
+            if (!FindExif(b, out headerEnd, out seg, out segLen)) return null;
 
             byte[] tiff;
             int replaceStart, replaceEnd;
@@ -151,6 +135,30 @@ namespace ImageViewer
             ms.Write(tiff, 0, tiff.Length);
             ms.Write(b, replaceEnd, b.Length - replaceEnd);
             return ms.ToArray();
+        }
+
+        // JPEG 구획을 그림 자료 앞까지 훑음: seg는 "Exif" APP1 자리(없으면 -1). 구조가 깨졌으면 false.
+        internal static bool FindExif(byte[] b, out int headerEnd, out int seg, out int segLen)
+        {
+            headerEnd = 2;               // End of the JPEG's own header run, if there is one.
+            seg = -1; segLen = 0;
+            int pos = 2;
+            while (pos + 4 <= b.Length)
+            {
+                if (b[pos] != 0xFF) return false;
+                int m = b[pos + 1];
+                if (m == 0xFF) { pos++; continue; }   // Padding.
+                if (m == 0xDA || m == 0xD9) break;    // No metadata after this point.
+                if ((m >= 0xD0 && m <= 0xD7) || m == 0x01) { pos += 2; continue; }
+                int len = (b[pos + 2] << 8) | b[pos + 3];
+                if (len < 2 || pos + 2 + len > b.Length) return false;
+                if (m == 0xE0 && pos == headerEnd) headerEnd = pos + 2 + len;
+                if (m == 0xE1 && len >= 8 && b[pos + 4] == 'E' && b[pos + 5] == 'x' &&
+                    b[pos + 6] == 'i' && b[pos + 7] == 'f' && b[pos + 8] == 0 && b[pos + 9] == 0)
+                { seg = pos; segLen = len; break; }
+                pos += 2 + len;
+            }
+            return true;
         }
 
         // ── TIFF construction ───────────────────────────────────────────────
@@ -242,7 +250,7 @@ namespace ImageViewer
 
         private static int Even(int n) { return (n + 1) & ~1; }
 
-        private static List<byte[]> ReadIfd(byte[] t, bool le, int off, out long next)
+        internal static List<byte[]> ReadIfd(byte[] t, bool le, int off, out long next)
         {
             next = 0;
             if (off < 8 || off + 2 > t.Length) return null;
@@ -287,9 +295,9 @@ namespace ImageViewer
             Put32(t, le, at + 4, count); Put32(t, le, at + 8, value);
         }
 
-        private static int Get16(byte[] t, bool le, int at)
+        internal static int Get16(byte[] t, bool le, int at)
         { return le ? t[at] | (t[at + 1] << 8) : (t[at] << 8) | t[at + 1]; }
-        private static long Get32(byte[] t, bool le, int at)
+        internal static long Get32(byte[] t, bool le, int at)
         {
             return le ? (uint)(t[at] | (t[at + 1] << 8) | (t[at + 2] << 16) | (t[at + 3] << 24))
                       : (uint)((t[at] << 24) | (t[at + 1] << 16) | (t[at + 2] << 8) | t[at + 3]);
@@ -300,6 +308,130 @@ namespace ImageViewer
         {
             if (le) { t[at] = (byte)v; t[at + 1] = (byte)(v >> 8); t[at + 2] = (byte)(v >> 16); t[at + 3] = (byte)(v >> 24); }
             else { t[at] = (byte)(v >> 24); t[at + 1] = (byte)(v >> 16); t[at + 2] = (byte)(v >> 8); t[at + 3] = (byte)v; }
+        }
+    }
+
+    // 사진을 찍은 날짜 (EXIF). 파일 바이트에서 바로 읽거나, 경로·수정 시각·크기로 기억해 둔 값을 씀.
+    internal static class PhotoDate
+    {
+        private static readonly object gate = new object();
+        private static Dictionary<string, string> cache;
+        private static bool dirty;
+
+        private static string CacheFile { get { return Path.Combine(AppPaths.CacheDir, "photodates.txt"); } }
+
+        public static DateTime? ExifOnly(string path)
+        {
+            try
+            {
+                byte[] b;
+                long length;
+                using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                {
+                    length = fs.Length;
+                    b = new byte[Math.Min(length, 1 << 20)];
+                    fs.ReadExactly(b, 0, b.Length);
+                }
+                if (b.Length > 4 && b[0] == 0xFF && b[1] == 0xD8)
+                {
+                    int headerEnd, seg, segLen;
+                    if (!DateStamp.FindExif(b, out headerEnd, out seg, out segLen) || seg < 0) return null;
+                    byte[] tiff = new byte[segLen - 8];
+                    Buffer.BlockCopy(b, seg + 10, tiff, 0, tiff.Length);
+                    return FromTiff(tiff);
+                }
+                // TIFF 바탕 파일은 IFD가 앞쪽에 없으면 파일 전체를 읽음
+                DateTime? d = FromTiff(b);
+                if (d == null && b.Length < length && (b[0] == 0x49 || b[0] == 0x4D)) d = FromTiff(File.ReadAllBytes(path));
+                return d;
+            }
+            catch { return null; }
+        }
+
+        private static DateTime? FromTiff(byte[] t)
+        {
+            if (t.Length < 8 || (t[0] != 0x49 && t[0] != 0x4D) || t[1] != t[0]) return null;
+            bool le = t[0] == 0x49;
+            long next;
+            List<byte[]> main = DateStamp.ReadIfd(t, le, (int)DateStamp.Get32(t, le, 4), out next);
+            if (main == null) return null;
+            DateTime? d = null;
+            byte[] ptr = main.FirstOrDefault(e => DateStamp.Get16(e, le, 0) == 0x8769);
+            if (ptr != null)
+            {
+                List<byte[]> ex = DateStamp.ReadIfd(t, le, (int)DateStamp.Get32(ptr, le, 8), out next);
+                if (ex != null) d = Value(t, le, ex, 0x9003);
+            }
+            return d ?? Value(t, le, main, 0x0132);
+        }
+
+        private static DateTime? Value(byte[] t, bool le, List<byte[]> entries, int tag)
+        {
+            byte[] e = entries.FirstOrDefault(x => DateStamp.Get16(x, le, 0) == tag);
+            if (e == null || DateStamp.Get16(e, le, 2) != 2 || DateStamp.Get32(e, le, 4) < 19) return null;
+            long off = DateStamp.Get32(e, le, 8);
+            if (off + 19 > t.Length) return null;
+            DateTime d;
+            if (!DateTime.TryParseExact(System.Text.Encoding.ASCII.GetString(t, (int)off, 19), "yyyy:MM:dd HH:mm:ss",
+                CultureInfo.InvariantCulture, DateTimeStyles.None, out d)) return null;
+            return d;
+        }
+
+        public static DateTime? ExifCached(string path)
+        {
+            string stamp;
+            try { var fi = new FileInfo(path); stamp = fi.LastWriteTimeUtc.Ticks + "|" + fi.Length + "|"; }
+            catch { return null; }
+            lock (gate)
+            {
+                if (cache == null)
+                {
+                    cache = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                    try
+                    {
+                        if (File.Exists(CacheFile))
+                            foreach (string line in File.ReadAllLines(CacheFile))
+                            {
+                                int tab = line.IndexOf('\t');
+                                if (tab > 0) cache[line.Substring(0, tab)] = line.Substring(tab + 1);
+                            }
+                    }
+                    catch (Exception ex) { UI.Log(ex); }
+                }
+                string v;
+                if (cache.TryGetValue(path, out v) && v.StartsWith(stamp, StringComparison.Ordinal))
+                    return v.Length == stamp.Length ? (DateTime?)null : new DateTime(long.Parse(v.Substring(stamp.Length)));
+            }
+            DateTime? d = ExifOnly(path);
+            lock (gate)
+            {
+                cache[path] = stamp + (d.HasValue ? d.Value.Ticks.ToString() : "");
+                dirty = true;
+            }
+            return d;
+        }
+
+        public static DateTime Taken(string path)
+        {
+            DateTime? d = ExifCached(path);
+            if (d.HasValue) return d.Value;
+            try { return File.GetLastWriteTime(path); }
+            catch { return DateTime.MinValue; }
+        }
+
+        public static void Flush()
+        {
+            lock (gate)
+            {
+                if (!dirty) return;
+                try
+                {
+                    Directory.CreateDirectory(AppPaths.CacheDir);
+                    File.WriteAllLines(CacheFile, cache.Select(k => k.Key + "\t" + k.Value));
+                    dirty = false;
+                }
+                catch (Exception ex) { UI.Log(ex); }
+            }
         }
     }
 }
