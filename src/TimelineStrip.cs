@@ -717,5 +717,6 @@ namespace ImageViewer {
         sealed class Picked { public string Label; public DateTime Start, End; }   // 날짜축에서 고른 기간
         sealed class Period { public double X0, X1; public DateTime Start, End; public string Label; }
         sealed class Cluster { public double Cx, W, Sum; public Rect Box; public List<TimelinePin> Members = new List<TimelinePin>(); }
+        sealed class TimelinePin { public string File; public long Stamp; public DateTime Date; public BitmapSource Thumb; public bool Failed, Loading; }
     }
 }

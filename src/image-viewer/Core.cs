@@ -90,7 +90,7 @@ namespace ImageViewer {
                 }
             } catch { return false; }
         }
-        static string FreeName(string dir, string stem, string ext) {
+        internal static string FreeName(string dir, string stem, string ext) {
             string path = SysPath.Combine(dir, stem + ext);
             for (int n = 2; File.Exists(path) || Directory.Exists(path); n++) path = SysPath.Combine(dir, stem + " (" + n + ")" + ext);
             return path;
