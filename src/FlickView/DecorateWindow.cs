@@ -51,6 +51,161 @@ namespace ImageViewer
             }
         }
 
+        private StickerItem NewSticker(string kind, double cx, double cy, double w, double h, double angle, Color color)
+        {
+            StickerItem st = new StickerItem { Kind = kind, Color = color, Cx = cx, Cy = cy, W = w, H = h, Angle = angle };
+            st.Art = new StickerArt { Kind = kind, Color = color, RenderTransformOrigin = new Point(0.5, 0.5),
+                Cursor = tool == 8 ? null : Cursors.SizeAll };
+            st.Frame = new Rectangle { Stroke = chromeBrush, IsHitTestVisible = false, Visibility = Visibility.Collapsed };
+            st.Box = new Grid { RenderTransformOrigin = new Point(0.5, 0.5), Children = { st.Art, st.Frame } };
+            st.Corners = new Thumb[4];
+            st.Sides = new Thumb[4];
+            Func<double[]> snap = () => new[] { st.Cx, st.Cy, st.W, st.H, st.Angle };
+            Action<double[]> put = v => { st.Cx = v[0]; st.Cy = v[1]; st.W = v[2]; st.H = v[3]; st.Angle = v[4]; PlaceSticker(st); };
+            Func<Thumb, int, int, bool, Thumb> handle = (th, sx, sy, corner) =>
+            {
+                th.HorizontalAlignment = sx < 0 ? HorizontalAlignment.Left : sx > 0 ? HorizontalAlignment.Right : HorizontalAlignment.Center;
+                th.VerticalAlignment = sy < 0 ? VerticalAlignment.Top : sy > 0 ? VerticalAlignment.Bottom : VerticalAlignment.Center;
+                HookDrag(th, snap, put, (v, p0, p) =>
+                {
+                    // 돌아간 장식의 좌표로 옮겨 재고, 맞은편 모서리는 제자리에 둔다
+                    double a = v[4] * Math.PI / 180, cos = Math.Cos(a), sin = Math.Sin(a), min = 10 * unit;
+                    Vector d = p - p0;
+                    double lx = d.X * cos + d.Y * sin, ly = -d.X * sin + d.Y * cos, w0 = v[2], h0 = v[3], nw = w0, nh = h0;
+                    if (corner)
+                    {
+                        double k = Math.Max(min / Math.Min(w0, h0), 1 + (sx * lx * w0 + sy * ly * h0) / (w0 * w0 + h0 * h0));
+                        nw = w0 * k; nh = h0 * k;
+                    }
+                    else if (sx != 0) nw = Math.Max(min, w0 + sx * lx);
+                    else nh = Math.Max(min, h0 + sy * ly);
+                    double gx = sx * (nw - w0) / 2, gy = sy * (nh - h0) / 2;
+                    return new[] { v[0] + gx * cos - gy * sin, v[1] + gx * sin + gy * cos, nw, nh, v[4] };
+                });
+                st.Box.Children.Add(th);
+                return th;
+            };
+            for (int i = 0; i < 4; i++)
+            {
+                st.Corners[i] = handle(DotHandle(CornerSign[i, 0] == CornerSign[i, 1] ? Cursors.SizeNWSE : Cursors.SizeNESW), CornerSign[i, 0], CornerSign[i, 1], true);
+                st.Sides[i] = handle(DotHandle(SideSign[i, 0] != 0 ? Cursors.SizeWE : Cursors.SizeNS), SideSign[i, 0], SideSign[i, 1], false);
+            }
+            st.Rot = RotateHandle();
+            st.Rot.HorizontalAlignment = HorizontalAlignment.Center;
+            st.Rot.VerticalAlignment = VerticalAlignment.Bottom;
+            HookDrag(st.Rot, snap, put, (v, p0, p) =>
+            {
+                Point c = new Point(v[0], v[1]);
+                return new[] { v[0], v[1], v[2], v[3], v[4] + Vector.AngleBetween(p0 - c, p - c) };
+            });
+            st.Box.Children.Add(st.Rot);
+
+            Point start = new Point();
+            double[] from = null;
+            st.Art.MouseLeftButtonDown += (o, e) =>
+            {
+                e.Handled = true;
+                if (tool == 8) { PaintSticker(st, colors[8]); return; }
+                if (tool != 5) SetTool(5);
+                SelectSticker(st);
+                start = e.GetPosition(page);
+                from = snap();
+                st.Art.CaptureMouse();
+            };
+            st.Art.MouseMove += (o, e) =>
+            {
+                if (from == null) return;
+                Vector d = e.GetPosition(page) - start;
+                put(new[] { from[0] + d.X, from[1] + d.Y, from[2], from[3], from[4] });
+            };
+            st.Art.MouseLeftButtonUp += (o, e) => st.Art.ReleaseMouseCapture();
+            st.Art.LostMouseCapture += (o, e) => { double[] a = from; from = null; PushChange(a, snap(), put); };
+            PlaceSticker(st);
+            return st;
+        }
+
+        private void PlaceSticker(StickerItem st)
+        {
+            st.Box.Width = st.W;
+            st.Box.Height = st.H;
+            Canvas.SetLeft(st.Box, st.Cx - st.W / 2);
+            Canvas.SetTop(st.Box, st.Cy - st.H / 2);
+            st.Box.RenderTransform = new RotateTransform(st.Angle);
+            UpdateStickerChrome(st);
+        }
+
+        private void AddSticker(StickerItem st)
+        {
+            if (stickers.Contains(st)) return;
+            stickers.Add(st);
+            stickerLayer.Children.Add(st.Box);
+        }
+
+        private void RemoveSticker(StickerItem st)
+        {
+            if (!stickers.Contains(st)) return;
+            if (ReferenceEquals(st, selectedSticker)) DeselectSticker();
+            stickers.Remove(st);
+            stickerLayer.Children.Remove(st.Box);
+        }
+
+        private void DeleteSticker(StickerItem st)
+        {
+            DeselectSticker();
+            RemoveSticker(st);
+            Push(() => AddSticker(st), () => RemoveSticker(st));
+        }
+
+        private void SelectSticker(StickerItem st)
+        {
+            StickerItem old = selectedSticker;
+            selectedSticker = st;
+            UpdateStickerChrome(old);
+            UpdateStickerChrome(st);
+            UpdateStickerOptions();
+            RefreshPalette();
+        }
+
+        private void DeselectSticker()
+        {
+            StickerItem old = selectedSticker;
+            if (old == null) return;
+            selectedSticker = null;
+            UpdateStickerChrome(old);
+            UpdateStickerOptions();
+            RefreshPalette();
+        }
+
+        private void PlaceNewSticker(string kind)
+        {
+            SetTool(5);   // 메뉴도 닫힌다
+            StickerDef d = Stickers.Find(kind);
+            if (d == null) return;
+            double x0 = Math.Max(0, -ox / scale), x1 = Math.Min(PW, (viewport.ActualWidth - ox) / scale);
+            double y0 = Math.Max(0, -oy / scale), y1 = Math.Min(PH, (viewport.ActualHeight - oy) / scale);
+            StickerItem st = NewSticker(kind, (x0 + x1) / 2, (y0 + y1) / 2, d.W * unit, d.H * unit, 0, Stickers.OwnColor(kind) ?? colors[5]);
+            AddSticker(st);
+            Push(() => RemoveSticker(st), () => AddSticker(st));
+            SelectSticker(st);
+        }
+
+        // 페인트통: 안쪽이 따로 있는 장식은 안쪽을, 나머지는 선을 칠한다
+        private void PaintSticker(StickerItem st, Color c)
+        {
+            bool inside = Stickers.HasFill(st.Kind);
+            Color oldLine = st.Color, newLine = inside ? st.Color : c;
+            Color? oldFill = st.Fill, newFill = inside ? c : st.Fill;
+            Action<Color, Color?> put = (line, fill) =>
+            {
+                st.Color = st.Art.Color = line;
+                st.Fill = st.Art.Fill = fill;
+                st.Art.InvalidateVisual();
+                UpdateStickerOptions();
+            };
+            put(newLine, newFill);
+            Push(() => put(oldLine, oldFill), () => put(newLine, newFill));
+        }
+
         // ------------------------------------------------------------------ chrome
 
         private static Thumb DotHandle(Cursor cursor)
@@ -92,6 +247,22 @@ namespace ImageViewer
             FrameworkElementFactory vb = new FrameworkElementFactory(typeof(Viewbox));
             vb.AppendChild(root);
             return new Thumb { Template = new ControlTemplate(typeof(Thumb)) { VisualTree = vb }, Cursor = cursor, Visibility = Visibility.Collapsed, Focusable = false };
+        }
+
+        // 손잡이 끌기: 잡을 때 상태를 적어 두고, 끄는 동안 move로 고치고, 놓으면 한 단계로 남긴다
+        private void HookDrag(Thumb th, Func<double[]> snap, Action<double[]> put, Func<double[], Point, Point, double[]> move)
+        {
+            Point p0 = new Point();
+            double[] s0 = null;
+            th.DragStarted += (o, e) => { p0 = Mouse.GetPosition(page); s0 = snap(); };
+            th.DragDelta += (o, e) => { if (s0 != null) put(move(s0, p0, Mouse.GetPosition(page))); };
+            th.DragCompleted += (o, e) => { double[] a = s0; s0 = null; PushChange(a, snap(), put); };
+        }
+
+        private void PushChange(double[] before, double[] after, Action<double[]> put)
+        {
+            if (before == null || before.SequenceEqual(after)) return;
+            Push(() => put(before), () => put(after));
         }
 
         // ------------------------------------------------------------------ flip / options / colour target

@@ -508,5 +508,145 @@ namespace ImageViewer
             ControlTemplate tpl = new ControlTemplate(typeof(Thumb)) { VisualTree = dot };
             return new Thumb { Template = tpl, Cursor = cursor, Visibility = Visibility.Collapsed, Focusable = false };
         }
+
+        /// <summary>글상자를 만듭니다. 판에 올리지는 않습니다.</summary>
+        TextItem NewText(double x, double y, double w, string text, FontFamily font, double size, Color color, bool bold)
+        {
+            SolidColorBrush ink = new SolidColorBrush(color);
+            TextItem t = new TextItem();
+            t.Edit = new TextBox
+            {
+                Text = text, FontFamily = font, FontSize = size, FontWeight = bold ? FontWeights.Bold : FontWeights.Normal,
+                Foreground = ink, CaretBrush = ink, Background = Brushes.Transparent, BorderThickness = new Thickness(0),
+                TextWrapping = TextWrapping.Wrap, AcceptsReturn = true
+            };
+            t.Frame = new Rectangle { Stroke = chromeBrush, IsHitTestVisible = false, Visibility = Visibility.Collapsed };
+            t.Box = new Grid { Width = w, RenderTransformOrigin = new Point(0.5, 0.5), Children = { t.Edit, t.Frame } };
+            Canvas.SetLeft(t.Box, x);
+            Canvas.SetTop(t.Box, y);
+
+            Func<double[]> snap = () => new[] { Canvas.GetLeft(t.Box), Canvas.GetTop(t.Box), t.Box.Width, t.Angle };
+            Action<double[]> put = v =>
+            {
+                Canvas.SetLeft(t.Box, v[0]); Canvas.SetTop(t.Box, v[1]);
+                t.Box.Width = v[2]; t.Angle = v[3];
+                ApplyTextAngle(t);
+            };
+            t.Sides = new Thumb[2];
+            for (int i = 0; i < 2; i++)
+            {
+                int s = i == 0 ? -1 : 1;
+                t.Sides[i] = Handle(Cursors.SizeWE);
+                t.Sides[i].HorizontalAlignment = s < 0 ? HorizontalAlignment.Left : HorizontalAlignment.Right;
+                t.Sides[i].VerticalAlignment = VerticalAlignment.Center;
+                // 돌아간 상자의 가로축으로 재고, 맞은편 가장자리는 제자리에 둡니다.
+                HookDrag(t.Sides[i], snap, put, (v, p0, p) =>
+                {
+                    double a = v[3] * Math.PI / 180, cos = Math.Cos(a), sin = Math.Sin(a);
+                    double nw = Math.Max(20 * unit, v[2] + s * ((p.X - p0.X) * cos + (p.Y - p0.Y) * sin)), g = v[2] - nw;
+                    return new[] { v[0] + g * (1 - s * cos) / 2, v[1] - s * sin * g / 2, nw, v[3] };
+                });
+                t.Box.Children.Add(t.Sides[i]);
+            }
+            t.Move = RoundHandle(MoveIcon, Cursors.SizeAll);
+            t.Move.HorizontalAlignment = HorizontalAlignment.Center;
+            t.Move.VerticalAlignment = VerticalAlignment.Top;
+            HookDrag(t.Move, snap, put, (v, p0, p) => new[] { v[0] + p.X - p0.X, v[1] + p.Y - p0.Y, v[2], v[3] });
+            t.Box.Children.Add(t.Move);
+            t.Rot = RotateHandle();
+            t.Rot.HorizontalAlignment = HorizontalAlignment.Center;
+            t.Rot.VerticalAlignment = VerticalAlignment.Bottom;
+            HookDrag(t.Rot, snap, put, (v, p0, p) =>
+            {
+                Point c = new Point(v[0] + t.Box.ActualWidth / 2, v[1] + t.Box.ActualHeight / 2);
+                return new[] { v[0], v[1], v[2], v[3] + Vector.AngleBetween(p0 - c, p - c) };
+            });
+            t.Box.Children.Add(t.Rot);
+
+            t.Edit.GotKeyboardFocus += (o, e) =>
+            {
+                if (tool != 4) SetTool(4);
+                if (selectedText != t) Select(t);
+            };
+            t.Edit.TextChanged += (o, e) => { if (!syncing) dirty = true; };
+            return t;
+        }
+
+        void AddText(TextItem t)
+        {
+            if (texts.Contains(t)) return;
+            texts.Add(t);
+            textLayer.Children.Add(t.Box);
+        }
+
+        void RemoveText(TextItem t)
+        {
+            if (!texts.Contains(t)) return;
+            if (t == selectedText) DeselectText();
+            texts.Remove(t);
+            textLayer.Children.Remove(t.Box);
+        }
+
+        void DeleteText(TextItem t)
+        {
+            DeselectText();
+            RemoveText(t);
+            Push(() => AddText(t), () => RemoveText(t));
+        }
+
+        /// <summary>글상자를 고르고, 그 글꼴·크기·굵기를 옵션에 보입니다.</summary>
+        void Select(TextItem t)
+        {
+            DeselectSticker();
+            TextItem old = selectedText;
+            selectedText = t;
+            UpdateChrome(old);
+            UpdateChrome(t);
+            bool was = syncing;
+            syncing = true;
+            SelectFontInBox(t.Edit.FontFamily);
+            sizeSlider.Value = Math.Round(t.Edit.FontSize / unit);
+            boldBox.IsChecked = t.Edit.FontWeight == FontWeights.Bold;
+            syncing = was;
+            RefreshPalette();
+        }
+
+        void DeselectText()
+        {
+            TextItem old = selectedText;
+            if (old == null) return;
+            selectedText = null;
+            UpdateChrome(old);
+            if (old.Edit.IsKeyboardFocusWithin) viewport.Focus();   // 저장할 때 커서가 찍히지 않게
+        }
+
+        /// <summary>고른 글상자에만 틀과 손잡이를 보입니다. 화면 배율과 상관없이 같은 크기로.</summary>
+        void UpdateChrome(TextItem t)
+        {
+            if (t == null) return;
+            Visibility v = t == selectedText ? Visibility.Visible : Visibility.Collapsed;
+            t.Frame.Visibility = t.Move.Visibility = t.Rot.Visibility = v;
+            foreach (Thumb h in t.Sides) h.Visibility = v;
+            if (v != Visibility.Visible) return;
+
+            double z = 1 / scale, m = 4 * z, es = 11 * z, rs = 24 * z;
+            t.Frame.StrokeThickness = 1.3 * z;
+            t.Frame.Margin = new Thickness(-m);
+            for (int i = 0; i < 2; i++)
+            {
+                double o = -m - es / 2;
+                t.Sides[i].Width = t.Sides[i].Height = es;
+                t.Sides[i].Margin = new Thickness(i == 0 ? o : 0, -es / 2, i == 1 ? o : 0, -es / 2);
+            }
+            t.Move.Width = t.Move.Height = rs;
+            t.Move.Margin = new Thickness(0, -m - 10 * z - rs, 0, 0);
+            t.Rot.Width = t.Rot.Height = rs;
+            t.Rot.Margin = new Thickness(0, 0, 0, -m - 10 * z - rs);
+        }
+
+        void ApplyTextAngle(TextItem t)
+        {
+            t.Box.RenderTransform = new RotateTransform(t.Angle);
+        }
     }
 }

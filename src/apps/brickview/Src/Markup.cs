@@ -242,7 +242,7 @@ namespace ImageViewer {
         }
     }
 
-    internal sealed class FlatButton : Border {
+    internal class FlatButton : Border {
         private bool pressed, active, lit;
         public TextBlock Glyph, Label;
         public System.Windows.Shapes.Path IconPath;
@@ -306,5 +306,11 @@ namespace ImageViewer {
         }
 
         public event Action Click;
+    }
+
+    internal sealed class ToolChip : FlatButton {
+        public ToolChip(string icon, string label) : base(icon, label, 20, false) { }
+
+        public bool Selected { set { Active = value; } }
     }
 }

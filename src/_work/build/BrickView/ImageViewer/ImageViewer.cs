@@ -59,7 +59,6 @@ namespace ImageViewer
         public TextBox Edit;
         public double Angle;
         public Rectangle Frame;
-        public Thumb[] Corners;
         public Thumb[] Sides;
         public Thumb Rot;
         public Thumb Move;
