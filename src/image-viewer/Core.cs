@@ -47,6 +47,7 @@ namespace ImageViewer {
                 try {
                     if (isDir) { if (move) FileSystem.MoveDirectory(src, dst, UIOption.AllDialogs, UICancelOption.ThrowException); else FileSystem.CopyDirectory(src, dst, UIOption.AllDialogs, UICancelOption.ThrowException); }
                     else { if (move) FileSystem.MoveFile(src, dst, UIOption.AllDialogs, UICancelOption.ThrowException); else FileSystem.CopyFile(src, dst, UIOption.AllDialogs, UICancelOption.ThrowException); }
+                    if (move && !isDir) DecorateWindow.MoveSidecar(src, dst);
                     done++;
                 } catch (OperationCanceledException) { break; }
             }
@@ -63,6 +64,7 @@ namespace ImageViewer {
                 try {
                     if (isDir) { if (move) FileSystem.MoveDirectory(src, dst, UIOption.AllDialogs, UICancelOption.ThrowException); else FileSystem.CopyDirectory(src, dst, UIOption.AllDialogs, UICancelOption.ThrowException); }
                     else { if (move) FileSystem.MoveFile(src, dst, UIOption.AllDialogs, UICancelOption.ThrowException); else FileSystem.CopyFile(src, dst, UIOption.AllDialogs, UICancelOption.ThrowException); }
+                    if (move && !isDir) DecorateWindow.MoveSidecar(src, dst);
                     done++;
                 } catch (OperationCanceledException) { break; }
             }
