@@ -101,6 +101,7 @@ namespace ImageViewer
             Color bg = ((SolidColorBrush)back).Color;
             message.Foreground = (bg.R * 299 + bg.G * 587 + bg.B * 114) / 1000 > 128 ? Brushes.Black : Brushes.White;
             RenderOptions.SetBitmapScalingMode(image, s.SmoothScaling ? BitmapScalingMode.HighQuality : BitmapScalingMode.NearestNeighbor);
+            Info = null;                // 메인 창이 제목·상태 줄을 바꿔 두었을 수 있으니 InfoChanged 를 다시 낸다
             Show(index, 1);
         }
 
