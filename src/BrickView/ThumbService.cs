@@ -57,11 +57,11 @@ namespace ImageViewer
                     if (it.Thumb != null && sizes.TryGetValue(it, out size))
                     {
                         keep[it] = size;
-                        if (size == DecodeSize)
+                        it.ThumbIsPreview = size != DecodeSize;
+                        if (!it.ThumbIsPreview)
                         {
                             continue;
                         }
-                        it.ThumbIsPreview = true;
                     }
                     queued[it] = queue.AddLast(it);
                 }
@@ -184,7 +184,7 @@ namespace ImageViewer
             try
             {
                 // 투명한 그림은 PNG, 나머지는 JPEG로 둔다.
-                BitmapEncoder enc = bmp.Format == PixelFormats.Bgra32 || bmp.Format == PixelFormats.Pbgra32
+                BitmapEncoder enc = bmp.Format == PixelFormats.Bgra32 || bmp.Format == PixelFormats.Pbgra32 || bmp.Palette != null
                     ? (BitmapEncoder)new PngBitmapEncoder()
                     : new JpegBitmapEncoder { QualityLevel = 90 };
                 enc.Frames.Add(BitmapFrame.Create(bmp));
