@@ -415,6 +415,7 @@ namespace ImageViewer
             it.FullPath = to;
             it.Name = name;
             grid.Redraw();
+            OnSelectionChanged();
             timeline.Renamed(from, to);
             DecorateWindow.MoveSidecar(from, to);
             if (it.IsFolder) RefreshTreeNode(Path.GetDirectoryName(to));
