@@ -47,7 +47,7 @@ namespace ImageViewer {
                 try {
                     if (isDir) { if (move) FileSystem.MoveDirectory(src, dst, UIOption.AllDialogs, UICancelOption.ThrowException); else FileSystem.CopyDirectory(src, dst, UIOption.AllDialogs, UICancelOption.ThrowException); }
                     else { if (move) FileSystem.MoveFile(src, dst, UIOption.AllDialogs, UICancelOption.ThrowException); else FileSystem.CopyFile(src, dst, UIOption.AllDialogs, UICancelOption.ThrowException); }
-                    if (move && !isDir) DecorateWindow.MoveSidecar(src, dst);
+                    if (move && !isDir && !File.Exists(src)) DecorateWindow.MoveSidecar(src, dst);
                     done++;
                 } catch (OperationCanceledException) { break; }
             }
@@ -64,7 +64,7 @@ namespace ImageViewer {
                 try {
                     if (isDir) { if (move) FileSystem.MoveDirectory(src, dst, UIOption.AllDialogs, UICancelOption.ThrowException); else FileSystem.CopyDirectory(src, dst, UIOption.AllDialogs, UICancelOption.ThrowException); }
                     else { if (move) FileSystem.MoveFile(src, dst, UIOption.AllDialogs, UICancelOption.ThrowException); else FileSystem.CopyFile(src, dst, UIOption.AllDialogs, UICancelOption.ThrowException); }
-                    if (move && !isDir) DecorateWindow.MoveSidecar(src, dst);
+                    if (move && !isDir && !File.Exists(src)) DecorateWindow.MoveSidecar(src, dst);
                     done++;
                 } catch (OperationCanceledException) { break; }
             }
