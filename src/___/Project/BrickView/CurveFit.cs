@@ -49,8 +49,7 @@ namespace ImageViewer
             {
                 int first = cuts[c], last = cuts[c + 1];
                 double r = span / 4;
-                FitCubic(d, first, last, Dir(d[Reach(d, first, last, r)] - d[first]),
-                         Dir(d[Reach(d, last, first, r)] - d[last]), error * error, r, result);
+                FitCubic(d, first, last, Dir(d, first, last, r), Dir(d, last, first, r), error * error, r, result);
             }
             return result;
         }
@@ -63,8 +62,11 @@ namespace ImageViewer
             return k;
         }
 
-        static Vector Dir(Vector v)
+        /// <summary>from에서 to 쪽 끝 방향. 제자리로 돌아온 작은 획이면 바로 옆 점으로 잽니다.</summary>
+        static Vector Dir(List<Point> d, int from, int to, double reach)
         {
+            Vector v = d[Reach(d, from, to, reach)] - d[from];
+            if (v.Length < 1e-9) v = d[from + (to > from ? 1 : -1)] - d[from];
             v.Normalize();
             return v;
         }
