@@ -179,29 +179,14 @@ namespace ImageViewer
             Relayout();
         }
 
-        /// <summary>맞춤 방식 하나의 배율 (이미지 픽셀당 DIP).</summary>
-        static double FitZoom(double iw, double ih, double vw, double vh, int mode)
-        {
-            if (iw <= 0 || ih <= 0 || vw <= 0 || vh <= 0) return 1;
-            double both = Math.Min(vw / iw, vh / ih);
-            switch (mode)
-            {
-                case 1: return both;
-                case 2: return vw / iw;
-                case 3: return vh / ih;
-                case 4: return 1.0;
-                default: return Math.Min(1.0, both);
-            }
-        }
-
         void Relayout()
         {
             if (bitmap == null) { image.Width = image.Height = 0; UpdateInfo(); return; }
             double vw = canvas.ActualWidth, vh = canvas.ActualHeight;
             double dpi = VisualTreeHelper.GetDpi(this).DpiScaleX;
             double iw = bitmap.PixelWidth / dpi, ih = bitmap.PixelHeight / dpi;
-            if (placeholder) zoom = FitZoom(iw, ih, vw, vh, 1);
-            else if (autoFit) zoom = FitZoom(iw, ih, vw, vh, Settings.Current.FitMode);
+            if (placeholder) zoom = ViewerWindow.FitZoom(iw, ih, vw, vh, 1);
+            else if (autoFit) zoom = ViewerWindow.FitZoom(iw, ih, vw, vh, Settings.Current.FitMode);
             double width = iw * zoom, height = ih * zoom;
             image.Width = width;
             image.Height = height;

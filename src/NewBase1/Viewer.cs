@@ -234,7 +234,7 @@ namespace ImageViewer
         double DpiScale { get { return VisualTreeHelper.GetDpi(this).DpiScaleX; } }
 
         /// <summary>zoom factor (DIP per image pixel) for one fit mode.</summary>
-        double FitZoom(double iw, double ih, double vw, double vh, int mode)
+        internal static double FitZoom(double iw, double ih, double vw, double vh, int mode)
         {
             if (iw <= 0 || ih <= 0 || vw <= 0 || vh <= 0) return 1;
             double both = Math.Min(vw / iw, vh / ih);
