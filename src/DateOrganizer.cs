@@ -13,6 +13,13 @@ namespace ImageViewer {
             public readonly List<KeyValuePair<string, string>> Moves = new List<KeyValuePair<string, string>>();   // 원래 자리 → 옮길 자리
             public readonly SortedDictionary<string, int> Groups = new SortedDictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             public int Count { get { return Moves.Count; } }
+
+            public void Add(string from, string to, string group) {
+                Moves.Add(new KeyValuePair<string, string>(from, to));
+                int n;
+                Groups.TryGetValue(group, out n);
+                Groups[group] = n + 1;
+            }
         }
 
         internal sealed class Result {
@@ -29,10 +36,7 @@ namespace ImageViewer {
             for (int i = 0; i < files.Count; i++) {
                 progress(i, files.Count);
                 string day = PhotoDate.Taken(files[i]).ToString("yyMMdd", CultureInfo.InvariantCulture);
-                plan.Moves.Add(new KeyValuePair<string, string>(files[i], Path.Combine(folder, day, Path.GetFileName(files[i]))));
-                int n;
-                plan.Groups.TryGetValue(day, out n);
-                plan.Groups[day] = n + 1;
+                plan.Add(files[i], Path.Combine(folder, day, Path.GetFileName(files[i])), day);
             }
             PhotoDate.Flush();
             return plan;
@@ -43,17 +47,11 @@ namespace ImageViewer {
             bool showHidden = Settings.Current.ShowHidden;
             Action<string> walk = null;
             walk = dir => {
-                foreach (var sub in Directory.GetDirectories(dir).OrderBy(d => Path.GetFileName(d), StringComparer.OrdinalIgnoreCase)) {
-                    var attr = File.GetAttributes(sub);
-                    if ((attr & FileAttributes.System) != 0) continue;
-                    if (!showHidden && (attr & FileAttributes.Hidden) != 0) continue;
+                foreach (var sub in new DirectoryInfo(dir).EnumerateDirectories().Where(d => FolderReader.Visible(d, showHidden))
+                                 .Select(d => d.FullName).OrderBy(d => Path.GetFileName(d), StringComparer.OrdinalIgnoreCase)) {
                     foreach (var file in Directory.GetFiles(sub).Where(ImageLoader.IsImage)
                                  .OrderBy(f => Path.GetFileName(f), StringComparer.OrdinalIgnoreCase)) {
-                        plan.Moves.Add(new KeyValuePair<string, string>(file, Path.Combine(folder, Path.GetFileName(file))));
-                        string key = Path.GetRelativePath(folder, sub);
-                        int n;
-                        plan.Groups.TryGetValue(key, out n);
-                        plan.Groups[key] = n + 1;
+                        plan.Add(file, Path.Combine(folder, Path.GetFileName(file)), Path.GetRelativePath(folder, sub));
                     }
                     walk(sub);
                 }

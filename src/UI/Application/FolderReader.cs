@@ -8,7 +8,7 @@ namespace ImageViewer
     // 폴더 안의 하위 폴더와 사진 목록. 시스템 파일은 늘 빼고, 숨김 파일은 설정에 따라 뺌.
     internal static class FolderReader
     {
-        static bool Visible(FileSystemInfo i, bool showHidden)
+        internal static bool Visible(FileSystemInfo i, bool showHidden)
         {
             FileAttributes a = i.Attributes;
             return (a & FileAttributes.System) == 0 && (showHidden || (a & FileAttributes.Hidden) == 0);
