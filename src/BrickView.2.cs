@@ -418,6 +418,7 @@ namespace ImageViewer
             OnSelectionChanged();
             timeline.Renamed(from, to);
             DecorateWindow.MoveSidecar(from, to);
+            SyncView();
             if (it.IsFolder) RefreshTreeNode(Path.GetDirectoryName(to));
         }
 

@@ -133,6 +133,7 @@ namespace ImageViewer {
                 busy = false;
                 UpdateButtons();
             }
+            MoveSidecars(DateOrganizer.LastRun(), false);
             FinishOrganize(folder, res, error, res != null
                 ? L.N(res.Moved, "{0}장을 날짜별 폴더 {1}개로 옮겼습니다. (되돌리려면 일자별 정리 단추 > 마지막 정리 되돌리기)", plan.Groups.Count)
                 : null);
@@ -211,6 +212,7 @@ namespace ImageViewer {
                 busy = false;
                 UpdateButtons();
             }
+            MoveSidecars(DateOrganizer.LastRun(), false);
             FinishOrganize(folder, res, error, res != null
                 ? L.N(res.Moved, "하위 폴더의 사진 {0}장을 이 폴더로 모았습니다. (되돌리려면 일자별 정리 단추 > 마지막 정리 되돌리기)")
                 : null);
@@ -243,9 +245,19 @@ namespace ImageViewer {
                 busy = false;
                 UpdateButtons();
             }
+            MoveSidecars(last, true);
             FinishOrganize(last.Folder, res, error, res != null
                 ? L.N(res.Moved, "{0}장을 원래 자리로 돌려놓았습니다.")
                 : null);
+        }
+
+        // 옮겨진 사진의 꾸미기 표시를 따라 옮긴다(back이면 되돌린 쪽으로)
+        private static void MoveSidecars(DateOrganizer.Plan moved, bool back) {
+            if (moved == null) return;
+            foreach (var m in moved.Moves) {
+                string from = back ? m.Value : m.Key, to = back ? m.Key : m.Value;
+                if (File.Exists(to) && !File.Exists(from)) DecorateWindow.MoveSidecar(from, to);
+            }
         }
 
         private void FinishOrganize(string folder, DateOrganizer.Result res, string error, string summary) {
@@ -374,7 +386,7 @@ namespace ImageViewer {
             if (editMode) ExitEdit();
             if (editMode) return;
             List<FileItem> photos = current.Where(i => !i.IsFolder).ToList();
-            int index = photos.IndexOf(item);
+            int index = photos.FindIndex(i => string.Equals(i.FullPath, item.FullPath, StringComparison.OrdinalIgnoreCase));
             if (index < 0) return;
             if (!viewMode) {
                 viewMode = true;
