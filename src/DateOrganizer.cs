@@ -107,6 +107,7 @@ namespace ImageViewer {
             var res = new Result();
             var plan = LastRun();
             if (plan == null) return res;
+            var left = new List<KeyValuePair<string, string>>();   // 못 되돌린 것은 기록에 남겨 다시 되돌릴 수 있게 한다
             for (int i = 0; i < plan.Moves.Count; i++) {
                 progress(i, plan.Moves.Count);
                 var m = plan.Moves[i];
@@ -116,11 +117,13 @@ namespace ImageViewer {
                     res.Moved++;
                 } catch (Exception ex) {
                     res.Failed++;
+                    left.Add(m);
                     if (res.FirstError == null) res.FirstError = Path.GetFileName(m.Value) + ": " + ex.Message;
                 }
             }
             RemoveEmpty(plan.Folder, plan.Moves.Select(m => Path.GetDirectoryName(m.Value)));
-            File.Delete(RecordFile);
+            if (left.Count == 0) File.Delete(RecordFile);
+            else File.WriteAllLines(RecordFile, new[] { plan.Folder }.Concat(left.Select(m => m.Key + "\t" + m.Value)), Encoding.UTF8);
             return res;
         }
 

@@ -131,7 +131,12 @@ namespace ImageViewer
             PreviewKeyDown += delegate(object o, KeyEventArgs e)
             {
                 MessageBoxResult? hit = null;
-                if (e.Key == Key.Return || e.Key == Key.Space) hit = enterResult;
+                if (e.Key == Key.Return || e.Key == Key.Space)
+                {
+                    hit = enterResult;
+                    foreach (KeyValuePair<MessageBoxResult, Button> kv in made)
+                        if (kv.Value.IsKeyboardFocused) hit = kv.Key;
+                }
                 else if (e.Key == Key.Escape) { Close(); e.Handled = true; return; }
                 else if (e.Key == Key.Y && made.ContainsKey(MessageBoxResult.Yes)) hit = MessageBoxResult.Yes;
                 else if (e.Key == Key.N && made.ContainsKey(MessageBoxResult.No)) hit = MessageBoxResult.No;

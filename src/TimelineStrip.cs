@@ -79,7 +79,9 @@ namespace ImageViewer {
             Settings.Current.TimelineName = name ?? "";
             Settings.Current.Save();
             folder = null;
+            int had = pins.Count;
             pins.Clear();
+            if (had > 0) { var h = Changed; if (h != null) h(); }
             Reload(true, null);
         }
 
@@ -304,11 +306,13 @@ namespace ImageViewer {
             folder = list;
             FitAll();
             var mine = list;
+            TimelinePin[] snap = list.ToArray();
             Task.Run(() => {
-                foreach (TimelinePin p in mine) p.Date = PhotoDate.Taken(p.File);
+                DateTime[] taken = snap.Select(p => PhotoDate.Taken(p.File)).ToArray();   // 그리는 쪽과 겹치지 않게 날짜는 화면 스레드에서 바꾼다
                 PhotoDate.Flush();
                 Dispatcher.BeginInvoke(new Action(() => {
                     if (!ReferenceEquals(folder, mine)) return;   // 그사이 다른 폴더로 옮겨 갔으면 그대로 둔다
+                    for (int i = 0; i < snap.Length; i++) snap[i].Date = taken[i];
                     mine.Sort((a, b) => a.Date.CompareTo(b.Date));
                     FitAll();
                 }));

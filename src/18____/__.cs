@@ -19,6 +19,7 @@ namespace ImageViewer
     internal static class Albums
     {
         private static List<Album> all;
+        private static bool unread;   // 있는 목록 파일을 읽지 못했으면 빈 목록으로 덮어쓰지 않는다
         public static List<Album> All
         {
             get
@@ -53,11 +54,12 @@ namespace ImageViewer
                         all.Add(new Album { Name = line.Substring(0, i).Trim(), Folder = line.Substring(i + 1).Trim() });
                 }
             }
-            catch (Exception ex) { UI.Log(ex); }
+            catch (Exception ex) { UI.Log(ex); unread = true; }
         }
 
         public static void Save()
         {
+            if (unread) return;
             try
             {
                 var sb = new StringBuilder();

@@ -136,11 +136,13 @@ namespace ImageViewer
 
             previewSplitter = AddSplitter(body, 3);
             previewPane = new DockPanel { Background = Brushes.White };
-            DockPanel.SetDock(new Border
+            Border caption = new Border
             {
                 Background = UI.Brush("#444444"),
                 Child = previewName
-            }, Dock.Bottom);
+            };
+            DockPanel.SetDock(caption, Dock.Bottom);
+            previewPane.Children.Add(caption);
             exifBox = new Border
             {
                 Child = exifRows,

@@ -314,5 +314,12 @@ namespace ImageViewer
             Raise();
             e.Handled = true;
         }
+
+        // 버튼을 놓기 전에 캡처를 잃으면(창 전환 등) 끌기를 끝낸다.
+        protected override void OnLostMouseCapture(MouseEventArgs e)
+        {
+            base.OnLostMouseCapture(e);
+            drag = -1;
+        }
     }
 }

@@ -295,8 +295,7 @@ namespace ImageViewer
             {
                 if (selectedPage == PageOutput)
                 {
-                    SaveOptions();
-                    status.Text = L.T("저장 설정을 저장했습니다.");
+                    status.Text = SaveOptions() ? L.T("저장 설정을 저장했습니다.") : L.T("저장하지 못했습니다.");
                     return;
                 }
                 SaveCurrent();
@@ -998,11 +997,11 @@ namespace ImageViewer
         }
 
         /// <summary>Save the applied menu options to the options file.</summary>
-        public void SaveOptions()
+        public bool SaveOptions()
         {
             if (PendingChanged()) { RestoreBase(); BuildMenu(); }   // only what's applied persists
             Collect();
-            try { IniStore.Save(o, OptionsFile); } catch { }
+            try { IniStore.Save(o, OptionsFile); return true; } catch (Exception ex) { UI.Log(ex); return false; }
         }
 
         private void BuildMenu()

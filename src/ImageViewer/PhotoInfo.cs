@@ -13,7 +13,7 @@ namespace ImageViewer
     {
         // Returns 1 when EXIF was written, 2 when only the file's last-write time was set
         // (PNG, BMP… or a JPEG whose structure couldn't be handled). Throws when the file is
-        // read-only or access is denied.
+        // read-only, access is denied, or overwriting it failed midway (the new file stays beside it as .bvtmp).
         public static int Write(string path, DateTime date)
         {
             date = new DateTime(date.Year, date.Month, date.Day, date.Hour, date.Minute, date.Second);
@@ -27,7 +27,7 @@ namespace ImageViewer
                 if (WriteJpeg(path, date)) return 1;
             }
             catch (UnauthorizedAccessException) { throw; }
-            catch (Exception ex) { UI.Log(ex); }
+            catch (Exception ex) { UI.Log(ex); if (File.Exists(path + ".bvtmp")) throw; }
 
             File.SetLastWriteTime(path, date);
             return 2;
@@ -48,6 +48,7 @@ namespace ImageViewer
             // a corrupt file must never take the original with it.
             string tmp = path + ".bvtmp";
             File.WriteAllBytes(tmp, outBytes);
+            bool overwriting = false;
             try
             {
                 // The written date is read back and the picture's dimensions compared
@@ -64,11 +65,12 @@ namespace ImageViewer
                 // plain overwrite; the new contents were already verified.
                 try { File.Replace(tmp, path, null); }
                 catch (UnauthorizedAccessException) { throw; }   // Locked — real reason, keep it.
-                catch { File.Copy(tmp, path, true); File.Delete(tmp); }
+                catch { overwriting = true; File.Copy(tmp, path, true); File.Delete(tmp); }
             }
             catch
             {
-                try { if (File.Exists(tmp)) File.Delete(tmp); } catch { }
+                // Once the overwrite has begun, the original may be cut off: keep the verified copy.
+                try { if (!overwriting && File.Exists(tmp)) File.Delete(tmp); } catch { }
                 throw;   // Report exactly what actually stopped the write.
             }
             return true;
@@ -223,6 +225,7 @@ namespace ImageViewer
                 WriteIfd(np, le, start, kept, en);
                 Buffer.BlockCopy(text, 0, np, start + size, 20);
                 Put32(np, le, ifd0 + 2 + exifIdx * 12 + 8, start);
+                Overwrite(np, le, ex, 0x9004, text);
                 Overwrite(np, le, main, 0x0132, text);
                 return np;
             }
@@ -245,6 +248,7 @@ namespace ImageViewer
             WriteIfd(np2, le, exifStart, new List<byte[]> { e4 }, 0);
             Buffer.BlockCopy(text, 0, np2, exifStart + dataMore, 20);
             Put32(np2, le, 4, p);                          // Old IFD0 offset is now replaced.
+            Overwrite(np2, le, main, 0x0132, text);
             return np2;
         }
 

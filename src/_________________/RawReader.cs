@@ -53,6 +53,11 @@ namespace ImageViewer
 				catch (System.Runtime.InteropServices.COMException)
 				{
 				}
+				catch
+				{
+					fs.Dispose();
+					throw;
+				}
 				fs.Dispose();
 			}
 

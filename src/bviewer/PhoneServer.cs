@@ -539,6 +539,7 @@ namespace ImageViewer
         private void SendThumb(NetworkStream st, string indexText)
         {
             int index;
+            var list = offered;
             var path = OfferedPath(indexText, out index);
             byte[] b = null;
             if (path != null && !IsVideo(path))
@@ -557,7 +558,7 @@ namespace ImageViewer
                             je.Save(m);
                             b = m.ToArray();
                         }
-                        lock (thumbs) thumbs[index] = b;
+                        lock (thumbs) if (ReferenceEquals(list, offered)) thumbs[index] = b;   // 그사이 새 목록이 왔으면 남기지 않는다
                     }
                     catch { b = null; }
                 }

@@ -44,6 +44,7 @@ namespace ImageViewer {
                     if (move) continue;              // 같은 폴더에 잘라내기 붙여넣기는 무시
                     dst = UniqueCopyName(dst);       // 같은 폴더에 복사 붙여넣기 -> 복사본 이름
                 }
+                if (isDir && (Path.GetFullPath(folder) + "\\").StartsWith(Path.GetFullPath(src).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)) continue; // 자기 하위로 붙여넣기 금지
                 try {
                     if (isDir) { if (move) FileSystem.MoveDirectory(src, dst, UIOption.AllDialogs, UICancelOption.ThrowException); else FileSystem.CopyDirectory(src, dst, UIOption.AllDialogs, UICancelOption.ThrowException); }
                     else { if (move) FileSystem.MoveFile(src, dst, UIOption.AllDialogs, UICancelOption.ThrowException); else FileSystem.CopyFile(src, dst, UIOption.AllDialogs, UICancelOption.ThrowException); }

@@ -55,8 +55,8 @@ namespace ImageViewer {
             for (int i = 0; i < s.Length; i++) {
                 char c = s[i];
                 if (c == '\\' && i + 1 < s.Length) {
-                    char d = s[++i];
-                    if (d == 'u' && i + 4 < s.Length) { sb.Append((char)Convert.ToInt32(s.Substring(i + 1, 4), 16)); i += 4; }
+                    char d = s[++i]; int code;
+                    if (d == 'u' && i + 4 < s.Length && int.TryParse(s.Substring(i + 1, 4), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out code)) { sb.Append((char)code); i += 4; }
                     else sb.Append(d == 'n' ? '\n' : d == 't' ? '\t' : d == 'r' ? '\r' : d);
                 } else sb.Append(c);
             }

@@ -62,6 +62,7 @@ namespace ImageViewer
         private static Dictionary<string, SvgArt> svgs = new Dictionary<string, SvgArt>();
         // 그림 파일로 오는 장식 (svg와 같은 폴더).
         private static readonly Dictionary<string, BitmapSource> images = new Dictionary<string, BitmapSource>();
+        private static readonly Dictionary<string, long> imageSigs = new Dictionary<string, long>();
         // 길이에 맞춰 브릭뷰가 코드로 직접 그리는 장식 — svg 그림은 미리 보기용이다.
         private static readonly HashSet<string> smartKinds = new HashSet<string> { "arrow", "arrow_thin", "arrow_both", "wave", "wave2", "dots", "coil", "tape", "tape_stripe", "tape_dot" };
         // 파일 경로 → (수정 시각·크기로 만든 서명, 읽은 그림).
@@ -103,7 +104,11 @@ namespace ImageViewer
             try
             {
                 foreach (var g in BaseGroups) { try { Directory.CreateDirectory(Path.Combine(UserFolder, g)); } catch { } }
-                if (!Settings.Current.StickersExported) { ExportBuiltIns(); Settings.Current.StickersExported = true; Settings.Current.Save(); }
+                if (!Settings.Current.StickersExported)
+                {
+                    try { ExportBuiltIns(); Settings.Current.StickersExported = true; Settings.Current.Save(); }
+                    catch (Exception ex) { UI.Log(ex); }
+                }
                 foreach (var root in Roots().Where(Directory.Exists))
                 foreach (var dir in Directory.GetDirectories(root).OrderBy(x => x, StringComparer.OrdinalIgnoreCase))
                 {
@@ -127,7 +132,9 @@ namespace ImageViewer
                         {
                             if (list.Any(d => d.Id == id)) continue;
                             BitmapSource bmp;
-                            if (!images.TryGetValue(id, out bmp))
+                            var fi = new FileInfo(file);
+                            long sig = fi.LastWriteTimeUtc.Ticks ^ (fi.Length << 20), seen;
+                            if (!images.TryGetValue(id, out bmp) || !imageSigs.TryGetValue(id, out seen) || seen != sig)
                             {
                                 try
                                 {
@@ -139,7 +146,7 @@ namespace ImageViewer
                                     }
                                 }
                                 catch { continue; }
-                                images[id] = bmp;
+                                images[id] = bmp; imageSigs[id] = sig;
                             }
                             double sc2 = 220.0 / Math.Max(1, Math.Max(bmp.PixelWidth, bmp.PixelHeight));
                             list.Add(new StickerDef(id, DisplayName(file), group, bmp.PixelWidth * sc2, bmp.PixelHeight * sc2));

@@ -70,9 +70,12 @@ public sealed class Settings
 
     public Settings Clone() => (Settings)MemberwiseClone();
 
+    static bool unread;   // 있는 설정 파일을 읽지 못했으면 기본값으로 덮어쓰지 않는다
+
     public static void Load()
     {
         var s = new Settings();
+        unread = false;
         try
         {
             if (File.Exists(AppPaths.SettingsFile))
@@ -91,7 +94,7 @@ public sealed class Settings
                     catch { }
                 }
         }
-        catch { }
+        catch { unread = true; }
         // 안전 기본값 보정 (구버전 부작용 제거)
         s.DeleteWithoutConfirm = false;
         s.UseRecycleBin = true;
@@ -106,6 +109,7 @@ public sealed class Settings
 
     public void Save()
     {
+        if (unread) return;
         try
         {
             var sb = new System.Text.StringBuilder();

@@ -207,6 +207,7 @@ namespace ImageViewer
         private Style Apply(Style parent, XmlElement e, out bool inner)
         {
             Style s = parent.Clone();
+            s.ParentOpacity = parent.Opacity;
             foreach (string p in presentation)
             {
                 string v = Attr(e, p);
@@ -249,10 +250,10 @@ namespace ImageViewer
                     break;
                 }
                 case "fill-rule": st.EvenOdd = v == "evenodd"; break;
-                case "opacity": st.Opacity *= Unit(v); break;
+                case "opacity": st.Opacity = st.ParentOpacity * Unit(v); break;
                 case "fill-opacity": st.FillOpacity = Unit(v); break;
                 case "stroke-opacity": st.StrokeOpacity = Unit(v); break;
-                case "display": if (v == "none") st.Hidden = true; break;
+                case "display": st.Removed = v == "none"; break;
                 case "visibility": st.Hidden = v == "hidden" || v == "collapse"; break;
             }
         }
@@ -394,7 +395,7 @@ namespace ImageViewer
             if (depth > 24) return;
             bool inner;
             Style st = Apply(parent, e, out inner);
-            if (st.Hidden) return;
+            if (st.Hidden || st.Removed) return;
             Matrix m = isRoot ? parentM : Transform(Attr(e, "transform")) * parentM;
             switch (e.LocalName)
             {
@@ -518,10 +519,10 @@ namespace ImageViewer
         {
             public SvgPaint Fill = new SvgPaint { Kind = SvgPaint.Literal, Color = Colors.Black };
             public SvgPaint Stroke;
-            public double StrokeWidth = 1, Opacity = 1, FillOpacity = 1, StrokeOpacity = 1, Miter = 4;
+            public double StrokeWidth = 1, Opacity = 1, FillOpacity = 1, StrokeOpacity = 1, Miter = 4, ParentOpacity = 1;
             public PenLineCap Cap;
             public PenLineJoin Join;
-            public bool EvenOdd, Hidden;
+            public bool EvenOdd, Hidden, Removed;
             public double[] Dash;   // 点線(0が続くだけなら実線と同じなので置かない)
             public Style Clone() { return (Style)MemberwiseClone(); }
         }
