@@ -85,10 +85,16 @@ namespace ImageViewer
             return t.Length > 0 ? t : n;
         }
 
-        private static SvgArt LoadSvg(string file)
+        // 수정 시각·크기로 만든 서명 — 파일이 바뀌면 다시 읽는다.
+        private static long Signature(string file)
         {
             var fi = new FileInfo(file);
-            long sig = fi.LastWriteTimeUtc.Ticks ^ (fi.Length << 20);
+            return fi.LastWriteTimeUtc.Ticks ^ (fi.Length << 20);
+        }
+
+        private static SvgArt LoadSvg(string file)
+        {
+            long sig = Signature(file);
             KeyValuePair<long, SvgArt> hit;
             if (svgCache.TryGetValue(file, out hit) && hit.Key == sig) return hit.Value;
             var art = SvgArt.Load(file);
@@ -132,8 +138,7 @@ namespace ImageViewer
                         {
                             if (list.Any(d => d.Id == id)) continue;
                             BitmapSource bmp;
-                            var fi = new FileInfo(file);
-                            long sig = fi.LastWriteTimeUtc.Ticks ^ (fi.Length << 20), seen;
+                            long sig = Signature(file), seen;
                             if (!images.TryGetValue(id, out bmp) || !imageSigs.TryGetValue(id, out seen) || seen != sig)
                             {
                                 try
