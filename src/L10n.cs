@@ -4,7 +4,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Collections.Generic;
 using System.Globalization;
-using SysPath = System.IO.Path;
 
 namespace ImageViewer {
     // UI 문자열 현지화. 컴파일된 문장은 전부 원본이 한국어이며, 런타임에 data\lang\<언어>.txt
@@ -36,7 +35,7 @@ namespace ImageViewer {
             var m = new Dictionary<string, string>(StringComparer.Ordinal);
             // 기본 -> 사용자 데이터 폴더 순서로 덮어쓴다
             foreach (string dir in new[] { AppPaths.BaseDir, AppPaths.DataDir }) {
-                string f = SysPath.Combine(dir, "lang", Lang + ".txt");
+                string f = Path.Combine(dir, "lang", Lang + ".txt");
                 if (!File.Exists(f)) continue;
                 try {
                     foreach (string line in File.ReadAllLines(f, new UTF8Encoding(false))) {

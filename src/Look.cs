@@ -1,4 +1,3 @@
-using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -66,7 +65,7 @@ namespace ImageViewer {
             t.Triggers.Add(dis);
             Style s = new Style(typeof(Button));
             s.Setters.Add(new Setter(Control.TemplateProperty, t));
-            s.Setters.Add(new Setter(Control.ForegroundProperty, primary ? Brushes.White : (Brush)UI.Ink));
+            s.Setters.Add(new Setter(Control.ForegroundProperty, primary ? Brushes.White : UI.Ink));
             s.Setters.Add(new Setter(UIElement.FocusableProperty, false));
             return s;
         }

@@ -84,12 +84,12 @@ namespace ImageViewer
 
         public void Start()
         {
-            var any = loopbackOnly ? IPAddress.Loopback : IPAddress.Any;
+            var bindAddress = loopbackOnly ? IPAddress.Loopback : IPAddress.Any;
             for (var p = 8765; p < 8785 && listener == null; p++)
             {
                 try
                 {
-                    var l = new TcpListener(any, p);
+                    var l = new TcpListener(bindAddress, p);
                     l.Start();
                     listener = l;
                 }
@@ -97,7 +97,7 @@ namespace ImageViewer
             }
             if (listener == null)
             {
-                listener = new TcpListener(any, 0);
+                listener = new TcpListener(bindAddress, 0);
                 listener.Start();
             }
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -195,14 +195,14 @@ namespace ImageViewer
                     if (c > 0) headers[head[i].Substring(0, c).Trim()] = head[i].Substring(c + 1).Trim();
                 }
 
-                var query = target;
+                var path = target;
                 var qs = "";
                 var qmark = target.IndexOf('?');
-                if (qmark >= 0) { query = target.Substring(0, qmark); qs = target.Substring(qmark + 1); }
+                if (qmark >= 0) { path = target.Substring(0, qmark); qs = target.Substring(qmark + 1); }
                 var prefix = "/" + Token;
-                if (query != prefix && !query.StartsWith(prefix + "/", StringComparison.Ordinal))
+                if (path != prefix && !path.StartsWith(prefix + "/", StringComparison.Ordinal))
                 { Respond(st, 404, L.T("없는 주소입니다."), "text/plain; charset=utf-8"); return; }
-                var sub = query.Substring(prefix.Length).Trim('/');
+                var sub = path.Substring(prefix.Length).Trim('/');
                 var q = ParseQuery(qs);
 
                 if (method == "GET" && sub == "")
@@ -274,7 +274,7 @@ namespace ImageViewer
                 var tick = Environment.TickCount;
                 using (outStream)
                 {
-                    var early = (int)Math.Min(len, (long)(n - bodyStart));
+                    var early = (int)Math.Min(len, n - bodyStart);
                     if (early > 0) { outStream.Write(buf, bodyStart, early); got = early; }
                     while (got < len)
                     {

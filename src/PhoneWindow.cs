@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -10,7 +9,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Brushes = System.Windows.Media.Brushes;
-using MessageBox = System.Windows.MessageBox;
 using Path = System.IO.Path;
 
 namespace ImageViewer
@@ -428,8 +426,8 @@ namespace ImageViewer
                         DrawingVisual dv = new DrawingVisual();
                         using (DrawingContext dc = dv.RenderOpen())
                         {
-                            dc.DrawRectangle(UI.Canvas, null, new System.Windows.Rect(0, 0, el.ActualWidth, el.ActualHeight));
-                            dc.DrawRectangle(new VisualBrush(el), null, new System.Windows.Rect(0, 0, el.ActualWidth, el.ActualHeight));
+                            dc.DrawRectangle(UI.Canvas, null, new Rect(0, 0, el.ActualWidth, el.ActualHeight));
+                            dc.DrawRectangle(new VisualBrush(el), null, new Rect(0, 0, el.ActualWidth, el.ActualHeight));
                         }
                         bmp.Render(dv);
                         SavePng(bmp, Path.Combine(outDir, tick == 1 ? "window_start.png" : "window_end.png"));

@@ -47,7 +47,7 @@ namespace ImageViewer {
 			// 선택된 항목의 내용
 			DockPanel right = new DockPanel { Margin = new Thickness(34, 28, 30, 20) };
 			StackPanel buttons = new StackPanel { Orientation = Orientation.Horizontal,
-				HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0) };
+				HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0) };
 			Button ok = new Button { Content = L.T("확인"), Width = 92, Height = 32, IsDefault = true,
 				Style = Look.Action(true), Margin = new Thickness(0, 0, 8, 0) };
 			Button cancel = new Button { Content = L.T("취소"), Width = 92, Height = 32, IsCancel = true,
@@ -155,7 +155,7 @@ namespace ImageViewer {
 			commits.Add(delegate {
 				double v;
 				if (double.TryParse(box.Text.Trim(),
-					System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out v))
+					NumberStyles.Float, CultureInfo.InvariantCulture, out v))
 					set(Math.Max(min, Math.Min(max, v)));
 			});
 			return row;
@@ -239,7 +239,7 @@ namespace ImageViewer {
 				delegate(int v) { s.FitMode = fitModes[v]; }, 1);
 
 			g = Group(page, L.T("한장씩 보기의 마우스 휠"));
-			Radios(g, new[] { L.T("앞으로/뒤로"), L.T("크게/작게") }, s.WheelZoom != false ? 1 : 0,
+			Radios(g, new[] { L.T("앞으로/뒤로"), L.T("크게/작게") }, s.WheelZoom ? 1 : 0,
 				delegate(int v) { s.WheelZoom = (v == 1); }, 2);
 
 			g = Group(page, L.T("바탕색"));

@@ -54,8 +54,8 @@ namespace ImageViewer
             Part p = new Part { File = Path.Combine(dir, file) };
             if (!File.Exists(p.File)) return null;
 
-            string[] species = { "upleft", "upmid", "upright", "ctleft", "ctright", "btleft", "btmid", "btright" };
-            for (int i = 0; i < 8; i++) p.P[i] = Pair(skin, species[i]);
+            string[] keys = { "upleft", "upmid", "upright", "ctleft", "ctright", "btleft", "btmid", "btright" };
+            for (int i = 0; i < 8; i++) p.P[i] = Pair(skin, keys[i]);
             string stretch;
             p.Tile = make != null && make.TryGetValue("stretch_mode", out stretch) && stretch.Trim() == "1";
 
@@ -87,14 +87,14 @@ namespace ImageViewer
 
             Dictionary<string, string> info;
             sec.TryGetValue("Info", out info);
-            string title = null, type = null, dir2 = null;
-            if (info != null) { info.TryGetValue("title", out title); info.TryGetValue("type", out type); info.TryGetValue("direction", out dir2); }
+            string title = null, type = null, direction = null;
+            if (info != null) { info.TryGetValue("title", out title); info.TryGetValue("type", out type); info.TryGetValue("direction", out direction); }
             string dir = Path.GetDirectoryName(ini);
             Skin s = new Skin { Id = id, Title = string.IsNullOrWhiteSpace(title) ? Path.GetFileNameWithoutExtension(ini) : title.Trim(), IniPath = ini };
             s.fit = type != null && type.Trim().StartsWith("transparent", StringComparison.OrdinalIgnoreCase);
 
             // direction=1은 가로형·세로형을 따로 붙여서 창의 긴 변에 맞춘다.
-            bool two = dir2 == "1" && sec.ContainsKey("Skin-Horz");
+            bool two = direction == "1" && sec.ContainsKey("Skin-Horz");
             s.horz = ReadPart(sec, two ? "-Horz" : "", dir);
             if (two) s.vert = ReadPart(sec, "-Vert", dir);
             if (s.horz == null) { s.horz = s.vert; s.vert = null; }

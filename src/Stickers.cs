@@ -153,8 +153,8 @@ namespace ImageViewer
                                 catch { continue; }
                                 images[id] = bmp; imageSigs[id] = sig;
                             }
-                            double sc2 = 220.0 / Math.Max(1, Math.Max(bmp.PixelWidth, bmp.PixelHeight));
-                            list.Add(new StickerDef(id, DisplayName(file), group, bmp.PixelWidth * sc2, bmp.PixelHeight * sc2));
+                            double sc = 220.0 / Math.Max(1, Math.Max(bmp.PixelWidth, bmp.PixelHeight));
+                            list.Add(new StickerDef(id, DisplayName(file), group, bmp.PixelWidth * sc, bmp.PixelHeight * sc));
                         }
                     }
                 }
@@ -237,11 +237,11 @@ namespace ImageViewer
                 string d = PathData(gd.Geometry, out eo);
                 if (d.Length == 0) return;
                 sb.Append(pad).Append("<path");
-                var sb2 = gd.Brush as SolidColorBrush;
-                if (sb2 == null) sb.Append(" fill=\"none\"");
-                else if (Same(sb2.Color, fillMark)) sb.Append(" class=\"inner\" fill=\"").Append(innerFill).Append('"');
-                else { sb.Append(" fill=\"").Append(ColorText(sb2.Color)).Append('"'); if (sb2.Color.A < 255) sb.AppendFormat(inv, " fill-opacity=\"{0:0.##}\"", sb2.Color.A / 255.0); }
-                if (eo && sb2 != null) sb.Append(" fill-rule=\"evenodd\"");
+                var fill = gd.Brush as SolidColorBrush;
+                if (fill == null) sb.Append(" fill=\"none\"");
+                else if (Same(fill.Color, fillMark)) sb.Append(" class=\"inner\" fill=\"").Append(innerFill).Append('"');
+                else { sb.Append(" fill=\"").Append(ColorText(fill.Color)).Append('"'); if (fill.Color.A < 255) sb.AppendFormat(inv, " fill-opacity=\"{0:0.##}\"", fill.Color.A / 255.0); }
+                if (eo && fill != null) sb.Append(" fill-rule=\"evenodd\"");
                 Pen pen = gd.Pen;
                 var stroke = pen != null ? pen.Brush as SolidColorBrush : null;
                 if (stroke != null && pen.Thickness > 0)

@@ -55,9 +55,9 @@ namespace ImageViewer
                     }
                     if (pen != null && s.Dash != null)
                     {   // 点線は線幅で割ってペンに渡す
-                        DoubleCollection ds2 = new DoubleCollection();
-                        foreach (double v in s.Dash) ds2.Add(v / s.StrokeWidth);
-                        pen.DashStyle = new DashStyle(ds2, 0);
+                        DoubleCollection dashes = new DoubleCollection();
+                        foreach (double v in s.Dash) dashes.Add(v / s.StrokeWidth);
+                        pen.DashStyle = new DashStyle(dashes, 0);
                         pen.DashCap = s.Cap;
                     }
                 }

@@ -1,7 +1,3 @@
-#pragma warning disable 168,219,414
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 
 namespace ImageViewer

@@ -34,7 +34,7 @@ namespace ImageViewer {
         bool fitted;
         bool dropping;
         bool pressed, panned;
-        System.Windows.Point pressAt;
+        Point pressAt;
         double pressOrigin;
         ToolTip tipBox = new ToolTip();
         List<Picked> picked = new List<Picked>();   // 날짜축에서 고른 기간들(여러 곳을 함께 고를 수 있다)
@@ -540,7 +540,7 @@ namespace ImageViewer {
         }
 
         // --------------------------------------------------------- 마우스: 휠 확대·축소, 끌기 이동, 클릭으로 열기·기간 고르기
-        Cluster HitTest(System.Windows.Point p) {
+        Cluster HitTest(Point p) {
             for (int i = drawn.Count - 1; i >= 0; i--) {
                 var r = drawn[i].Box; r.Inflate(3, 3);   // 가장자리를 살짝 벗어나 누른 것도 그 묶음으로 친다
                 if (r.Contains(p)) return drawn[i];

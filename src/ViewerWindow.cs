@@ -215,10 +215,10 @@ namespace ImageViewer
                 double ms = Math.Min(300 * Settings.Current.SlideFadeLevel, Settings.Current.SlideInterval * 900);
                 SineEase ease = new SineEase { EasingMode = EasingMode.EaseInOut };
                 TimeSpan t = TimeSpan.FromMilliseconds(ms);
-                image.BeginAnimation(OpacityProperty, new System.Windows.Media.Animation.DoubleAnimation(0, 1, t) { EasingFunction = ease });
+                image.BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, t) { EasingFunction = ease });
                 if (ghost.Source != null)
                 {
-                    var d = new System.Windows.Media.Animation.DoubleAnimation(1, 0, t) { EasingFunction = ease };
+                    var d = new DoubleAnimation(1, 0, t) { EasingFunction = ease };
                     object shown = ghost.Source;
                     d.Completed += (o, e) => { if (ghost.Source == shown) ghost.Source = null; };
                     ghost.BeginAnimation(OpacityProperty, d);
@@ -344,8 +344,8 @@ namespace ImageViewer
                 stateBeforeFullscreen = WindowState;
                 WindowStyle = WindowStyle.None;
                 ResizeMode = ResizeMode.NoResize;
-                WindowState = System.Windows.WindowState.Normal;   // avoid remembered-size glitches
-                WindowState = System.Windows.WindowState.Maximized;
+                WindowState = WindowState.Normal;   // avoid remembered-size glitches
+                WindowState = WindowState.Maximized;
                 fullscreen = true;
             }
             else
