@@ -1,14 +1,11 @@
 using System;
 using System.IO;
-using System.Text;
-using System.Collections;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Microsoft.VisualBasic.FileIO;
-using SysPath = System.IO.Path;
 
 namespace ImageViewer {
     internal static class FileOps {
@@ -39,7 +36,7 @@ namespace ImageViewer {
             int done = 0;
             foreach (string src in paths) {
                 bool isDir = Directory.Exists(src); if (!isDir && !File.Exists(src)) continue;
-                string dst = Path.Combine(folder, SysPath.GetFileName(src));
+                string dst = Path.Combine(folder, Path.GetFileName(src));
                 if (string.Equals(Path.GetFullPath(src), Path.GetFullPath(dst), StringComparison.OrdinalIgnoreCase)) {
                     if (move) continue;              // 같은 폴더에 잘라내기 붙여넣기는 무시
                     dst = UniqueCopyName(dst);       // 같은 폴더에 복사 붙여넣기 -> 복사본 이름
@@ -59,7 +56,7 @@ namespace ImageViewer {
             int done = 0;
             foreach (string src in paths) {
                 bool isDir = Directory.Exists(src); if (!isDir && !File.Exists(src)) continue;
-                string dst = Path.Combine(folder, SysPath.GetFileName(src));
+                string dst = Path.Combine(folder, Path.GetFileName(src));
                 if (string.Equals(Path.GetFullPath(src), Path.GetFullPath(dst), StringComparison.OrdinalIgnoreCase)) continue;
                 if (isDir && (Path.GetFullPath(folder) + "\\").StartsWith(Path.GetFullPath(src).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)) continue; // 자기 하위로 이동 금지
                 try {
@@ -72,9 +69,9 @@ namespace ImageViewer {
             return done;
         }
         static string UniqueCopyName(string path) {
-            string dir = SysPath.GetDirectoryName(path), stem = SysPath.GetFileNameWithoutExtension(path), ext = SysPath.GetExtension(path);
-            string cand = SysPath.Combine(dir, stem + L.T(" - 복사본") + ext); int n = 2;
-            while (File.Exists(cand) || Directory.Exists(cand)) { cand = SysPath.Combine(dir, stem + L.T(" - 복사본") + " (" + n + ")" + ext); n++; }
+            string dir = Path.GetDirectoryName(path), stem = Path.GetFileNameWithoutExtension(path), ext = Path.GetExtension(path);
+            string cand = Path.Combine(dir, stem + L.T(" - 복사본") + ext); int n = 2;
+            while (File.Exists(cand) || Directory.Exists(cand)) { cand = Path.Combine(dir, stem + L.T(" - 복사본") + " (" + n + ")" + ext); n++; }
             return cand;
         }
         // 삭제: 휴지통으로 보냄(true) 또는 영구 삭제(false)
@@ -94,14 +91,14 @@ namespace ImageViewer {
             } catch { return false; }
         }
         internal static string FreeName(string dir, string stem, string ext) {
-            string path = SysPath.Combine(dir, stem + ext);
-            for (int n = 2; File.Exists(path) || Directory.Exists(path); n++) path = SysPath.Combine(dir, stem + " (" + n + ")" + ext);
+            string path = Path.Combine(dir, stem + ext);
+            for (int n = 2; File.Exists(path) || Directory.Exists(path); n++) path = Path.Combine(dir, stem + " (" + n + ")" + ext);
             return path;
         }
         public static int ConvertFormat(string path, string targetExt, out string result) {
             result = null;
-            string curExt = SysPath.GetExtension(path).ToLowerInvariant();
-            string dir = SysPath.GetDirectoryName(path), stem = SysPath.GetFileNameWithoutExtension(path);
+            string curExt = Path.GetExtension(path).ToLowerInvariant();
+            string dir = Path.GetDirectoryName(path), stem = Path.GetFileNameWithoutExtension(path);
             if (curExt == targetExt) return 0;
             if (targetExt == ".jpg" && IsJpegName(curExt) && HasJpegHeader(path)) {
                 result = FreeName(dir, stem, ".jpg");
@@ -132,7 +129,7 @@ namespace ImageViewer {
 
         // 파일 메타데이터/색상 프로필 보존한 채 회전
         public static bool CanRotate(string path) {
-            switch (SysPath.GetExtension(path).ToLowerInvariant()) {
+            switch (Path.GetExtension(path).ToLowerInvariant()) {
                 case ".jpg": case ".jpeg": case ".jpe": case ".jfif": case ".png":
                 case ".bmp": case ".tif": case ".tiff": return true;
                 default: return false;
@@ -140,7 +137,7 @@ namespace ImageViewer {
         }
         public static string OriginalFolderName { get { return L.T("원본"); } }
         public static void RotateFile(string path, int degrees, bool keepOriginal) {
-            string ext = SysPath.GetExtension(path).ToLowerInvariant();
+            string ext = Path.GetExtension(path).ToLowerInvariant();
             BitmapFrame frame;
             using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
                 frame = BitmapDecoder.Create(fs, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad).Frames[0];
@@ -165,9 +162,9 @@ namespace ImageViewer {
                 catch { Encode(ext, BitmapFrame.Create(rotated), tmp); }
                 string backup = null;
                 if (keepOriginal) {
-                    string dir = SysPath.Combine(SysPath.GetDirectoryName(path), OriginalFolderName);
+                    string dir = Path.Combine(Path.GetDirectoryName(path), OriginalFolderName);
                     Directory.CreateDirectory(dir);
-                    backup = SysPath.Combine(dir, SysPath.GetFileName(path));
+                    backup = Path.Combine(dir, Path.GetFileName(path));
                 }
                 if (backup != null && !File.Exists(backup)) {
                     // 원본을 원본 폴더로 옮기고(보관), 회전본을 원래 이름으로 둔다. 같은 폴더 안이라 롤백 가능

@@ -235,8 +235,8 @@ namespace ImageViewer
             int p = Even(t.Length);
             int size2 = 2 + (main.Count + 1) * 12 + 4;     // + the pointer entry.
             int exifStart = p + size2;
-            int dataMore = 18;                             // Size of the one-entry EXIF IFD.
-            var np2 = new byte[exifStart + dataMore + 20];
+            int exifSize = 18;                             // Size of the one-entry EXIF IFD.
+            var np2 = new byte[exifStart + exifSize + 20];
             Buffer.BlockCopy(t, 0, np2, 0, t.Length);
             var withPtr = main.ToList();
             var ptr = new byte[12];
@@ -244,9 +244,9 @@ namespace ImageViewer
             withPtr.Add(ptr);
             WriteIfd(np2, le, p, withPtr, next);
             var e4 = new byte[12];
-            Entry(e4, le, 0, 0x9003, 2, 20, exifStart + dataMore);
+            Entry(e4, le, 0, 0x9003, 2, 20, exifStart + exifSize);
             WriteIfd(np2, le, exifStart, new List<byte[]> { e4 }, 0);
-            Buffer.BlockCopy(text, 0, np2, exifStart + dataMore, 20);
+            Buffer.BlockCopy(text, 0, np2, exifStart + exifSize, 20);
             Put32(np2, le, 4, p);                          // Old IFD0 offset is now replaced.
             Overwrite(np2, le, main, 0x0132, text);
             return np2;

@@ -174,12 +174,12 @@ namespace ImageViewer
 
 				// 너무 큰 사진은 줄여서 담음
 				int step = 1;
-				while ((long)(w / step) * (long)(hh / step) > MaxPixels) step++;
+				while ((long)(w / step) * (hh / step) > MaxPixels) step++;
 				int ow = Math.Max(1, w / step), oh = Math.Max(1, hh / step);
 
 				long stride = (ow * 3L + 3L) & ~3L;
-				byte[] out0 = new byte[54L + stride * oh];
-				BmpHeader(out0, ow, oh, (int)stride);
+				byte[] bmp = new byte[54L + stride * oh];
+				BmpHeader(bmp, ow, oh, (int)stride);
 
 				byte[] mask = (h.Mode == 4) ? new byte[(long)ow * oh] : null;
 
@@ -244,9 +244,9 @@ namespace ImageViewer
 							for (int x = 0; x < ow; x++, p2 += 3)
 							{
 								int i = line[x];
-								out0[p2 + 2] = clut[i];
-								out0[p2 + 1] = clut[256 + i];
-								out0[p2] = clut[512 + i];
+								bmp[p2 + 2] = clut[i];
+								bmp[p2 + 1] = clut[256 + i];
+								bmp[p2] = clut[512 + i];
 							}
 						}
 						else if (kind == 1)
@@ -254,7 +254,7 @@ namespace ImageViewer
 							for (int x = 0; x < ow; x++, p2 += 3)
 							{
 								byte v = line[x];
-								out0[p2] = v; out0[p2 + 1] = v; out0[p2 + 2] = v;
+								bmp[p2] = v; bmp[p2 + 1] = v; bmp[p2 + 2] = v;
 							}
 						}
 						else if (c == 3)
@@ -264,7 +264,7 @@ namespace ImageViewer
 						else
 						{
 							p2 += 2 - c;
-							for (int x = 0; x < ow; x++, p2 += 3) out0[p2] = line[x];
+							for (int x = 0; x < ow; x++, p2 += 3) bmp[p2] = line[x];
 						}
 					}
 
@@ -278,18 +278,18 @@ namespace ImageViewer
 						for (int x = 0; x < ow; x++, p2 += 3)
 						{
 							int a = mask[row + x];
-							out0[p2] = (byte)(out0[p2] * a / 255);
-							out0[p2 + 1] = (byte)(out0[p2 + 1] * a / 255);
-							out0[p2 + 2] = (byte)(out0[p2 + 2] * a / 255);
+							bmp[p2] = (byte)(bmp[p2] * a / 255);
+							bmp[p2 + 1] = (byte)(bmp[p2 + 1] * a / 255);
+							bmp[p2 + 2] = (byte)(bmp[p2 + 2] * a / 255);
 						}
 					}
 				}
 				else if (h.Mode == 9)
 				{
-					LabToRgb(out0, ow, oh, stride);
+					LabToRgb(bmp, ow, oh, stride);
 				}
 
-				return out0;
+				return bmp;
 			}
 		}
 

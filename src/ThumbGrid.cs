@@ -1,15 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Globalization;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
-using MediaImage = System.Windows.Media.Imaging;
-using WinControls = System.Windows.Controls;
+using System.Windows.Media.Imaging;
 using WinPoint = System.Windows.Point;
 
 namespace ImageViewer
@@ -17,7 +15,7 @@ namespace ImageViewer
     /// <summary>
     /// 미리보기 시트의 썸네일 격자. 가상화 없이 화면에 보이는 행만 그린다.
     /// </summary>
-    public sealed class ThumbGrid : WinControls.Grid
+    public sealed class ThumbGrid : Grid
     {
         static readonly Brush bgBrush = UI.Brush("#F3F3F1");
         static readonly Brush tileBrush = UI.Brush("#FFFFFF");
@@ -86,14 +84,14 @@ namespace ImageViewer
 
         public ThumbGrid()
         {
-            ColumnDefinitions.Add(new WinControls.ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            ColumnDefinitions.Add(new WinControls.ColumnDefinition { Width = GridLength.Auto });
+            ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
             surface = new Surface(this);
             Children.Add(surface);
 
             bar = new ScrollBar { Orientation = Orientation.Vertical };
-            WinControls.Grid.SetColumn(bar, 1);
+            Grid.SetColumn(bar, 1);
             Children.Add(bar);
             bar.ValueChanged += delegate(object s, RoutedPropertyChangedEventArgs<double> e)
             {
@@ -466,7 +464,7 @@ namespace ImageViewer
                     var box = new Rect(x + (cellW - boxW) / 2, y + 13, boxW, boxH);
                     if (it.IsFolder)
                     {
-                        MediaImage.BitmapSource[] pv = it.FolderPreview;
+                        BitmapSource[] pv = it.FolderPreview;
                         if (pv != null && pv.Length > 0)
                         {
                             DrawFolderPreview(dc, box, pv, it.FullPath);
@@ -478,7 +476,7 @@ namespace ImageViewer
                     }
                     else
                     {
-                        MediaImage.BitmapSource thumb = it.Thumb;
+                        BitmapSource thumb = it.Thumb;
                         bool isPreview = it.ThumbIsPreview;
                         if (thumb != null)
                         {
@@ -560,7 +558,7 @@ namespace ImageViewer
             }
         }
 
-        private void DrawFolderPreview(DrawingContext dc, Rect box, MediaImage.BitmapSource[] pv, string seedText)
+        private void DrawFolderPreview(DrawingContext dc, Rect box, BitmapSource[] pv, string seedText)
         {
             double fw = Math.Round(box.Width * 0.96);
             double fh = Math.Round(Math.Min(box.Height, fw * 0.8));
@@ -571,7 +569,7 @@ namespace ImageViewer
             var front = new Rect(fx, fy + fh * 0.15, fw, fh * 0.85);
             dc.DrawRoundedRectangle(folderFront, null, front, 4, 4);
 
-            List<MediaImage.BitmapSource> shots = pv.Where(b => b != null).Take(2).ToList();
+            List<BitmapSource> shots = pv.Where(b => b != null).Take(2).ToList();
             int n = shots.Count;
             if (n == 0)
             {
@@ -594,7 +592,7 @@ namespace ImageViewer
             double small = Math.Round(front.Width * 0.42);
             double border = Math.Max(2, Math.Round(small * 0.065));
             double pic = small - 2 * border;
-            double pad = Math.Round(border + pic + border * 3);
+            double shotH = Math.Round(border + pic + border * 3);
             double[][] anchors = n >= 4
                 ? new[] { new[] { 0.22, 0.30 }, new[] { 0.78, 0.26 }, new[] { 0.26, 0.80 }, new[] { 0.74, 0.76 } }
                 : n == 3 ? new[] { new[] { 0.22, 0.36 }, new[] { 0.78, 0.32 }, new[] { 0.50, 0.78 } }
@@ -613,12 +611,12 @@ namespace ImageViewer
             dc.PushClip(new RectangleGeometry(front, 4, 4));
             foreach (int k in order)
             {
-                MediaImage.BitmapSource shot = shots[k];
+                BitmapSource shot = shots[k];
                 double cx = front.X + front.Width * (anchors[k][0] + (rnd() - 0.5) * 0.14);
                 double cy = front.Y + front.Height * (anchors[k][1] + (rnd() - 0.5) * 0.16);
                 double ang = (rnd() - 0.5) * (n == 1 ? 16 : 28);
 
-                var shotBox = new Rect(Math.Round(cx - small / 2), Math.Round(cy - pad / 2), small, pad);
+                var shotBox = new Rect(Math.Round(cx - small / 2), Math.Round(cy - shotH / 2), small, shotH);
                 dc.PushTransform(new RotateTransform(ang, cx, cy));
                 dc.DrawRoundedRectangle(polaroidShadow, null,
                     new Rect(shotBox.X + 1.5, shotBox.Y + 2, shotBox.Width, shotBox.Height), 1.5, 1.5);
@@ -626,10 +624,10 @@ namespace ImageViewer
 
                 var picBox = new Rect(shotBox.X + border, shotBox.Y + border, pic, pic);
                 double cs = Math.Max(pic / shot.PixelWidth, pic / shot.PixelHeight);
-                double dw2 = shot.PixelWidth * cs;
-                double dh2 = shot.PixelHeight * cs;
+                double dw = shot.PixelWidth * cs;
+                double dh = shot.PixelHeight * cs;
                 dc.PushClip(new RectangleGeometry(picBox));
-                dc.DrawImage(shot, new Rect(picBox.X + (pic - dw2) / 2, picBox.Y + (pic - dh2) / 2, dw2, dh2));
+                dc.DrawImage(shot, new Rect(picBox.X + (pic - dw) / 2, picBox.Y + (pic - dh) / 2, dw, dh));
                 dc.Pop();
                 dc.Pop();
             }
@@ -931,9 +929,7 @@ namespace ImageViewer
                     it.Selected = false;
                 }
             }
-            int step = from;
-            int extent = to;
-            for (int i = Math.Min(step, extent); i <= Math.Max(step, extent); i++)
+            for (int i = Math.Min(from, to); i <= Math.Max(from, to); i++)
             {
                 items[i].Selected = true;
             }
