@@ -24,7 +24,6 @@ namespace ImageViewer
             public int Orientation = 1;
             public string Date = "", Camera = "";
 
-            public Decoded() { }
         }
 
         public static Decoded Decode(string path)
@@ -118,14 +117,14 @@ namespace ImageViewer
                 reset = true;
             }
 
-            int prev = info == null ? 0 : info.PreviewMax;
+            int previewMax = info == null ? 0 : info.PreviewMax;
 
             if (cropStage)
             {
                 if (info != null) { info.OutW = w; info.OutH = h; }
-                if (prev > 0 && Math.Max(w, h) > prev)
+                if (previewMax > 0 && Math.Max(w, h) > previewMax)
                 {
-                    double s = prev / (double)Math.Max(w, h);
+                    double s = previewMax / (double)Math.Max(w, h);
                     int pw = Math.Max(1, (int)Math.Round(w * s)), ph = Math.Max(1, (int)Math.Round(h * s));
                     return Make(Resample(px, w, h, pw, ph), pw, ph);
                 }
@@ -163,7 +162,7 @@ namespace ImageViewer
 
             // 3) 리사이즈
             int fk = o.FrameKind == 0 ? 0 : Math.Max(0, o.FrameSize);
-            int nk = w, nh = h;
+            int nw = w, nh = h;
             if (o.Resize)
             {
                 double f;
@@ -171,49 +170,49 @@ namespace ImageViewer
                     f = Math.Max(1, Math.Min(100, o.ResizePercent)) / 100.0;
                 else
                 {
-                    bool land = h > w;
-                    int ctl = h > w && o.PortraitSeparate ? o.PortraitAxis : o.ResizeAxis;
-                    int sz = land && o.PortraitSeparate ? o.PortraitSize : o.ResizeSize;
+                    bool portrait = h > w;
+                    int axis = h > w && o.PortraitSeparate ? o.PortraitAxis : o.ResizeAxis;
+                    int sz = portrait && o.PortraitSeparate ? o.PortraitSize : o.ResizeSize;
                     if (o.FrameKeepSize && fk > 0) sz -= fk * 2;
                     sz = Math.Max(16, sz);
-                    double basis = ctl == 2 ? w : (ctl == 1 ? Math.Min(w, h) : (ctl == 0 ? Math.Max(w, h) : h));
+                    double basis = axis == 2 ? w : (axis == 1 ? Math.Min(w, h) : (axis == 0 ? Math.Max(w, h) : h));
                     f = sz / basis;
                 }
                 if (f < 1)
                 {
-                    nk = Math.Max(1, (int)Math.Round(w * f));
+                    nw = Math.Max(1, (int)Math.Round(w * f));
                     nh = Math.Max(1, (int)Math.Round(h * f));
                 }
             }
             if (info != null)
             {
-                int ow = nk + fk * 2;
+                int ow = nw + fk * 2;
                 int oht = nh + fk + (o.FrameKind == 3 ? fk * 3 : fk);
                 if (o.FrameSquare) ow = oht = Math.Max(ow, oht);
                 info.OutW = ow;
                 info.OutH = oht;
             }
-            bool shrink = nk != w || nh != h;
+            bool shrink = nw != w || nh != h;
             double k = 1.0; // 미리보기 축소 배율
-            if (prev > 0 && Math.Max(nk, nh) > prev)
+            if (previewMax > 0 && Math.Max(nw, nh) > previewMax)
             {
-                k = prev / (double)Math.Max(nk, nh);
-                nk = Math.Max(1, (int)Math.Round(nk * k));
+                k = previewMax / (double)Math.Max(nw, nh);
+                nw = Math.Max(1, (int)Math.Round(nw * k));
                 nh = Math.Max(1, (int)Math.Round(nh * k));
                 fk = (int)Math.Round(fk * k);
             }
-            if (nk != w || nh != h)
+            if (nw != w || nh != h)
             {
-                px = Resample(px, w, h, nk, nh);
+                px = Resample(px, w, h, nw, nh);
                 reset = true;
-                if (shrink && o.ResizeSharpen) Unsharp(px, nk, nh, 0.45);
+                if (shrink && o.ResizeSharpen) Unsharp(px, nw, nh, 0.45);
             }
             if (!reset) px = (byte[])px.Clone();
 
-            int stride = nk * 4;
-            ApplyEffects(px, nk, nh, o);
+            int stride = nw * 4;
+            ApplyEffects(px, nw, nh, o);
 
-            var img = BitmapSource.Create(nk, nh, 96, 96, PixelFormats.Pbgra32, null, px, stride);
+            var img = BitmapSource.Create(nw, nh, 96, 96, PixelFormats.Pbgra32, null, px, stride);
             img.Freeze();
 
             if (fk <= 0 && !o.FrameSquare && !(o.ImgUse && File.Exists(o.ImgFile)) &&
@@ -221,28 +220,28 @@ namespace ImageViewer
                 return img;
 
             // 4) 프레임·도장·텍스트
-            int x = fk, y = fk, top = fk;
+            int x = fk, y = fk, right = fk;
             int bottom = o.FrameKind == 3 ? fk * 3 : fk;
-            int ow2 = nk + x + top;
-            int oh2 = nh + y + bottom;
+            int canvasW = nw + x + right;
+            int canvasH = nh + y + bottom;
             if (o.FrameSquare)
             {
-                int s2 = Math.Max(ow2, oh2);
-                x += (s2 - ow2) / 2;
-                y += (s2 - oh2) / 2;
-                ow2 = oh2 = s2;
+                int side = Math.Max(canvasW, canvasH);
+                x += (side - canvasW) / 2;
+                y += (side - canvasH) / 2;
+                canvasW = canvasH = side;
             }
-            var area = new Rect(x, y, nk, nh);
+            var area = new Rect(x, y, nw, nh);
             var dv = new DrawingVisual();
             RenderOptions.SetBitmapScalingMode(dv, BitmapScalingMode.HighQuality);
             using (var dc = dv.RenderOpen())
             {
-                if (ow2 != nk || oh2 != nh)
-                    dc.DrawRectangle(SafeBrush(o.FrameColor, Colors.White), null, new Rect(0, 0, ow2, oh2));
+                if (canvasW != nw || canvasH != nh)
+                    dc.DrawRectangle(SafeBrush(o.FrameColor, Colors.White), null, new Rect(0, 0, canvasW, canvasH));
                 dc.DrawImage(img, area);
                 if (o.FrameKind == 2 && fk > 0)
-                    dc.DrawRectangle(null, new System.Windows.Media.Pen(
-                        new SolidColorBrush(System.Windows.Media.Color.FromArgb(150, 90, 90, 90)), 1),
+                    dc.DrawRectangle(null, new Pen(
+                        new SolidColorBrush(Color.FromArgb(150, 90, 90, 90)), 1),
                         new Rect(area.X - 0.5, area.Y - 0.5, area.Width + 1, area.Height + 1));
                 if (o.ImgUse && File.Exists(o.ImgFile))
                 {
@@ -261,17 +260,17 @@ namespace ImageViewer
                 DrawText(dc, o.T1, area, d, k);
                 DrawText(dc, o.T2, area, d, k);
             }
-            var rt = new RenderTargetBitmap(ow2, oh2, 96, 96, PixelFormats.Pbgra32);
+            var rt = new RenderTargetBitmap(canvasW, canvasH, 96, 96, PixelFormats.Pbgra32);
             rt.Render(dv);
             rt.Freeze();
             return rt;
         }
 
-        static Brush SafeBrush(string hex, System.Windows.Media.Color fallback)
+        static Brush SafeBrush(string hex, Color fallback)
         {
             try
             {
-                return new SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(hex));
+                return new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex));
             }
             catch
             {
@@ -280,11 +279,11 @@ namespace ImageViewer
         }
 
         /// <summary>3×3 위치(0..8)와 여백으로 놓을 자리를 구한다.</summary>
-        static System.Windows.Point Anchor(int pos, Rect area, double w, double h, double ox, double oy)
+        static Point Anchor(int pos, Rect area, double w, double h, double ox, double oy)
         {
             double x = (pos % 3) == 0 ? area.Left + ox : (pos % 3) == 1 ? area.Left + (area.Width - w) / 2 + ox : area.Right - w - ox;
             double y = (pos / 3) == 0 ? area.Top + oy : (pos / 3) == 1 ? area.Top + (area.Height - h) / 2 + oy : area.Bottom - h - oy;
-            return new System.Windows.Point(Math.Round(x), Math.Round(y));
+            return new Point(Math.Round(x), Math.Round(y));
         }
 
         /// <summary>텍스트 도장. 직접 입력, 파일 이름, 촬영 일시, 카메라 중 하나를 그린다.</summary>
@@ -298,25 +297,25 @@ namespace ImageViewer
             if (string.IsNullOrEmpty(text)) return;
 
             var tf = new Typeface(
-                new System.Windows.Media.FontFamily(string.IsNullOrWhiteSpace(s.Font) ? "Malgun Gothic" : s.Font),
+                new FontFamily(string.IsNullOrWhiteSpace(s.Font) ? "Malgun Gothic" : s.Font),
                 FontStyles.Normal, s.Bold ? FontWeights.Bold : FontWeights.Normal, FontStretches.Normal);
             double size = Math.Max(4, s.Size) * k;
             var ft = new FormattedText(text, CultureInfo.CurrentUICulture,
-                FlowDirection.LeftToRight, tf, size, SafeBrush(s.Color, System.Windows.Media.Colors.White), 1.0);
+                FlowDirection.LeftToRight, tf, size, SafeBrush(s.Color, Colors.White), 1.0);
             var p = Anchor(s.Pos, area, ft.Width, ft.Height, s.X * k, s.Y * k);
             dc.PushOpacity(Math.Max(0, Math.Min(100, s.Opacity)) / 100.0);
             if (s.Shadow) // 그림자
             {
                 double off = Math.Max(1, Math.Round(size / 14));
                 var shadow = new FormattedText(text, CultureInfo.CurrentUICulture,
-                    FlowDirection.LeftToRight, tf, size, SafeBrush(s.ShadowColor, System.Windows.Media.Colors.Black), 1.0);
-                dc.DrawText(shadow, new System.Windows.Point(p.X + off, p.Y + off));
+                    FlowDirection.LeftToRight, tf, size, SafeBrush(s.ShadowColor, Colors.Black), 1.0);
+                dc.DrawText(shadow, new Point(p.X + off, p.Y + off));
             }
             dc.DrawText(ft, p);
             dc.Pop();
         }
 
-        static string Meta(BitmapFrame frame, System.Func<BitmapMetadata, string> get)
+        static string Meta(BitmapFrame frame, Func<BitmapMetadata, string> get)
         {
             try
             {
@@ -727,7 +726,7 @@ namespace ImageViewer
             return (byte)(v + 0.5);
         }
 
-        static void Lut(byte[] p, System.Func<double, double> f)
+        static void Lut(byte[] p, Func<double, double> f)
         {
             var lut = new byte[256];
             for (int v = 0; v < 256; v++) lut[v] = Clamp(f(v));
@@ -859,7 +858,7 @@ namespace ImageViewer
                         sb.AppendLine(L.T("촬영 정보가 없습니다."));
                         return sb.ToString();
                     }
-                    System.Action<string, string> add = (label, value) =>
+                    Action<string, string> add = (label, value) =>
                     {
                         if (!string.IsNullOrWhiteSpace(value)) sb.AppendLine(label + ": " + value.Trim());
                     };
@@ -920,14 +919,14 @@ namespace ImageViewer
             return list;
         }
 
-        static string Try(System.Func<string> f) { try { return f(); } catch { return null; } }
+        static string Try(Func<string> f) { try { return f(); } catch { return null; } }
 
         /// <summary>Exif 유리수(분자 하위 32비트, 분모 상위 32비트)를 실수로 바꾼다.</summary>
         static double Rational(object o)
         {
             if (o is ulong u) { uint num = (uint)(u & 0xffffffffUL), den = (uint)(u >> 32); return den != 0 ? (double)num / den : 0; }
             if (o is long l) { int num = (int)(l & 0xffffffffL), den = (int)(l >> 32); return den != 0 ? (double)num / den : 0; }
-            return o == null ? 0 : Convert.ToDouble(o, System.Globalization.CultureInfo.InvariantCulture);
+            return o == null ? 0 : Convert.ToDouble(o, CultureInfo.InvariantCulture);
         }
 
         /// <summary>셔터 속도 표기.</summary>

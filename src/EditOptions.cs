@@ -1,11 +1,4 @@
 using System;
-using System.Drawing;
-using System.Linq;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media;
-using FormFolderDialog = System.Windows.Forms.FolderBrowserDialog;
-using FormDialogResult = System.Windows.Forms.DialogResult;
 
 namespace ImageViewer {
 	public sealed class PhotoEdit {

@@ -195,7 +195,7 @@ namespace ImageViewer
                 comparing = true;
                 heldBmp = (BitmapSource)photo.Source;
                 photo.Source = originalBmp;
-                overlay.Mode = 0;                  // the stage mode would reach for the old size
+                overlay.Mode = CropOverlay.None;                // the stage mode would reach for the old size
                 compare.CaptureMouse();
             };
             Action endCompare = () =>
@@ -218,7 +218,7 @@ namespace ImageViewer
             UpdateUndoLink();
             bottom.Children.Add(caption);
             DockPanel.SetDock(bottom, Dock.Bottom);
-            ((DockPanel)canvasHost).Children.Add(bottom);
+            canvasHost.Children.Add(bottom);
 
             var stage = new Grid();
             stage.Children.Add(photo);
@@ -231,7 +231,7 @@ namespace ImageViewer
                 pe.CropW = overlay.Rect.Width; pe.CropH = overlay.Rect.Height;
                 UpdateCropCaption();
             };
-            ((DockPanel)canvasHost).Children.Add(stage);
+            canvasHost.Children.Add(stage);
             RenderOptions.SetBitmapScalingMode(photo, BitmapScalingMode.HighQuality);
             stage.Background = Brushes.Transparent;   // so clicks on the whole panel (not just the image) land here
             stage.MouseLeftButtonDown += (s, e) =>
@@ -357,7 +357,7 @@ namespace ImageViewer
             binBox.DragOver += (s, e) =>
             {
                 e.Effects = running || !e.Data.GetDataPresent(DataFormats.FileDrop) ? DragDropEffects.None : DragDropEffects.Copy;
-                binBox.Background = e.Effects == DragDropEffects.None ? (Brush)Brushes.White : UI.Brush("#FFF4CF");
+                binBox.Background = e.Effects == DragDropEffects.None ? Brushes.White : UI.Brush("#FFF4CF");
                 e.Handled = true;
             };
             binBox.DragLeave += (s, e) => binBox.Background = Brushes.White;
@@ -369,7 +369,7 @@ namespace ImageViewer
                 if (running || dropped == null) return;
                 int added = AddToBin(dropped);
                 status.Text = added > 0
-                    ? L.N(added, "여러 장 변환에 {0}장을 추가했습니다.", new object[] { })
+                    ? L.N(added, "여러 장 변환에 {0}장을 추가했습니다.")
                     : L.T("이미 추가돼 있거나 사진이 아닙니다.");
             };
             footer.Children.Add(binBox);
@@ -451,7 +451,7 @@ namespace ImageViewer
         private void UpdateBin()
         {
             int n = bin.Items.Count;
-            binTitle.Text = L.T("여러 장 변환 시 여기에 추가") + (n > 0 ? "  (" + L.N(n, "{0}장", new object[] { }) + ")" : "");
+            binTitle.Text = L.T("여러 장 변환 시 여기에 추가") + (n > 0 ? "  (" + L.N(n, "{0}장") + ")" : "");
             binHint.Visibility = n == 0 ? Visibility.Visible : Visibility.Collapsed;
         }
 
@@ -677,7 +677,7 @@ namespace ImageViewer
             {
                 // Leaving with this page's readings unapplied: they don't carry over.
                 string lost = selectedPage == 0 ? L.T("크기 조절") : selectedPage == 1 ? L.T("자르기") : selectedPage == 2 ? L.T("색상") : L.T("회전·수평");
-                if (selectedPage == 1) { cropRatioIdx = 0; overlay.SetRatio(0); }
+                if (selectedPage == PageCrop) { cropRatioIdx = 0; overlay.SetRatio(0); }
                 RestoreBase();
                 cropApplied = false;
                 selectedPage = Math.Max(0, Math.Min(pages.Count - 1, index));
@@ -712,9 +712,9 @@ namespace ImageViewer
         /// frame (on the crop stage), or the level guide (rotate page).</summary>
         private void UpdateOverlay()
         {
-            overlay.Mode = currentFile == null || photo.Source == null ? 0
-                : selectedPage == PageCrop && shownCropStage ? 1
-                : selectedPage == PageTurn && !shownCropStage ? 2 : 0;
+            overlay.Mode = currentFile == null || photo.Source == null ? CropOverlay.None
+                : selectedPage == PageCrop && shownCropStage ? CropOverlay.Crop
+                : selectedPage == PageTurn && !shownCropStage ? CropOverlay.Guide : CropOverlay.None;
         }
 
         /// <summary>Shown under the photo: what cropping will cut, live.</summary>
@@ -939,7 +939,7 @@ namespace ImageViewer
             cb.LostFocus += (s, e) => show();
             cb.DropDownClosed += (s, e) => show();
             // The box's text follows a picked item only after SelectionChanged — read it afterwards.
-            cb.SelectionChanged += (s, e) => Dispatcher.BeginInvoke((Action)show);
+            cb.SelectionChanged += (s, e) => Dispatcher.BeginInvoke(show);
             show();
             commits.Add(() => set(cb.Text.Trim()));
 
@@ -1618,12 +1618,12 @@ namespace ImageViewer
                 status.Text = "";
                 if (targets.Count == 0)
                 {
-                    Info(L.N(files.Count, "넣은 사진 {0}장 모두 이미 찍은 날짜가 있습니다.\n날짜가 있는 사진도 바꾸려면 '찍은 날짜가 없는 사진만'을 끄세요.", new object[] { }));
+                    Info(L.N(files.Count, "넣은 사진 {0}장 모두 이미 찍은 날짜가 있습니다.\n날짜가 있는 사진도 바꾸려면 '찍은 날짜가 없는 사진만'을 끄세요."));
                     return;
                 }
-                string question = L.N(targets.Count, "사진 {0}장에 찍은 날짜 '{1}'을(를) 넣습니다.", new object[] { when })
+                string question = L.N(targets.Count, "사진 {0}장에 찍은 날짜 '{1}'을(를) 넣습니다.", when)
                     + (missingOnly && targets.Count < files.Count
-                        ? "\n" + L.N(files.Count - targets.Count, "(이미 날짜가 있는 {0}장은 건너뜁니다)", new object[] { })
+                        ? "\n" + L.N(files.Count - targets.Count, "(이미 날짜가 있는 {0}장은 건너뜁니다)")
                         : "")
                     + "\n\n" + L.T("· 파일 이름 순서대로 1초씩 차이를 두어 순서가 그대로 남습니다.")
                     + "\n" + L.T("· JPG 는 화질 그대로 촬영 정보만 고칩니다. 그 밖의 형식은 파일 날짜를 바꿉니다.")
@@ -1656,11 +1656,11 @@ namespace ImageViewer
                         }
                     }
                 });
-                status.Text = L.N(inExif + inFileDate, "{0}장에 날짜를 넣었습니다.", new object[] { })
-                    + (inFileDate > 0 ? " " + L.N(inFileDate, "(그중 {0}장은 파일 날짜를 바꿈)", new object[] { }) : "")
-                    + (failed > 0 ? "  " + L.N(failed, "실패 {0}장", new object[] { }) : "");
+                status.Text = L.N(inExif + inFileDate, "{0}장에 날짜를 넣었습니다.")
+                    + (inFileDate > 0 ? " " + L.N(inFileDate, "(그중 {0}장은 파일 날짜를 바꿈)") : "")
+                    + (failed > 0 ? "  " + L.N(failed, "실패 {0}장") : "");
                 if (failed > 0)
-                    Msg.Show(owner, L.N(failed, "{0}장은 날짜를 넣지 못했습니다.", new object[] { }) + "\n" + firstError,
+                    Msg.Show(owner, L.N(failed, "{0}장은 날짜를 넣지 못했습니다.") + "\n" + firstError,
                         L.T("날짜 일괄 변경"), MessageBoxButton.OK, MessageBoxImage.Warning);
                 RaiseFilesChanged();
             }
@@ -1928,7 +1928,7 @@ namespace ImageViewer
             if (existingOutputs > 0)
             {
                 var ask = Msg.Show(owner,
-                    L.N(existingOutputs, "저장할 새 폴더에 전에 변환해 둔 같은 이름의 파일이 {0}개 있습니다.\n원본 사진은 덮어쓰지 않습니다.\n\n예: 덮어쓰기\n아니요: 그 파일들은 건너뛰기\n취소: 변환하지 않음", new object[]{}),
+                    L.N(existingOutputs, "저장할 새 폴더에 전에 변환해 둔 같은 이름의 파일이 {0}개 있습니다.\n원본 사진은 덮어쓰지 않습니다.\n\n예: 덮어쓰기\n아니요: 그 파일들은 건너뛰기\n취소: 변환하지 않음"),
                     L.T("편집"), MessageBoxButton.YesNoCancel, MessageBoxImage.Warning, MessageBoxResult.No);
                 if (ask == MessageBoxResult.Cancel) return;
                 skipExisting = ask == MessageBoxResult.No;
@@ -1968,9 +1968,9 @@ namespace ImageViewer
                 {
                     bool wasCancelled = cancel;
                     SetRunning(false, true);
-                    string doneText = L.N(done, "{0}개 변환 완료", new object[]{}) +
-                        (skipped > 0 ? ", " + L.N(skipped, "{0}개 건너뜀", new object[]{}) : "") +
-                        (failed > 0 ? ", " + L.N(failed, "{0}개 실패", new object[]{}) : "") +
+                    string doneText = L.N(done, "{0}개 변환 완료") +
+                        (skipped > 0 ? ", " + L.N(skipped, "{0}개 건너뜀") : "") +
+                        (failed > 0 ? ", " + L.N(failed, "{0}개 실패") : "") +
                         (wasCancelled ? " " + L.T("(중지됨)") : "") + "  (" + L.F("{0}초", watch.Elapsed.TotalSeconds.ToString("0.0")) + ")";
                     status.Text = doneText;
                     if (done > 0) RaiseFilesChanged();
@@ -2110,8 +2110,7 @@ namespace ImageViewer
         private void FitPalette()
         {
             if (paletteHost == null || decorHead == null) return;
-            double pad = menuScroll.ActualHeight;
-            paletteHost.Height = Math.Max(110, pad - decorHead.ActualHeight - 36 - 34);
+            paletteHost.Height = Math.Max(110, menuScroll.ActualHeight - decorHead.ActualHeight - 36 - 34);
         }
 
         /// <summary>The edited copy of the open photo: the one saved last, else the newest

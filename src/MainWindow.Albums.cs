@@ -469,8 +469,8 @@ namespace ImageViewer
                 {
                     if (token != timelineScanToken || !timelineFolderMode) return;
                     timeline.ShowFolder(all);
-                    statusInfo.Text = L.N(all.Count, "아래 폴더까지 사진 {0}장을 날짜 줄에 펼쳤습니다.", new object[0])
-                        + (capped ? " " + L.N(TimelineFolderMax, "(너무 많아서 {0}장까지만)", new object[0]) : "");
+                    statusInfo.Text = L.N(all.Count, "아래 폴더까지 사진 {0}장을 날짜 줄에 펼쳤습니다.")
+                        + (capped ? " " + L.N(TimelineFolderMax, "(너무 많아서 {0}장까지만)") : "");
                 }));
             });
         }
