@@ -9,9 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
-using Microsoft.Win32;
-using Orientation = System.Windows.Controls.Orientation;
 
 namespace ImageViewer
 {
@@ -128,7 +125,7 @@ namespace ImageViewer
             foreach (Border b in albumList.Children.OfType<Border>())
             {
                 bool cur = IsCurrentAlbum(b.Tag as Album);
-                b.Background = cur ? albumCurrent : (b.IsMouseOver ? albumHover : (Brush)Brushes.Transparent);
+                b.Background = cur ? albumCurrent : (b.IsMouseOver ? albumHover : Brushes.Transparent);
                 StackPanel sp = (StackPanel)b.Child;
                 foreach (TextBlock t in sp.Children.OfType<TextBlock>())
                     t.Foreground = cur ? UI.AccentInk : UI.Ink;
@@ -205,7 +202,7 @@ namespace ImageViewer
         {
             ContextMenu m = new ContextMenu
             {
-                PlacementTarget = anchor, Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom
+                PlacementTarget = anchor, Placement = PlacementMode.Bottom
             };
             MenuItem make = new MenuItem { Header = L.T("새 앨범 만들기...") };
             make.Click += delegate { if (Albums.CreateNew(this) != null) RebuildAlbums(); };

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -84,7 +82,7 @@ namespace ImageViewer
                 {
                     if (!ImageLoader.IsImage(f)) continue;
                     paths.Add(f);
-                    if (paths.Count == 2) break;
+                    if (paths.Count == FolderShots) break;
                 }
                 if (paths.Count == 0)
                     foreach (string sub in Directory.EnumerateDirectories(folder))
@@ -95,7 +93,7 @@ namespace ImageViewer
                                 if (ImageLoader.IsImage(f)) { paths.Add(f); break; }
                         }
                         catch { }
-                        if (paths.Count == 2) break;
+                        if (paths.Count == FolderShots) break;
                     }
             }
             catch { }
@@ -228,13 +226,13 @@ namespace ImageViewer
         }
 
         // Some roots don't exist (renamed Downloads, no Pictures folder): leave them out rather than fail.
-        void AddRoot(string path, string label, string glyph, System.Windows.Media.Brush color)
+        void AddRoot(string path, string label, string glyph, Brush color)
         {
             if (string.IsNullOrEmpty(path) || !Directory.Exists(path)) return;
             tree.Items.Add(MakeNode(path, label, glyph, color));
         }
 
-        TreeViewItem MakeNode(string path, string label, string glyph, System.Windows.Media.Brush color)
+        TreeViewItem MakeNode(string path, string label, string glyph, Brush color)
         {
             StackPanel p = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 1, 0, 1) };
             p.Children.Add(new TextBlock { Text = glyph, FontFamily = UI.Icons, FontSize = 14,

@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Printing;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
@@ -163,7 +161,7 @@ namespace ImageViewer
                 }
                 if (bandTest)
                 {
-                    if (ticks == 3) grid.TestBand(new System.Windows.Point(4, 4), new System.Windows.Point(560, 420));
+                    if (ticks == 3) grid.TestBand(new Point(4, 4), new Point(560, 420));
                     if (ticks == 4) { log.AppendLine("band selected=" + grid.SelectedItems.Count + " : " + string.Join(", ", grid.SelectedItems.Select(i => i.Name))); shot("band.png"); grid.EndBand(); }
                     if (ticks >= 5) { timer.Stop(); File.WriteAllText(Path.Combine(outDir, "result.txt"), log.ToString()); Close(); }
                     return;
@@ -200,9 +198,9 @@ namespace ImageViewer
             };
             Loaded += (o, e) => { Directory.CreateDirectory(outDir); sw.Start(); timer.Start(); };
         }
-        static readonly System.Windows.Media.Brush lineBrush = UI.Brush("#D5D5D5");
-        static readonly System.Windows.Media.Brush folderGlyph = UI.Brush("#E3A72F");
-        static readonly System.Windows.Media.Brush driveGlyph = UI.Brush("#5A6B7B");
+        static readonly Brush lineBrush = UI.Brush("#D5D5D5");
+        static readonly Brush folderGlyph = UI.Brush("#E3A72F");
+        static readonly Brush driveGlyph = UI.Brush("#5A6B7B");
 
         void PrintSelected()
         {
@@ -219,9 +217,9 @@ namespace ImageViewer
             if (viewMode) viewPane.FocusView(); else grid.FocusGrid();
         }
 
-        static readonly System.Windows.Media.Brush albumHover = UI.Hover;
-        static readonly System.Windows.Media.Brush albumCurrent = UI.AccentSoft;
-        static readonly System.Windows.Media.Brush dropBrush = UI.Brush("#FFE9A8");
+        static readonly Brush albumHover = UI.Hover;
+        static readonly Brush albumCurrent = UI.AccentSoft;
+        static readonly Brush dropBrush = UI.Brush("#FFE9A8");
         void ShowPhone()
         {
             if (busy) return;

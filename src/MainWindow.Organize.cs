@@ -9,10 +9,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using System.Windows.Documents;
 using System.Windows.Threading;
-using Microsoft.VisualBasic.FileIO;
-using WpfImg = System.Windows.Media.Imaging;
 
 namespace ImageViewer {
     public sealed partial class MainWindow : Window {
@@ -61,7 +58,7 @@ namespace ImageViewer {
             }
             ShowVirtual(Path.GetFileName(Trimmed(root)) + " · " + L.T("하위 폴더까지"), files);
             string note = L.N(files.Count, "하위 폴더 {1}개까지 사진 {0}장을 모았습니다.", folders)
-                          + (capped ? " " + L.N(50000L, "(너무 많아서 {0}장까지만)") : "")
+                          + (capped ? " " + L.N(AllBelowMax, "(너무 많아서 {0}장까지만)") : "")
                           + "  " + L.T("위로(↑) 버튼을 누르면 원래 폴더로 돌아갑니다.");
             Dispatcher.BeginInvoke(new Action(() => {
                 if (virtualTitle != null) statusInfo.Text = note;
@@ -438,7 +435,7 @@ namespace ImageViewer {
             var log = new StringBuilder();
             Action<string> shot = name => {
                 UpdateLayout();
-                var fe = (System.Windows.FrameworkElement)Content;
+                var fe = (FrameworkElement)Content;
                 var rtb = new RenderTargetBitmap((int)fe.ActualWidth, (int)fe.ActualHeight,
                                                   96, 96, PixelFormats.Pbgra32);
                 rtb.Render(fe);
@@ -616,7 +613,7 @@ namespace ImageViewer {
                 },
                 } /* steps */;
             int step = 0;
-            var timer = new System.Windows.Threading.DispatcherTimer {
+            var timer = new DispatcherTimer {
                 Interval = TimeSpan.FromMilliseconds(2500) };
             timer.Tick += (o, e) => {
                 try { if (step < steps.Count) { steps[step++](); return; } }

@@ -2,16 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Media;
-using System.Printing;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Threading;
-using MediaColor = System.Windows.Media.Color;
-using MoveFlags = System.Windows.DragDropEffects;
 
 namespace ImageViewer
 {
@@ -432,8 +427,8 @@ namespace ImageViewer
             tree.DragOver += (o, e) =>
             {
                 TreeViewItem n = NodeAt(e);
-                e.Effects = n == null ? MoveFlags.None : TreeEffect(e, (string)n.Tag);
-                SetDropNode(e.Effects == MoveFlags.None ? null : n);
+                e.Effects = n == null ? DragDropEffects.None : TreeEffect(e, (string)n.Tag);
+                SetDropNode(e.Effects == DragDropEffects.None ? null : n);
                 e.Handled = true;
             };
             tree.DragLeave += (o, e) => SetDropNode(null);
@@ -445,16 +440,16 @@ namespace ImageViewer
                 if (n == null) return;
 
                 string folder = (string)n.Tag;
-                MoveFlags effect = TreeEffect(e, folder);
+                DragDropEffects effect = TreeEffect(e, folder);
                 string[] files = DroppedFiles(e);
-                if (effect == MoveFlags.None || files == null) return;
+                if (effect == DragDropEffects.None || files == null) return;
 
                 // 메시지 상자가 떠 있으면 DoDragDrop 이 제대로 정리되지 않아 손잡이가 남는다.
                 // 드래그가 끝난 뒤에 물어본다 — 목록에서 놓는 것과 같은 경로.
-                string label = System.IO.Path.GetFileName(folder);
+                string label = Path.GetFileName(folder);
                 Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    DropFiles(files, folder, effect == MoveFlags.Move,
+                    DropFiles(files, folder, effect == DragDropEffects.Move,
                         L.F("'{0}' 폴더", string.IsNullOrEmpty(label) ? folder : label));
                 }));
             };

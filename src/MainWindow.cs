@@ -241,7 +241,7 @@ namespace ImageViewer
             previewTimer.Tick += delegate { previewTimer.Stop(); LoadPreview(); };
 
             // 폴더 글씨 클릭: 이미 선택된 폴더는 누르면 펼치거나 접는다.
-            System.Windows.Controls.TreeViewItem pressedNode = null;
+            TreeViewItem pressedNode = null;
             tree.PreviewMouseLeftButtonDown += delegate(object o, MouseButtonEventArgs e)
             {
                 pressedNode = null;
