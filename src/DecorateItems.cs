@@ -1,11 +1,9 @@
-#pragma warning disable 168,219,414
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using Microsoft.VisualBasic;
 
 namespace ImageViewer
 {

@@ -91,12 +91,12 @@ namespace ImageViewer
             double dx = fx - oldFx, dy = fy - oldFy;
             if (dx == 0 && dy == 0) return;
 
-            foreach (StrokeItem s2 in strokes)
+            foreach (StrokeItem stroke in strokes)
             {
-                for (int i = 0; i < s2.Pts.Count; i++)
-                    s2.Pts[i] = new Point(s2.Pts[i].X + dx, s2.Pts[i].Y + dy);
-                s2.Geo = BuildGeometry(s2.Pts, true);
-                Paint(s2);
+                for (int i = 0; i < stroke.Pts.Count; i++)
+                    stroke.Pts[i] = new Point(stroke.Pts[i].X + dx, stroke.Pts[i].Y + dy);
+                stroke.Geo = BuildGeometry(stroke.Pts, true);
+                Paint(stroke);
             }
             foreach (TextItem t in texts)
             {
@@ -131,9 +131,8 @@ namespace ImageViewer
             double dx = (cur.X - ox) / scale, dy = (cur.Y - oy) / scale;
 
             double minScale = Math.Min(Math.Min((viewport.ActualWidth - 30) / PW, (viewport.ActualHeight - 30) / PH), 1.0) * 0.5;
-            double ns = Math.Max(minScale, Math.Min(16.0, scale * (e.Delta > 0 ? CursorScale : 1 / CursorScale)));
+            scale = Math.Max(minScale, Math.Min(16.0, scale * (e.Delta > 0 ? 1.2 : 1 / 1.2)));
 
-            scale = ns;
             ox = cur.X - dx * scale;
             oy = cur.Y - dy * scale;
             autoFit = false;
@@ -420,7 +419,7 @@ namespace ImageViewer
             {
                 double cb = eraserSize / scale;
                 eraserRing.Width = eraserRing.Height = cb;
-                eraserRing.StrokeThickness = CursorScale / scale;
+                eraserRing.StrokeThickness = 1.2 / scale;
                 Canvas.SetLeft(eraserRing, p.X - cb / 2);
                 Canvas.SetTop(eraserRing, p.Y - cb / 2);
                 eraserRing.Visibility = Visibility.Visible;
@@ -457,7 +456,7 @@ namespace ImageViewer
                 AddText(t);
                 Push(() => RemoveText(t), () => AddText(t));
                 Select(t);
-                Dispatcher.BeginInvoke(new Action(() => t.Edit.Focus()), System.Windows.Threading.DispatcherPriority.Input);
+                Dispatcher.BeginInvoke(new Action(() => t.Edit.Focus()), DispatcherPriority.Input);
                 return;
             }
 

@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Data;
-using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
@@ -256,7 +255,6 @@ namespace ImageViewer
             if (toolCursors[i] != null) return toolCursors[i];
             try
             {
-                const double Z = 1.2, E = 1.5;
                 var f = new FormatConvertedBitmap(CursorBitmap(i), PixelFormats.Bgra32, null, 0);
                 var px = new byte[32 * 32 * 4];
                 f.CopyPixels(px, 128, 0);
@@ -264,7 +262,7 @@ namespace ImageViewer
                 var w = new BinaryWriter(ms);
                 w.Write((short)0); w.Write((short)2); w.Write((short)1);
                 w.Write((byte)32); w.Write((byte)32); w.Write((byte)0); w.Write((byte)0);
-                w.Write((short)Math.Round(cursorTips[i].X * Z + E)); w.Write((short)Math.Round(cursorTips[i].Y * Z + E));
+                w.Write((short)Math.Round(cursorTips[i].X * CursorScale + CursorOffset)); w.Write((short)Math.Round(cursorTips[i].Y * CursorScale + CursorOffset));
                 w.Write(40 + 32 * 32 * 4 + 128); w.Write(22);
                 w.Write(40); w.Write(32); w.Write(64); w.Write((short)1); w.Write((short)32);
                 w.Write(0); w.Write(128 * 32 + 128); w.Write(0); w.Write(0); w.Write(0); w.Write(0);
@@ -284,13 +282,12 @@ namespace ImageViewer
         private static BitmapSource CursorBitmap(int i)
         {
             Geometry g = Geometry.Parse(cursorIcons[i]);
-            const double Z = 1.2, E = 1.5;
             Func<Brush, double, Pen> mk = (b, th) => new Pen(b, th)
             { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round, LineJoin = PenLineJoin.Round };
             var dv = new DrawingVisual();
             using (var dc = dv.RenderOpen())
             {
-                dc.PushTransform(new MatrixTransform(Z, 0, 0, Z, E, E));
+                dc.PushTransform(new MatrixTransform(CursorScale, 0, 0, CursorScale, CursorOffset, CursorOffset));
                 dc.DrawGeometry(Brushes.White, mk(Brushes.White, 4.6), g);
                 dc.DrawGeometry(null, mk(UI.Ink, 1.8), g);
                 dc.Pop();
@@ -323,7 +320,7 @@ namespace ImageViewer
                 core.Background = solid;
                 core.BorderBrush = pale ? UI.Brush("#C4C4C0") : null;
                 core.BorderThickness = new Thickness(pale ? 1 : 0);
-                b.BorderBrush = selected ? (pale ? UI.Brush("#8E8E8A") : (Brush)solid) : Brushes.Transparent;
+                b.BorderBrush = selected ? (pale ? UI.Brush("#8E8E8A") : solid) : Brushes.Transparent;
                 b.Padding = new Thickness(selected ? 2 : 0);
             }
         }

@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 
@@ -79,9 +78,9 @@ namespace ImageViewer {
                             double seg = u * 4;
                             int idx = (int)Math.Min(3, Math.Floor(seg));
                             double w = seg - idx;
-                            double px = 0.52 + idx * 0.10, py = 0.52 + (idx * 0.10) + 0.10;
-                            double x0 = (idx % 2 == 0 ? 0.48 : 0.6), y0 = (idx % 2 == 0 ? 0.6 : 0.48);
-                            return at(px + (py - px) * w, x0 + (y0 - x0) * w);
+                            double xFrom = 0.52 + idx * 0.10, xTo = 0.52 + (idx * 0.10) + 0.10;
+                            double yFrom = (idx % 2 == 0 ? 0.48 : 0.6), yTo = (idx % 2 == 0 ? 0.6 : 0.48);
+                            return at(xFrom + (xTo - xFrom) * w, yFrom + (yTo - yFrom) * w);
                         });
 
                         colors[0] = C("#2B62D9");

@@ -14,7 +14,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using Path = System.IO.Path;
-using WinCursors = System.Windows.Input.Cursors;
 
 namespace ImageViewer
 {
@@ -270,7 +269,7 @@ namespace ImageViewer
         private void ApplyFlip(StickerItem st)
         {
             st.Art.RenderTransform = st.FlipX || st.FlipY
-                ? new ScaleTransform(st.FlipX ? -1 : 1, st.FlipY ? -1 : 1) : (Transform)null;
+                ? new ScaleTransform(st.FlipX ? -1 : 1, st.FlipY ? -1 : 1) : null;
         }
 
         private void FlipSelected(bool horizontal)
@@ -494,7 +493,7 @@ namespace ImageViewer
             DeselectText(); DeselectSticker();  // the export must not carry the selection handles
             UpdateLayout();
             Cursor oldCursor = Cursor;
-            Cursor = WinCursors.Wait;
+            Cursor = Cursors.Wait;
             try
             {
                 string saveTo = target ?? OutputPath;
@@ -526,7 +525,7 @@ namespace ImageViewer
                 string tmp = saveTo + ".saving.tmp";
                 try
                 {
-                    BitmapSource outImg = jpgOut ? (BitmapSource)new FormatConvertedBitmap(img, PixelFormats.Bgr24, null, 0) : img;
+                    BitmapSource outImg = jpgOut ? new FormatConvertedBitmap(img, PixelFormats.Bgr24, null, 0) : img;
                     try
                     {
                         Encode(jpgOut, BitmapFrame.Create(outImg, null, meta, null), tmp);
@@ -561,9 +560,8 @@ namespace ImageViewer
             ContextMenu m = new ContextMenu { PlacementTarget = anchor, Placement = PlacementMode.Bottom };
             foreach (Album a in Albums.All)
             {
-                Album album = a;
                 MenuItem it = new MenuItem { Header = a.Name };
-                it.Click += (o, e) => SaveToAlbum(album);
+                it.Click += (o, e) => SaveToAlbum(a);
                 m.Items.Add(it);
             }
             if (Albums.All.Count > 0) m.Items.Add(new Separator());

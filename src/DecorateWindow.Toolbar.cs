@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
-using WpfColor = System.Windows.Media.Color;
 
 namespace ImageViewer
 {
@@ -28,14 +26,14 @@ namespace ImageViewer
                 Action<Skin, string> addSkin = (Skin s, string title) =>
                 {
                     bool chosen = s == skin;
-                    System.Windows.Controls.Image img = new System.Windows.Controls.Image
+                    Image img = new Image
                     {
-                        Stretch = System.Windows.Media.Stretch.Uniform,
+                        Stretch = Stretch.Uniform,
                         Source = s == null ? null : s.Preview(), Margin = new Thickness(8)
                     };
                     Grid thumb = new Grid { Height = 78 };
                     if (s == null)   // 없음
-                        thumb.Children.Add(new System.Windows.Controls.Border
+                        thumb.Children.Add(new Border
                         {
                             Width = 74, Height = 54,
                             Background = UI.Brush("#B9C4CC")
@@ -48,7 +46,7 @@ namespace ImageViewer
                             thumb,
                             new TextBlock { Text = title, FontSize = 11, Foreground = UI.Ink,
                                 TextTrimming = TextTrimming.CharacterEllipsis,
-                                HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new Thickness(4, 0, 4, 6) }
+                                HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(4, 0, 4, 6) }
                         }
                     }, title, chosen);
                     cell.MouseLeftButtonDown += (o, e) => { e.Handled = true; ChooseSkin(s); FillPalette(); };
@@ -64,28 +62,27 @@ namespace ImageViewer
                 paletteGroup = groups.Contains("말풍선") ? "말풍선" : groups[0];
             foreach (string gid in groups)
             {
-                string gg = gid;
                 bool chosen = gid == paletteGroup;
                 Border tab = new Border
                 {
                     Child = new TextBlock { Text = Stickers.GroupLabel(gid), FontSize = 12,
-                        Foreground = chosen ? System.Windows.Media.Brushes.White : UI.Ink,
-                        HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+                        Foreground = chosen ? Brushes.White : UI.Ink,
+                        HorizontalAlignment = HorizontalAlignment.Center,
                         TextTrimming = TextTrimming.CharacterEllipsis },
-                    Background = chosen ? UI.Accent : System.Windows.Media.Brushes.Transparent,
+                    Background = chosen ? UI.Accent : Brushes.Transparent,
                     CornerRadius = new CornerRadius(7), Padding = new Thickness(2, 5, 2, 6),
-                    Margin = new Thickness(1), Cursor = System.Windows.Input.Cursors.Hand
+                    Margin = new Thickness(1), Cursor = Cursors.Hand
                 };
                 if (!chosen)
                 {
                     tab.MouseEnter += (o, e) => tab.Background = UI.Hover;
-                    tab.MouseLeave += (o, e) => tab.Background = System.Windows.Media.Brushes.Transparent;
+                    tab.MouseLeave += (o, e) => tab.Background = Brushes.Transparent;
                 }
                 tab.MouseLeftButtonDown += (o, e) =>
                 {
                     e.Handled = true;
                     Stickers.Reload();
-                    paletteGroup = gg;
+                    paletteGroup = gid;
                     FillPalette();
                 };
                 paletteTabs.Children.Add(tab);
@@ -93,12 +90,12 @@ namespace ImageViewer
             List<StickerDef> defs = Stickers.All.Where(d => d.Group == paletteGroup).ToList();
             foreach (StickerDef d in defs)
             {
-                string kk = d.Id;
-                StickerArt thumb = new StickerArt { Kind = kk, Color = Stickers.OwnColor(kk) ?? ((SolidColorBrush)cellInk).Color, Width = d.W, Height = d.H, IsHitTestVisible = false };
-                Viewbox view = new Viewbox { Child = thumb, Stretch = System.Windows.Media.Stretch.Uniform,
+                string kind = d.Id;
+                StickerArt thumb = new StickerArt { Kind = kind, Color = Stickers.OwnColor(kind) ?? ((SolidColorBrush)cellInk).Color, Width = d.W, Height = d.H, IsHitTestVisible = false };
+                Viewbox view = new Viewbox { Child = thumb, Stretch = Stretch.Uniform,
                     Margin = new Thickness(11), Height = 62 };
                 Border cell = PaletteCell(view, d.Name, false);
-                cell.MouseLeftButtonDown += (o, e) => { e.Handled = true; PlaceNewSticker(kk); };
+                cell.MouseLeftButtonDown += (o, e) => { e.Handled = true; PlaceNewSticker(kind); };
                 paletteGrid.Children.Add(cell);
             }
             if (paletteGrid.Children.Count == 0)
@@ -111,9 +108,9 @@ namespace ImageViewer
             {
                 Child = child,
                 Background = cellBrush, CornerRadius = new CornerRadius(9),
-                Margin = new Thickness(3), Cursor = System.Windows.Input.Cursors.Hand, ToolTip = tip,
+                Margin = new Thickness(3), Cursor = Cursors.Hand, ToolTip = tip,
                 BorderThickness = new Thickness(2),
-                BorderBrush = chosen ? UI.Accent : System.Windows.Media.Brushes.Transparent
+                BorderBrush = chosen ? UI.Accent : Brushes.Transparent
             };
             cell.MouseEnter += (o, e) => cell.Background = cellHover;
             cell.MouseLeave += (o, e) => cell.Background = cellBrush;
@@ -144,7 +141,7 @@ namespace ImageViewer
         // ================= 꾸미기 창 UI =================
         private static TextBlock Label(string text)
         {
-            return new TextBlock { Text = text, VerticalAlignment = System.Windows.VerticalAlignment.Center,
+            return new TextBlock { Text = text, VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(0, 0, 6, 0) };
         }
 
@@ -158,7 +155,7 @@ namespace ImageViewer
         private Border BuildToolbar()
         {
             DockPanel top = new DockPanel { LastChildFill = false };
-            StackPanel right = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+            StackPanel right = new StackPanel { Orientation = Orientation.Horizontal };
             undoBtn = new FlatButton("\uE7A7", null, 16, false, false)      // 굽은 왼쪽 화살표
                 { ToolTip = L.T("되돌리기 (Ctrl+Z)"), Padding = new Thickness(9, 8, 9, 8), CornerRadius = new CornerRadius(8) };
             redoBtn = new FlatButton("\uE7A6", null, 16, false, false)      // 굽은 오른쪽 화살표
@@ -179,7 +176,7 @@ namespace ImageViewer
             foreach (FlatButton fb in new[] { undoBtn, redoBtn, clearBtn })
             {
                 fb.Padding = new Thickness(7, 6, 7, 6);
-                fb.VerticalAlignment = System.Windows.VerticalAlignment.Center;
+                fb.VerticalAlignment = VerticalAlignment.Center;
             }
             right.Children.Add(saveBtn);
             right.Children.Add(albumBtn);
@@ -187,7 +184,7 @@ namespace ImageViewer
             DockPanel.SetDock(right, Dock.Right);
             top.Children.Add(right);
 
-            StackPanel toolBar = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+            StackPanel toolBar = new StackPanel { Orientation = Orientation.Horizontal };
             string[] glyphs =
             {
                 "M17.59 1.32L22.68 6.41L12.07 17.02L5.99 20.13L3.87 18.01L6.98 11.93z M14.76 4.15L19.85 9.24 M6.98 11.93L12.07 17.02",
@@ -224,13 +221,13 @@ namespace ImageViewer
 
             toolBar.Children.Add(Sep());
 
-            WrapPanel swatches = new WrapPanel { Width = 308, VerticalAlignment = System.Windows.VerticalAlignment.Center };
+            WrapPanel swatches = new WrapPanel { Width = 308, VerticalAlignment = VerticalAlignment.Center };
             foreach (string code in Palette)
             {
                 Border sw = Swatch(C(code));
                 sw.MouseLeftButtonDown += (o, e) =>
                 {
-                    PickColor((WpfColor)((Border)o).Tag);
+                    PickColor((Color)((Border)o).Tag);
                     e.Handled = true;
                 };
                 swatches.Children.Add(sw);
@@ -241,8 +238,8 @@ namespace ImageViewer
             ((Border)moreBtn.Child).Child = new TextBlock
             {
                 Text = "+", FontSize = 17, Foreground = UI.Ink,
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
-                VerticalAlignment = System.Windows.VerticalAlignment.Center,
+                HorizontalAlignment = HorizontalAlignment.Center,
+                VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(-4, -7, -4, -4)
             };
             moreBtn.MouseLeftButtonDown += (o, e) => { e.Handled = true; PickCustomColor(); };
@@ -316,7 +313,7 @@ namespace ImageViewer
                 Padding = new Thickness(7, 3, 8, 3),
                 Margin = new Thickness(10, 0, 0, 0),
                 ToolTip = L.T("고른 글상자를 지웁니다"),
-                VerticalAlignment = System.Windows.VerticalAlignment.Center
+                VerticalAlignment = VerticalAlignment.Center
             };
             // 지우기 안에서 아이콘과 글씨 사이도 줄인다
             if (deleteBtn.Label != null)
@@ -367,7 +364,7 @@ namespace ImageViewer
             frameOptions.Children.Add(skinHint);
 
             // 아래줄 - 되돌리기·다시 실행·모두 지우기 옆에 고른 도구의 옵션이 붙는다
-            StackPanel subRow = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Height = 30 };
+            StackPanel subRow = new StackPanel { Orientation = Orientation.Horizontal, Height = 30 };
             subRow.Children.Add(undoBtn);
             subRow.Children.Add(redoBtn);
             subRow.Children.Add(clearBtn);
@@ -405,7 +402,7 @@ namespace ImageViewer
             return new Border { Child = pane, Background = UI.Canvas };
         }
 
-        private static string FontName(System.Windows.Media.FontFamily f)
+        private static string FontName(FontFamily f)
         {
             string name;
             if (f.FamilyNames.TryGetValue(System.Windows.Markup.XmlLanguage.GetLanguage("ko-kr"), out name))
@@ -417,14 +414,14 @@ namespace ImageViewer
 
         private void LoadFonts()
         {
-            List<KeyValuePair<string, System.Windows.Media.FontFamily>> list = new List<KeyValuePair<string, System.Windows.Media.FontFamily>>();
-            foreach (System.Windows.Media.FontFamily f in System.Windows.Media.Fonts.SystemFontFamilies)
+            List<KeyValuePair<string, FontFamily>> list = new List<KeyValuePair<string, FontFamily>>();
+            foreach (FontFamily f in Fonts.SystemFontFamilies)
             {
-                try { list.Add(new KeyValuePair<string, System.Windows.Media.FontFamily>(FontName(f), f)); } catch { }
+                try { list.Add(new KeyValuePair<string, FontFamily>(FontName(f), f)); } catch { }
             }
             // 한글 이름순으로
             list.Sort((a, b) => string.Compare(a.Key, b.Key, StringComparison.CurrentCultureIgnoreCase));
-            foreach (KeyValuePair<string, System.Windows.Media.FontFamily> kv in list)
+            foreach (KeyValuePair<string, FontFamily> kv in list)
             {
                 fonts.Add(kv.Value);
                 fontBox.Items.Add(kv.Key);
@@ -433,9 +430,8 @@ namespace ImageViewer
             int pick = -1;
             foreach (string want in HandFonts)
             {
-                string w = want;
-                pick = list.FindIndex(kv => string.Equals(kv.Key, w, StringComparison.OrdinalIgnoreCase)
-                    || string.Equals(kv.Value.Source, w, StringComparison.OrdinalIgnoreCase));
+                pick = list.FindIndex(kv => string.Equals(kv.Key, want, StringComparison.OrdinalIgnoreCase)
+                    || string.Equals(kv.Value.Source, want, StringComparison.OrdinalIgnoreCase));
                 if (pick >= 0) break;
             }
             if (pick < 0 && fonts.Count > 0) pick = 0;
@@ -445,7 +441,7 @@ namespace ImageViewer
             syncing = false;
         }
 
-        private void SelectFontInBox(System.Windows.Media.FontFamily f)
+        private void SelectFontInBox(FontFamily f)
         {
             int idx = fonts.FindIndex(x => string.Equals(x.Source, f.Source, StringComparison.OrdinalIgnoreCase));
             if (idx >= 0) fontBox.SelectedIndex = idx;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -9,10 +8,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
-using D = System.Drawing;
-using W = System.Windows;
-using WIo = System.Windows.Input.Keyboard;
-using WMed = System.Windows.Media;
 using Path = System.IO.Path;
 
 namespace ImageViewer
@@ -37,12 +32,12 @@ namespace ImageViewer
   bool liveStraight;
   FontFamily textFont;
   bool textBold;
-  static WMed.Color C(string hex) { return (WMed.Color)WMed.ColorConverter.ConvertFromString(hex); }
+  static Color C(string hex) { return (Color)ColorConverter.ConvertFromString(hex); }
 
   readonly Canvas viewport = new Canvas { ClipToBounds = true, Background = UI.Brush("#E6E6E6"), Focusable = true };
   readonly Canvas holder = new Canvas();
   readonly Canvas page = new Canvas();
-  readonly Image photo = new Image { Stretch = WMed.Stretch.Fill };
+  readonly Image photo = new Image { Stretch = Stretch.Fill };
   readonly VisualLayer strokeLayer = new VisualLayer { ClipToBounds = true },
                        liveLayer = new VisualLayer { ClipToBounds = true };
   readonly Canvas textLayer = new Canvas(), stickerLayer = new Canvas();
@@ -50,8 +45,8 @@ namespace ImageViewer
   readonly List<StrokeItem> strokes = new List<StrokeItem>();
   readonly List<TextItem> texts = new List<TextItem>();
   readonly List<StickerItem> stickers = new List<StickerItem>();
-  readonly Image skinUnder = new Image { Stretch = WMed.Stretch.Fill, IsHitTestVisible = false },
-                 skinOver  = new Image { Stretch = WMed.Stretch.Fill, IsHitTestVisible = false };
+  readonly Image skinUnder = new Image { Stretch = Stretch.Fill, IsHitTestVisible = false },
+                 skinOver  = new Image { Stretch = Stretch.Fill, IsHitTestVisible = false };
 
   readonly List<KeyValuePair<Action, Action>> undo = new List<KeyValuePair<Action, Action>>();
   readonly List<KeyValuePair<Action, Action>> redo = new List<KeyValuePair<Action, Action>>();
@@ -157,8 +152,8 @@ namespace ImageViewer
 
    Settings settings = Settings.Current;
    BitmapSource bmp = ImageLoader.Load(file, 2600, settings.AutoRotate, false);
-   int w, h, orient;
-   if (!ImageLoader.ReadInfo(file, out w, out h, out orient)) { w = bmp.PixelWidth; h = bmp.PixelHeight; }
+   int w, h, bpp;
+   if (!ImageLoader.ReadInfo(file, out w, out h, out bpp)) { w = bmp.PixelWidth; h = bmp.PixelHeight; }
    if (bmp.PixelWidth > bmp.PixelHeight != w > h) { int t = w; w = h; h = t; }
    W = w; H = h;
    unit = Math.Max(W, H) / 1600.0;
@@ -168,7 +163,7 @@ namespace ImageViewer
     roughBitmap = MakeGrain(0.34, 1.7);
    }
    grainMask = GrainBrush(grainBitmap, 2.7 * unit);
-   roughMask = GrainBrush(roughBitmap, CursorOffset * unit);
+   roughMask = GrainBrush(roughBitmap, 1.5 * unit);
 
    photo.Source = bmp;
    photo.Width = W; photo.Height = H;
@@ -300,11 +295,11 @@ namespace ImageViewer
 
   Window Dlg { get { return embeddedIn ?? this; } }
 
-        public System.Windows.FrameworkElement Detach(Window host)
+        public FrameworkElement Detach(Window host)
         {
             embeddedIn = host;
 
-            System.Windows.FrameworkElement root = (System.Windows.FrameworkElement)Content;
+            FrameworkElement root = (FrameworkElement)Content;
             Content = null;
             PreviewMouseWheel -= OnWheel;
             PreviewKeyDown -= OnKey;
@@ -315,7 +310,7 @@ namespace ImageViewer
         }
 
         public string PaletteTitle { get { return paletteSkins ? L.T("스킨") : L.T("장식"); } }
-        public event System.Action PaletteTitleChanged;
+        public event Action PaletteTitleChanged;
 
         public FrameworkElement DockPalette()
         {
