@@ -8,7 +8,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using WinPoint = System.Windows.Point;
 
 namespace ImageViewer
 {
@@ -73,11 +72,11 @@ namespace ImageViewer
         public event Action<bool> DragFinished;
 
         int dragIdx = -1;
-        WinPoint dragOrigin;
+        Point dragOrigin;
         bool deferSelect;
 
         bool banding;
-        WinPoint bandStart, bandEnd;
+        Point bandStart, bandEnd;
         HashSet<FileItem> bandBase = new HashSet<FileItem>();
         HashSet<FileItem> bandSel = new HashSet<FileItem>();
         System.Windows.Threading.DispatcherTimer bandScroll;
@@ -298,7 +297,7 @@ namespace ImageViewer
             SetOffset(bar.Maximum * frac);
         }
 
-        internal void TestBand(WinPoint from, WinPoint to)
+        internal void TestBand(Point from, Point to)
         {
             StartBand(from, false);
             UpdateBand(to);
@@ -393,7 +392,7 @@ namespace ImageViewer
             surface.InvalidateVisual();
         }
 
-        int HitTest(WinPoint p)
+        int HitTest(Point p)
         {
             double stepX = cellW + Gap;
             double stepY = cellH + Gap;
@@ -427,7 +426,7 @@ namespace ImageViewer
             {
                 var ft = new FormattedText(L.T("표시할 사진이 없습니다"), System.Globalization.CultureInfo.CurrentUICulture,
                     FlowDirection.LeftToRight, typeface, 13, dimBrush, dpi);
-                dc.DrawText(ft, new WinPoint(Math.Round((w - ft.Width) / 2), Math.Round(h / 2 - 20)));
+                dc.DrawText(ft, new Point(Math.Round((w - ft.Width) / 2), Math.Round(h / 2 - 20)));
                 return;
             }
 
@@ -509,7 +508,7 @@ namespace ImageViewer
                             {
                                 var et = new FormattedText(L.T("열 수 없음"), System.Globalization.CultureInfo.CurrentUICulture,
                                     FlowDirection.LeftToRight, typeface, 11, dimBrush, dpi);
-                                dc.DrawText(et, new WinPoint(Math.Round(box.X + (boxW - et.Width) / 2), Math.Round(box.Y + (boxH - et.Height) / 2)));
+                                dc.DrawText(et, new Point(Math.Round(box.X + (boxW - et.Width) / 2), Math.Round(box.Y + (boxH - et.Height) / 2)));
                             }
                             else
                             {
@@ -540,10 +539,10 @@ namespace ImageViewer
                     {
                         var dt = new FormattedText(it.Taken.Value.ToString("yy-MM-dd"), System.Globalization.CultureInfo.InvariantCulture,
                             FlowDirection.LeftToRight, typeface, 9.5, dimBrush, dpi);
-                        dc.DrawText(dt, new WinPoint(Math.Round(x + (cellW - dt.Width) / 2), y + 13 + boxH + 2));
+                        dc.DrawText(dt, new Point(Math.Round(x + (cellW - dt.Width) / 2), y + 13 + boxH + 2));
                     }
 
-                    dc.DrawText(it.NameText, new WinPoint(x + 5, y + 13 + boxH + (showDates && !it.IsFolder ? 14 : 9)));
+                    dc.DrawText(it.NameText, new Point(x + 5, y + 13 + boxH + (showDates && !it.IsFolder ? 14 : 9)));
                 }
             }
 
@@ -653,7 +652,7 @@ namespace ImageViewer
             if (h != null) h();
         }
 
-        void MouseDownAt(WinPoint p, MouseButtonEventArgs e)
+        void MouseDownAt(Point p, MouseButtonEventArgs e)
         {
             surface.Focus();
             int hit = HitTest(p);
@@ -729,10 +728,10 @@ namespace ImageViewer
             dragOrigin = p;
         }
 
-        void StartBand(WinPoint p, bool keep)
+        void StartBand(Point p, bool keep)
         {
             banding = true;
-            bandStart = bandEnd = new WinPoint(p.X, p.Y + offset);
+            bandStart = bandEnd = new Point(p.X, p.Y + offset);
             bandBase = keep ? new HashSet<FileItem>(items.Where(i => i.Selected)) : new HashSet<FileItem>();
             bandSel = new HashSet<FileItem>();
             surface.CaptureMouse();
@@ -748,7 +747,7 @@ namespace ImageViewer
                         bandScroll.Stop();
                         return;
                     }
-                    WinPoint q = Mouse.GetPosition(surface);
+                    Point q = Mouse.GetPosition(surface);
                     double viewH = surface.ActualHeight;
                     double dy = 0;
                     if (q.Y < 0)
@@ -770,9 +769,9 @@ namespace ImageViewer
             bandScroll.Start();
         }
 
-        void UpdateBand(WinPoint p)
+        void UpdateBand(Point p)
         {
-            bandEnd = new WinPoint(p.X, Math.Max(0, p.Y + offset)); // 내용 위쪽 밖으로는 늘어나지 않게
+            bandEnd = new Point(p.X, Math.Max(0, p.Y + offset)); // 내용 위쪽 밖으로는 늘어나지 않게
 
             var band = new Rect(bandStart, bandEnd);
             int cols = Cols;
@@ -866,8 +865,8 @@ namespace ImageViewer
                 return;
             }
             Rect r = new Rect(
-                new WinPoint(bandStart.X, bandStart.Y - offset),
-                new WinPoint(bandEnd.X, bandEnd.Y - offset));
+                new Point(bandStart.X, bandStart.Y - offset),
+                new Point(bandEnd.X, bandEnd.Y - offset));
             if (r.Width < 2 && r.Height < 2)
             {
                 return;
@@ -939,7 +938,7 @@ namespace ImageViewer
             RaiseSelection();
         }
 
-        void MouseMoveAt(WinPoint p)
+        void MouseMoveAt(Point p)
         {
             if (banding)
             {
@@ -1090,7 +1089,7 @@ namespace ImageViewer
             {
                 if (!owner.banding)
                 {
-                    owner.MouseMoveAt(new WinPoint(-1, -1));
+                    owner.MouseMoveAt(new Point(-1, -1));
                 }
             }
 
