@@ -88,7 +88,7 @@ namespace ImageViewer {
 		public bool FrameSquare;
 		public bool FrameKeepSize = true;
 		// ---- 저장 방식 ----
-		public int Format;         // 0=원본대로 1=JPG 2=PNG 3=BMP 4=TIF
+		public int Format;         // 0=JPG 1=PNG 2=BMP 3=TIF
 		public int Quality = 95;
 		public int FolderMode;     // 0=원본 폴더의 부속 폴더 1=지정 폴더
 		public string SubFolder = "brick";
