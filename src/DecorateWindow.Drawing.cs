@@ -208,7 +208,7 @@ namespace ImageViewer
         {
             if (s.Geo == null) return;
 
-            if (s.Tool == 2)                                    // 형광펜
+            if (s.Tool == Highlighter)                          // 형광펜
             {
                 Pen pen = new Pen(new SolidColorBrush(Color.FromArgb(115, s.Color.R, s.Color.G, s.Color.B)), s.Width)
                 { StartLineCap = PenLineCap.Square, EndLineCap = PenLineCap.Square, LineJoin = PenLineJoin.Round };
@@ -219,7 +219,7 @@ namespace ImageViewer
             Pen p = new Pen(new SolidColorBrush(s.Color), s.Width)
             { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round, LineJoin = PenLineJoin.Round };
 
-            if (s.Tool == 1 || s.Tool == 9)                     // 펜, 직선
+            if (s.Tool == Marker || s.Tool == LineSolid)        // 펜, 직선
             {
                 dc.DrawGeometry(null, p, s.Geo);
                 return;
@@ -259,8 +259,8 @@ namespace ImageViewer
         {
             livePts = new List<Point> { p };
             // 직선은 두 점으로 잡고, 그 밖의 도구는 지나온 자리를 잇습니다.
-            liveStraight = tool == 9 && (lineKind == 0 || !lineFree);
-            int shown = tool == 9 ? 9 + lineKind : tool;
+            liveStraight = tool == LineTool && (lineKind == 0 || !lineFree);
+            int shown = tool == LineTool ? LineSolid + lineKind : tool;
             liveStroke = new StrokeItem { Tool = shown, Color = colors[tool], Width = widths[tool] * unit, Pts = livePts };
             liveStroke.Geo = BuildGeometry(livePts, false);
             Paint(liveStroke);
@@ -379,12 +379,12 @@ namespace ImageViewer
             Point p = e.GetPosition(page);
             viewport.Focus();
 
-            if (tool == 5) { DeselectSticker(); return; }
-            if (tool == 6) return;                              // 도장 — 장식(바깥)을 누릅니다.
-            if (tool == 7) { PickFromPhoto(p); return; }
-            if (tool == 8) { status.Text = L.T("페인트통은 장식을 눌러 칠합니다."); return; }
+            if (tool == StickerTool) { DeselectSticker(); return; }
+            if (tool == FrameTool) return;                      // 도장 — 장식(바깥)을 누릅니다.
+            if (tool == Dropper) { PickFromPhoto(p); return; }
+            if (tool == Bucket) { status.Text = L.T("페인트통은 장식을 눌러 칠합니다."); return; }
 
-            if (tool == 4)
+            if (tool == TextTool)
             {
                 if (selectedText != null) { DeselectText(); return; }
                 banding = true; bandStart = p;
@@ -397,7 +397,7 @@ namespace ImageViewer
             }
 
             viewport.CaptureMouse();
-            if (tool == 3) { erasing = true; erased = new List<KeyValuePair<int, StrokeItem>>(); EraseAt(p); }
+            if (tool == Eraser) { erasing = true; erased = new List<KeyValuePair<int, StrokeItem>>(); EraseAt(p); }
             else BeginStroke(p);
         }
 
@@ -415,7 +415,7 @@ namespace ImageViewer
 
             Point p = e.GetPosition(page);
 
-            if (tool == 3)                      // 지우개 커서
+            if (tool == Eraser)                 // 지우개 커서
             {
                 double cb = eraserSize / scale;
                 eraserRing.Width = eraserRing.Height = cb;
@@ -452,7 +452,7 @@ namespace ImageViewer
                 const double minBand = 30;
                 if (bw < minBand / scale) bw = Math.Min(420 * unit, Math.Max(120 * unit, PW - bx - 10 * unit));
 
-                TextItem t = NewText(bx, by, bw, "", textFont, textSize * unit, colors[4], textBold);
+                TextItem t = NewText(bx, by, bw, "", textFont, textSize * unit, colors[TextTool], textBold);
                 AddText(t);
                 Push(() => RemoveText(t), () => AddText(t));
                 Select(t);
@@ -564,7 +564,7 @@ namespace ImageViewer
 
             t.Edit.GotKeyboardFocus += (o, e) =>
             {
-                if (tool != 4) SetTool(4);
+                if (tool != TextTool) SetTool(TextTool);
                 if (selectedText != t) Select(t);
             };
             t.Edit.TextChanged += (o, e) => { if (!syncing) dirty = true; };

@@ -44,7 +44,7 @@ namespace ImageViewer
             for (int i = 0; i < lineDrawPills.Count; i++) lineDrawPills[i].IsChecked = (i == 1) == lineFree;
             syncing = wasSyncing;
             lineDrawGroup.Visibility = lineKind == 0 ? Visibility.Collapsed : Visibility.Visible;
-            smoothGroup.Visibility = tool == 9 && (lineKind == 0 || !lineFree) ? Visibility.Collapsed : Visibility.Visible;
+            smoothGroup.Visibility = tool == LineTool && (lineKind == 0 || !lineFree) ? Visibility.Collapsed : Visibility.Visible;
         }
         private static Border PullButton(UIElement content, double minWidth)
         {
@@ -245,10 +245,10 @@ namespace ImageViewer
         private void SetCursor()
         {
             viewport.Cursor =
-                tool == 3 || tool == 9 ? Cursors.Cross :
-                tool == 7 ? ToolCursor(3) : tool == 8 ? ToolCursor(4) :
-                tool <= 2 ? ToolCursor(tool) :
-                tool == 4 ? Cursors.IBeam : Cursors.Arrow;
+                tool == Eraser || tool == LineTool ? Cursors.Cross :
+                tool == Dropper ? ToolCursor(3) : tool == Bucket ? ToolCursor(4) :
+                tool <= Highlighter ? ToolCursor(tool) :
+                tool == TextTool ? Cursors.IBeam : Cursors.Arrow;
         }
         private static Cursor ToolCursor(int i)
         {
@@ -300,9 +300,9 @@ namespace ImageViewer
         private void RefreshPalette()
         {
             Color cur = colors[HasColor(tool) ? tool : backTool];
-            if (tool == 5 && fillTarget && selectedSticker != null)
+            if (tool == StickerTool && fillTarget && selectedSticker != null)
                 cur = selectedSticker.Fill ?? Stickers.DefaultFill(selectedSticker.Kind, selectedSticker.Color);
-            bool live = tool != 3;
+            bool live = tool != Eraser;
             currentBox.Background = new SolidColorBrush(cur);
             foreach (Border b in swatches)
             {
@@ -328,7 +328,7 @@ namespace ImageViewer
         private void PickColor(Color c)
         {
             if (!HasColor(tool)) SetTool(backTool);
-            if (tool == 5 && fillTarget && selectedSticker != null && Stickers.HasFill(selectedSticker.Kind))
+            if (tool == StickerTool && fillTarget && selectedSticker != null && Stickers.HasFill(selectedSticker.Kind))
             {
                 selectedSticker.Fill = selectedSticker.Art.Fill = c;
                 selectedSticker.Art.InvalidateVisual();
@@ -338,14 +338,14 @@ namespace ImageViewer
                 return;
             }
             colors[tool] = c;
-            if (tool == 4 && selectedText != null)
+            if (tool == TextTool && selectedText != null)
             {
                 var br = new SolidColorBrush(c);
                 selectedText.Edit.Foreground = br;
                 selectedText.Edit.CaretBrush = br;
                 dirty = true;
             }
-            if (tool == 5 && selectedSticker != null)
+            if (tool == StickerTool && selectedSticker != null)
             {
                 selectedSticker.Color = selectedSticker.Art.Color = c;
                 selectedSticker.Art.InvalidateVisual();

@@ -67,14 +67,14 @@ namespace ImageViewer {
                         };
                         for (int m = 0; m <= 5; m++) {
                             double y0 = 0.10 + m * 0.07;
-                            stroke(1, m, u => at(0.06 + u * 0.38, y0 + Math.Sin(u * Math.PI * 4) * 0.02));
+                            stroke(Marker, m, u => at(0.06 + u * 0.38, y0 + Math.Sin(u * Math.PI * 4) * 0.02));
                         }
-                        stroke(0, 3, u => at(0.52 + u * 0.4, 0.14 + Math.Sin(u * Math.PI * 5) * 0.03));
-                        widths[0] = 14;
-                        stroke(0, 3, u => at(0.52 + u * 0.4, 0.26 + Math.Sin(u * Math.PI * 3) * 0.03));
-                        stroke(2, 3, u => at(0.52 + u * 0.4, 0.38));
+                        stroke(Pencil, 3, u => at(0.52 + u * 0.4, 0.14 + Math.Sin(u * Math.PI * 5) * 0.03));
+                        widths[Pencil] = 14;
+                        stroke(Pencil, 3, u => at(0.52 + u * 0.4, 0.26 + Math.Sin(u * Math.PI * 3) * 0.03));
+                        stroke(Highlighter, 3, u => at(0.52 + u * 0.4, 0.38));
 
-                        stroke(1, 3, u => {
+                        stroke(Marker, 3, u => {
                             double seg = u * 4;
                             int idx = (int)Math.Min(3, Math.Floor(seg));
                             double w = seg - idx;
@@ -83,14 +83,14 @@ namespace ImageViewer {
                             return at(xFrom + (xTo - xFrom) * w, yFrom + (yTo - yFrom) * w);
                         });
 
-                        colors[0] = C("#2B62D9");
-                        stroke(0, 4, u => at(0.25 + Math.Cos(u * Math.PI * 2) * 0.12,
+                        colors[Pencil] = C("#2B62D9");
+                        stroke(Pencil, 4, u => at(0.25 + Math.Cos(u * Math.PI * 2) * 0.12,
                             0.72 + Math.Sin(u * Math.PI * 2) * 0.16));
-                        SetTool(1);
+                        SetTool(Marker);
                         BeginStroke(at(0.25, 0.72));
                         EndStroke();
 
-                        SetTool(4);
+                        SetTool(TextTool);
                         var tt = NewText(W * 0.52, H * 0.68, W * 0.42, L.T("브릭뷰 꾸미기 시험\n2026년 가을 여행"), textFont, textSize * unit,
                             C("#D8362B"), false);
                         AddText(tt);
@@ -100,33 +100,33 @@ namespace ImageViewer {
                         UpdateLayout();
                         Snapshot(Path.Combine(outDir, "window_text.png"));
 
-                        SetTool(0);
+                        SetTool(Pencil);
                         UpdateLayout();
                         Snapshot(Path.Combine(outDir, "window_pen.png"));
-                        widths[9] = 6;
-                        colors[9] = C("#222222");
+                        widths[LineTool] = 6;
+                        colors[LineTool] = C("#222222");
 
                         for (int i = 0; i < 3; i++) {
                             lineKind = i;
                             lineFree = false;
                             double y0 = 0.80 + i * 0.05;
-                            stroke(9, 3, u => at(0.06 + u * 0.40, y0));
+                            stroke(LineTool, 3, u => at(0.06 + u * 0.40, y0));
                         }
                         lineKind = 1;
                         lineFree = true;
-                        stroke(9, 3, u => at(0.52 + u * 0.40, 0.84 + Math.Sin(u * Math.PI * 2) * 0.05));
+                        stroke(LineTool, 3, u => at(0.52 + u * 0.40, 0.84 + Math.Sin(u * Math.PI * 2) * 0.05));
                         lineKind = 2;
-                        stroke(9, 3, u => at(0.52 + u * 0.40, 0.92 + Math.Sin(u * Math.PI * 3) * 0.03));
-                        SetTool(9);
+                        stroke(LineTool, 3, u => at(0.52 + u * 0.40, 0.92 + Math.Sin(u * Math.PI * 3) * 0.03));
+                        SetTool(LineTool);
                         UpdateLayout();
                         Snapshot(Path.Combine(outDir, "window_line.png"));
 
-                        SetTool(5);
+                        SetTool(StickerTool);
                         for (int i = 0; i < Stickers.All.Length; i++) {
                             var def = Stickers.All[i];
-                            colors[5] = C(Palette[3 + i % 10]);
+                            colors[StickerTool] = C(Palette[3 + i % 10]);
                             var s = NewSticker(def.Id, W * (0.12 + (i % 6) * 0.155), H * (0.50 + (i / 6) * 0.15),
-                                def.W * unit * 0.90, def.H * unit * 0.90, i == 3 ? -20 : 0, colors[5]);
+                                def.W * unit * 0.90, def.H * unit * 0.90, i == 3 ? -20 : 0, colors[StickerTool]);
                             AddSticker(s);
                             if (def.Id == "bubble_round") SelectSticker(s);
                             if (def.Id == "arrow_curve") { s.FlipX = true; ApplyFlip(s); }
@@ -146,27 +146,27 @@ namespace ImageViewer {
                         Snapshot(Path.Combine(outDir, "window_frame.png"));
                         var ext = Skins.All.FirstOrDefault(x => !x.BuiltIn);
                         if (ext != null) ChooseSkin(ext);
-                        SetTool(6);
+                        SetTool(FrameTool);
                         UpdateLayout();
                         Snapshot(Path.Combine(outDir, "window_skin.png"));
                         SnapshotElement(BuildSkinMenu(), Path.Combine(outDir, "menu_skin.png"));
                         foreach (var g in Stickers.Groups)
                             SnapshotElement(BuildStickerMenu(g), Path.Combine(outDir, "menu_" + Stickers.Groups.IndexOf(g) + ".png"));
 
-                        SetTool(1);
-                        SetTool(7);
+                        SetTool(Marker);
+                        SetTool(Dropper);
                         UpdateLayout();
                         Snapshot(Path.Combine(outDir, "window_dropper.png"));
                         PickFromPhoto(new Point(fx + W * 0.5, fy + H * 0.5));
                         var pickInfo = "tool=" + tool + " color=" + colors[tool];
 
-                        SetTool(8);
-                        colors[8] = C("#3DA84A");
+                        SetTool(Bucket);
+                        colors[Bucket] = C("#3DA84A");
                         int painted = 0;
                         foreach (var s in stickers.ToArray()) {
                             if (painted >= 4) break;
                             if (s.Cy <= H * 0.6) continue;
-                            PaintSticker(s, colors[8]);
+                            PaintSticker(s, colors[Bucket]);
                             painted++;
                         }
                         UpdateLayout();
@@ -184,7 +184,7 @@ namespace ImageViewer {
                         Snapshot(Path.Combine(outDir, "window_picked.png"));
 
                         int before = strokes.Count;
-                        SetTool(3);
+                        SetTool(Eraser);
                         erased = new List<KeyValuePair<int, StrokeItem>>();
                         EraseAt(new Point(fx + W * 0.72, fy + H * 0.38));
                         EndErase();

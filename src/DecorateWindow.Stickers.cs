@@ -54,7 +54,7 @@ namespace ImageViewer
         {
             StickerItem st = new StickerItem { Kind = kind, Color = color, Cx = cx, Cy = cy, W = w, H = h, Angle = angle };
             st.Art = new StickerArt { Kind = kind, Color = color, RenderTransformOrigin = new Point(0.5, 0.5),
-                Cursor = tool == 8 ? null : Cursors.SizeAll };
+                Cursor = tool == Bucket ? null : Cursors.SizeAll };
             st.Frame = new Rectangle { Stroke = chromeBrush, IsHitTestVisible = false, Visibility = Visibility.Collapsed };
             st.Box = new Grid { RenderTransformOrigin = new Point(0.5, 0.5), Children = { st.Art, st.Frame } };
             st.Corners = new Thumb[4];
@@ -104,8 +104,8 @@ namespace ImageViewer
             st.Art.MouseLeftButtonDown += (o, e) =>
             {
                 e.Handled = true;
-                if (tool == 8) { PaintSticker(st, colors[8]); return; }
-                if (tool != 5) SetTool(5);
+                if (tool == Bucket) { PaintSticker(st, colors[Bucket]); return; }
+                if (tool != StickerTool) SetTool(StickerTool);
                 SelectSticker(st);
                 start = e.GetPosition(page);
                 from = snap();
@@ -177,12 +177,12 @@ namespace ImageViewer
 
         private void PlaceNewSticker(string kind)
         {
-            SetTool(5);   // 메뉴도 닫힌다
+            SetTool(StickerTool);   // 메뉴도 닫힌다
             StickerDef d = Stickers.Find(kind);
             if (d == null) return;
             double x0 = Math.Max(0, -ox / scale), x1 = Math.Min(PW, (viewport.ActualWidth - ox) / scale);
             double y0 = Math.Max(0, -oy / scale), y1 = Math.Min(PH, (viewport.ActualHeight - oy) / scale);
-            StickerItem st = NewSticker(kind, (x0 + x1) / 2, (y0 + y1) / 2, d.W * unit, d.H * unit, 0, Stickers.OwnColor(kind) ?? colors[5]);
+            StickerItem st = NewSticker(kind, (x0 + x1) / 2, (y0 + y1) / 2, d.W * unit, d.H * unit, 0, Stickers.OwnColor(kind) ?? colors[StickerTool]);
             AddSticker(st);
             Push(() => RemoveSticker(st), () => AddSticker(st));
             SelectSticker(st);
@@ -292,7 +292,7 @@ namespace ImageViewer
             syncing = save;
             opacitySlider.IsEnabled = st != null;
             if (!has) fillTarget = false;   // only stickers with a fill can be the fill target — switch back to the line
-            Color line = st != null ? st.Color : colors[5];
+            Color line = st != null ? st.Color : colors[StickerTool];
             Color fill = !has ? Colors.Transparent : st.Fill ?? Stickers.DefaultFill(st.Kind, st.Color);
             lineBox.BorderBrush = new SolidColorBrush(line);
             fillBox.Background = new SolidColorBrush(fill);

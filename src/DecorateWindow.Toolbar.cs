@@ -207,16 +207,16 @@ namespace ImageViewer
                 if (i == 2)   // 형광펜 다음에 페인트통과 선 긋기를 끼운다
                 {
                     bucketChip = new ToolChip("M5 11l8-8 8.6 8.6a2 2 0 0 1 0 2.8l-5.2 5.2c-0.8 0.8-2 0.8-2.8 0L5 11z M19 2l-5 5 M22 13h-15 M2 20a2 2 0 1 0 4 0c0-1.6-1.7-2.4-2-4-0.3 1.6-2 2.4-2 4z", L.T("페인트통"));
-                    bucketChip.Click += () => SetTool(8);
+                    bucketChip.Click += () => SetTool(Bucket);
                     toolBar.Children.Add(bucketChip);
                     lineChip = new ToolChip("M3 21L10 14 M13.5 10.5L14.5 9.5 M17.5 6.5L18.5 5.5 M21 3L21 3", L.T("선 긋기"));
-                    lineChip.Click += () => SetTool(9);
+                    lineChip.Click += () => SetTool(LineTool);
                     toolBar.Children.Add(lineChip);
                 }
             }
             toolBar.Children.Add(Sep());
             frameChip = new ToolChip("\uE91B", L.T("스킨"));
-            frameChip.Click += () => SetTool(6);
+            frameChip.Click += () => SetTool(FrameTool);
             toolBar.Children.Add(frameChip);
 
             toolBar.Children.Add(Sep());
@@ -248,7 +248,7 @@ namespace ImageViewer
             toolBar.Children.Add(currentBox);   // 현재 색 - 견본 왼쪽에 따로 보인다
             toolBar.Children.Add(swatches);
             dropperChip = new ToolChip("M2 22l1-1h3l9-9 M3 21v-3l9-9 M15 6l3.4-3.4a2.1 2.1 0 1 1 3 3L18 9l0.4 0.4a2.1 2.1 0 1 1-3 3l-3.8-3.8a2.1 2.1 0 1 1 3-3l0.4 0.4z", L.T("스포이드"));
-            dropperChip.Click += () => SetTool(7);
+            dropperChip.Click += () => SetTool(Dropper);
             toolBar.Children.Add(dropperChip);   // 색 바로 옆 - 고르고 바로 그려 보는 순서대로 붙인다
 
             // 브러시 옵션 - 선굵기 / 선다듬기
@@ -447,9 +447,9 @@ namespace ImageViewer
             if (idx >= 0) fontBox.SelectedIndex = idx;
         }
 
-        private static bool HasColor(int t) { return t <= 2 || t == 9 || t == 4 || t == 5 || t == 8; }   // 색을 쓰는 도구
+        private static bool HasColor(int t) { return t <= Highlighter || t == LineTool || t == TextTool || t == StickerTool || t == Bucket; }   // 색을 쓰는 도구
 
-        private static bool IsPen(int t) { return t <= 2 || t == 9; }          // 굵기·선다듬기를 따로 갖는 브러시 - 선 긋기도 같은 굵기를 쓴다
+        private static bool IsPen(int t) { return t <= Highlighter || t == LineTool; }          // 굵기·선다듬기를 따로 갖는 브러시 - 선 긋기도 같은 굵기를 쓴다
 
         private void SetTool(int t)
         {
@@ -457,33 +457,33 @@ namespace ImageViewer
             tool = t;
             if (HasColor(t)) backTool = t;   // 색을 고르는 도구를 기억해 둔다
             for (int i = 0; i < chips.Length; i++) chips[i].Selected = (i == t);
-            frameChip.Selected = (t == 6);
-            dropperChip.Selected = (t == 7);
-            bucketChip.Selected = (t == 8);
-            bucketHint.Visibility = (t == 8) ? Visibility.Visible : Visibility.Collapsed;
+            frameChip.Selected = (t == FrameTool);
+            dropperChip.Selected = (t == Dropper);
+            bucketChip.Selected = (t == Bucket);
+            bucketHint.Visibility = (t == Bucket) ? Visibility.Visible : Visibility.Collapsed;
             penOptions.Visibility = IsPen(t) ? Visibility.Visible : Visibility.Collapsed;          // 선굵기 (브러시들)
-            lineOptions.Visibility = t == 9 ? Visibility.Visible : Visibility.Collapsed;           // 선 긋기 옵션
-            lineChip.Selected = t == 9;
+            lineOptions.Visibility = t == LineTool ? Visibility.Visible : Visibility.Collapsed;    // 선 긋기 옵션
+            lineChip.Selected = t == LineTool;
             SyncLineOptions();
-            textOptions.Visibility = t == 4 ? Visibility.Visible : Visibility.Collapsed;           // 글상자 옵션
-            eraserOptions.Visibility = t == 3 ? Visibility.Visible : Visibility.Collapsed;          // 지우개 옵션
-            if (t != 3) eraserRing.Visibility = Visibility.Collapsed;
-            stickerOptions.Visibility = t == 5 ? Visibility.Visible : Visibility.Collapsed;
-            frameOptions.Visibility = t == 6 ? Visibility.Visible : Visibility.Collapsed;
-            dropperHint.Visibility = t == 7 ? Visibility.Visible : Visibility.Collapsed;
+            textOptions.Visibility = t == TextTool ? Visibility.Visible : Visibility.Collapsed;    // 글상자 옵션
+            eraserOptions.Visibility = t == Eraser ? Visibility.Visible : Visibility.Collapsed;     // 지우개 옵션
+            if (t != Eraser) eraserRing.Visibility = Visibility.Collapsed;
+            stickerOptions.Visibility = t == StickerTool ? Visibility.Visible : Visibility.Collapsed;
+            frameOptions.Visibility = t == FrameTool ? Visibility.Visible : Visibility.Collapsed;
+            dropperHint.Visibility = t == Dropper ? Visibility.Visible : Visibility.Collapsed;
             // 글상자 / 장식을 고를 때만 항목이 집히게 - 다른 도구로는 길을 막지 않는다
-            textLayer.IsHitTestVisible = (t == 4 || t == 5);
+            textLayer.IsHitTestVisible = (t == TextTool || t == StickerTool);
             // 페인트통일 때도 장식이 눌리게 한다
-            stickerLayer.IsHitTestVisible = textLayer.IsHitTestVisible || t == 8;
+            stickerLayer.IsHitTestVisible = textLayer.IsHitTestVisible || t == Bucket;
             // 페인트통일 때는 장식에 옮기기 커서를 두지 않는다
-            foreach (StickerItem si in stickers) si.Art.Cursor = (t == 8) ? null : Cursors.SizeAll;
-            if (palette != null && paletteSkins != (t == 6))
+            foreach (StickerItem si in stickers) si.Art.Cursor = (t == Bucket) ? null : Cursors.SizeAll;
+            if (palette != null && paletteSkins != (t == FrameTool))
             {
-                paletteSkins = (t == 6);
+                paletteSkins = (t == FrameTool);
                 FillPalette();
             }
-            if (t != 4) DeselectText();
-            if (t != 5) DeselectSticker();
+            if (t != TextTool) DeselectText();
+            if (t != StickerTool) DeselectSticker();
             if (IsPen(t)) { syncing = true; widthSlider.Value = widths[t]; syncing = false; }
             RefreshPalette();
             SetCursor();
