@@ -295,17 +295,17 @@ namespace ImageViewer
 
 		private static void BmpHeader(byte[] b, int w, int h, int stride)
 		{
-			b[0] = 66; b[1] = 77;                       // chữ ký BM
-			Put32(b, 2, b.Length); 					    // kích thước
-			Put32(b, 10, 54);                           // offset dữ liệu
-			Put32(b, 14, 40); 						    // kích thước header BITMAPINFOHEADER
-			Put32(b, 18, w); 							// chiều rộng
-			Put32(b, 22, h); 							// chiều cao
-			b[26] = 1;								    // số lớp màu
-			b[28] = 24;                                 // bit trên mỗi pixel
-			Put32(b, 34, stride * h); 					// kích thước dữ liệu
-			Put32(b, 38, 3780); 						// DPI theo chiều ngang ~96 dpi
-			Put32(b, 42, 3780); 						// DPI theo chiều dọc ~96 dpi
+			b[0] = 66; b[1] = 77;                       // 서명 BM
+			Put32(b, 2, b.Length); 					    // 파일 크기
+			Put32(b, 10, 54);                           // 데이터 위치
+			Put32(b, 14, 40); 						    // BITMAPINFOHEADER 크기
+			Put32(b, 18, w); 							// 너비
+			Put32(b, 22, h); 							// 높이
+			b[26] = 1;								    // 색 평면 수
+			b[28] = 24;                                 // 픽셀당 비트 수
+			Put32(b, 34, stride * h); 					// 데이터 크기
+			Put32(b, 38, 3780); 						// 가로 DPI ~96 dpi
+			Put32(b, 42, 3780); 						// 세로 DPI ~96 dpi
 		}
 
 		private static void Put32(byte[] b, int o, int v)

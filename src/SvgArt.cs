@@ -20,14 +20,14 @@ namespace ImageViewer
         private XmlDocument doc;
         private readonly Dictionary<string, XmlElement> byId = new Dictionary<string, XmlElement>();
         private readonly Dictionary<string, List<KeyValuePair<string, string>>> css = new Dictionary<string, List<KeyValuePair<string, string>>>();
-        // フレームごとに現在の色を刺す単色図(ロゴ等)なら、その色。複数色の絵ならnull。
+        // 현재 색으로 칠하는 한 가지 색 그림(로고 등)이면 그 색. 여러 색 그림이면 null.
         public Color? OwnColor;
-        // (X,Y,W,H)=その絵のビューボックス, color=現在色 fill=内側の塗り色(無ければ null)
+        // (X,Y,W,H)=그림의 뷰박스, color=현재 색 fill=안쪽 칠 색(없으면 null)
         public void Draw(DrawingContext dc, double w, double h, Color color, Color? fill)
         {
             if (W <= 0 || H <= 0) return;
             double sx = w / W, sy = h / H;
-            // 線の太さの基準。絵を歪めないで拡げた時の太り方に合わせる
+            // 선 굵기의 기준. 그림을 찌그러뜨리지 않고 키울 때 굵어지는 만큼에 맞춘다
             double ds = Math.Min(w, h) / Math.Min(W, H);
             Matrix map = new Matrix(sx, 0, 0, sy, -X * sx, -Y * sy);
             foreach (SvgShape s in Shapes)
@@ -54,7 +54,7 @@ namespace ImageViewer
                         pen.StartLineCap = s.Cap; pen.EndLineCap = s.Cap; pen.LineJoin = s.Join; pen.MiterLimit = s.Miter;
                     }
                     if (pen != null && s.Dash != null)
-                    {   // 点線は線幅で割ってペンに渡す
+                    {   // 점선은 선 굵기로 나눠 펜에 넘긴다
                         DoubleCollection dashes = new DoubleCollection();
                         foreach (double v in s.Dash) dashes.Add(v / s.StrokeWidth);
                         pen.DashStyle = new DashStyle(dashes, 0);
@@ -67,7 +67,7 @@ namespace ImageViewer
                 dc.DrawGeometry(fb, pen, g);
             }
         }
-        // 内側の既定の塗り色(内側が無い、または塗りが無ければ透明)
+        // 안쪽의 기본 칠 색(안쪽이 없거나 칠이 없으면 투명)
         public Color InnerDefault(Color color)
         {
             foreach (SvgShape s in Shapes)
@@ -91,7 +91,7 @@ namespace ImageViewer
                 using (XmlReader r = XmlReader.Create(fs, rs)) a.doc.Load(r);
                 XmlElement root = a.doc.DocumentElement;
                 if (root == null || root.LocalName != "svg") return null;
-                a.LegacyId = Attr(root, "data-bv-id");          // 旧図の記号
+                a.LegacyId = Attr(root, "data-bv-id");          // 예전 그림의 기호
                 a.Smart = Attr(root, "data-bv-smart") == "1";
                 a.Index(root);
                 a.Walk(root, new Style(), Matrix.Identity, 0, true);
@@ -116,7 +116,7 @@ namespace ImageViewer
                         a.X = b.X; a.Y = b.Y; a.W = b.Width; a.H = b.Height;
                     }
                 }
-                // 色: 白黒だけの絵は黒を「現在の色」で引き直す。それ以外は単色かどうかを Tint で調べる
+                // 색: 흑백뿐인 그림은 검정을 '현재 색'으로 다시 그린다. 그 밖에는 한 가지 색인지 Tint 로 살핀다
                 if (a.LegacyId == null)
                 {
                     bool legacy = true;
@@ -138,8 +138,8 @@ namespace ImageViewer
             }
             catch (Exception ex) { UI.Log(new Exception("SVG 를 읽지 못했습니다: " + path, ex)); return null; }
         }
-        // 使われている色が 1 つきりなら、それを OwnColor にして現在の色で引く。
-        // 塗りと線で 1 色ずつなら、線を現在の色で引き、塗りは内側にする。
+        // 쓰인 색이 하나뿐이면 그것을 OwnColor 로 삼고 현재 색으로 그린다.
+        // 칠과 선이 한 색씩이면 선을 현재 색으로 그리고 칠은 안쪽으로 삼는다.
         private void Tint()
         {
             List<Color> fills = new List<Color>(), strokes = new List<Color>();
@@ -177,7 +177,7 @@ namespace ImageViewer
             string id = Attr(e, "id");
             if (!string.IsNullOrEmpty(id) && !byId.ContainsKey(id)) byId[id] = e;
             if (e.LocalName == "style")
-            {   // 単純なセレクタ(要素名・.クラス)だけを拾う
+            {   // 간단한 선택자(요소 이름·.클래스)만 줍는다
                 foreach (Match m in Regex.Matches(Regex.Replace(e.InnerText, @"/\*.*?\*/", "", RegexOptions.Singleline), @"([^{}]+)\{([^{}]*)\}"))
                 {
                     List<KeyValuePair<string, string>> d = Declarations(m.Groups[2].Value);
@@ -243,7 +243,7 @@ namespace ImageViewer
                 case "stroke-linejoin": st.Join = v == "round" ? PenLineJoin.Round : v == "bevel" ? PenLineJoin.Bevel : PenLineJoin.Miter; break;
                 case "stroke-miterlimit": st.Miter = Math.Max(1, Length(v)); break;
                 case "stroke-dasharray":
-                {   // none または 0 だけが並ぶのは点線ではない
+                {   // none 이나 0 만 늘어선 것은 점선이 아니다
                     double[] d = v == "none" ? new double[0] : Numbers(v);
                     double sum = 0; foreach (double x in d) sum += Math.Max(0, x);
                     st.Dash = d.Length > 0 && sum > 0 ? d : null;
@@ -299,7 +299,7 @@ namespace ImageViewer
                 case "currentcolor": return new SvgPaint { Kind = SvgPaint.Current };
             }
             if (s.StartsWith("url("))
-            {   // 勾配の塗りは入れていない。最初に読める停止点の色で単色にする
+            {   // 그라데이션 칠은 넣지 않는다. 처음 읽히는 정지점의 색 하나로 칠한다
                 Match m = Regex.Match(v, @"#([^)\s'""]+)");
                 XmlElement g;
                 if (m.Success && byId.TryGetValue(m.Groups[1].Value, out g))
@@ -483,7 +483,7 @@ namespace ImageViewer
                     Shapes.Add(sh);
                     break;
             }
-        }   // 数値を区切り直し、弧のフラグ(0/1)を切り離して Geometry.Parse が読める形にそろえる
+        }   // 숫자를 다시 끊고 호의 플래그(0/1)를 떼어 Geometry.Parse 가 읽는 꼴로 맞춘다
         private static string NormalizePath(string d)
         {
             StringBuilder b = new StringBuilder(d.Length + 32);
@@ -523,7 +523,7 @@ namespace ImageViewer
             public PenLineCap Cap;
             public PenLineJoin Join;
             public bool EvenOdd, Hidden, Removed;
-            public double[] Dash;   // 点線(0が続くだけなら実線と同じなので置かない)
+            public double[] Dash;   // 점선(0만 이어지면 실선과 같으므로 두지 않는다)
             public Style Clone() { return (Style)MemberwiseClone(); }
         }
     }
