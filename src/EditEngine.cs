@@ -23,7 +23,6 @@ namespace ImageViewer
             public int W, H;
             public int Orientation = 1;
             public string Date = "", Camera = "";
-
         }
 
         public static Decoded Decode(string path)
